@@ -1,0 +1,25 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ConnectivityPlane.Contracts;
+
+/// <summary>
+/// Interface for UDP datagram reception (receive audio stream from remote peer).
+/// </summary>
+public interface IAudioRxChannel
+{
+    /// <summary>
+    /// True if receive channel is in active state.
+    /// </summary>
+    bool IsConnected { get; }
+
+    /// <summary>
+    /// Sends audio datagram to remote peer.
+    /// </summary>
+    ValueTask SendAsync(UdpDatagramEnvelope envelope, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Awaits incoming audio datagram from remote peer.
+    /// </summary>
+    ValueTask<UdpDatagramEnvelope> ReceiveAsync(CancellationToken cancellationToken = default);
+}

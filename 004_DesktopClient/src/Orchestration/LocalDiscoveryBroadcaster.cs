@@ -1,0 +1,343 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
+
+namespace DesktopClient.Orchestration;
+
+/// <summary>
+/// Broadcasts a Flex radio discovery packet on the client's local LAN.
+/// This makes the remote radio appear as a local "Flex" in SmartSDR's discovery list.
+/// </summary>
+public sealed class LocalDiscoveryBroadcaster : IAsyncDisposable
+{
+    public const int DiscoveryPort = 4992;
+    public static readonly TimeSpan BroadcastInterval = TimeSpan.FromSeconds(3);
+
+    private readonly ILogger<LocalDiscoveryBroadcaster>? _logger;
+    private readonly CancellationTokenSource _cts = new();
+    private UdpClient? _socket;
+    private Task? _broadcastTask;
+    /// <summary>
+    /// A byte wraps 255 to 0. Since 256 is a multiple of 16, the 4-bit header count still runs 15
+    /// to 0 without a jump.
+    /// </summary>
+    private byte _packetCount;
+    private bool _disposed;
+
+    /// <summary>
+    /// Radio info to advertise. Must be set before calling Start().
+    /// </summary>
+    public LocalRadioInfo? RadioInfo { get; set; }
+
+    /// <summary>
+    /// The LAN IP address to put in the discovery packet.
+    /// We advertise ourselves (the client) as a Flex radio.
+    /// </summary>
+    public IPAddress? LocalNetworkAddress { get; set; }
+
+    /// <summary>
+    /// Port advertised in the discovery packet.
+    /// </summary>
+    public int AdvertisedPort { get; set; } = DiscoveryPort;
+    /// <summary>
+    /// Counts rounds, each of two datagrams. It also counts rounds where a send error was
+    /// swallowed.
+    /// </summary>
+    public long PacketsSent { get; private set; }
+    public bool IsRunning => _broadcastTask != null && !_broadcastTask.IsCompleted;
+
+    public LocalDiscoveryBroadcaster(ILogger<LocalDiscoveryBroadcaster>? logger = null)
+    {
+        _logger = logger;
+    }
+
+    /// <summary>
+    /// Start broadcasting discovery packets.
+    /// </summary>
+    public void Start()
+    {
+        // StopAsync clears the task but leaves _cts cancelled, so a later Start gets a loop that
+        // ends at once.
+        if (_broadcastTask != null)
+            throw new InvalidOperationException("Already running");
+
+        if (RadioInfo == null)
+            throw new InvalidOperationException("RadioInfo must be set before starting");
+
+        if (LocalNetworkAddress == null)
+            throw new InvalidOperationException("LocalNetworkAddress must be set before starting");
+
+        _logger?.LogInformation("Starting local discovery broadcaster for {Model} ({Serial}) on {IP}:{Port}",
+            RadioInfo.Model,
+            RadioInfo.SerialNumber,
+            LocalNetworkAddress,
+            AdvertisedPort);
+
+        // Left unbound; the OS picks a source port on the first send.
+        _socket = new UdpClient();
+        _socket.EnableBroadcast = true;
+
+        _broadcastTask = BroadcastLoopAsync(_cts.Token);
+    }
+
+    private async Task BroadcastLoopAsync(CancellationToken cancellationToken)
+    {
+        // Initial burst: send several packets quickly so SmartSDR sees us on startup
+        await Task.Delay(TimeSpan.FromMilliseconds(500), cancellationToken).ConfigureAwait(false);
+
+        // The first packet goes out after 500 ms, then five are sent 200 ms apart, so the fifth
+        // lands near 1.3 s plus send time. After that one goes every 3 s. The 500 ms delay is
+        // outside any try: a stop during it ends the task with OperationCanceledException, which
+        // StopAsync catches.
+        for (var i = 0; i < 5 && !cancellationToken.IsCancellationRequested; i++)
+        {
+            try
+            {
+                await BroadcastOnceAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogError(ex, "Error during initial discovery burst");
+            }
+
+            try
+            {
+                await Task.Delay(TimeSpan.FromMilliseconds(200), cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+        }
+
+        // Then settle into the regular interval
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            try
+            {
+                await BroadcastOnceAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogError(ex, "Error broadcasting discovery packet");
+            }
+
+            try
+            {
+                await Task.Delay(BroadcastInterval, cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+        }
+    }
+
+    private async Task BroadcastOnceAsync(CancellationToken cancellationToken)
+    {
+        // Returns silently, which also covers a round racing with StopAsync nulling the socket.
+        if (RadioInfo == null || LocalNetworkAddress == null || _socket == null)
+            return;
+
+        // Rebuilt each round, so changes to RadioInfo, address or port show in the next packet and
+        // the header count advances.
+        var packet = BuildVita49DiscoveryPacket(RadioInfo, LocalNetworkAddress.ToString(), AdvertisedPort);
+
+        // Send to broadcast address (255.255.255.255)
+        await SendPacketAsync(packet, new IPEndPoint(IPAddress.Broadcast, DiscoveryPort), cancellationToken).ConfigureAwait(false);
+
+        // Also send directly to localhost on port 4992 - this handles the case where
+        // SmartSDR is running on the same machine as us
+        await SendPacketAsync(packet, new IPEndPoint(IPAddress.Loopback, DiscoveryPort), cancellationToken).ConfigureAwait(false);
+
+        PacketsSent++;
+
+        // At a 3 s interval this is roughly every 50 minutes.
+        if (PacketsSent % 1000 == 0)
+        {
+            _logger?.LogDebug("Discovery broadcast: {Count} packets sent", PacketsSent);
+        }
+    }
+
+    private async Task SendPacketAsync(byte[] packet, IPEndPoint endpoint, CancellationToken cancellationToken)
+    {
+        if (_socket == null)
+            return;
+
+        try
+        {
+            // Other socket errors propagate to the loop, which logs them and keeps broadcasting.
+            await _socket.SendAsync(packet, endpoint, cancellationToken).ConfigureAwait(false);
+        }
+        catch (ObjectDisposedException)
+        {
+            // Socket was disposed, this is expected during shutdown
+            _logger?.LogDebug("Discovery socket disposed during broadcast");
+        }
+        catch (SocketException ex) when (ex.SocketErrorCode == SocketError.HostUnreachable ||
+                                         ex.SocketErrorCode == SocketError.NetworkUnreachable ||
+                                         ex.ErrorCode == 65) // EHOSTUNREACH on macOS
+        {
+            // Network unreachable - this is common on VPN-only networks
+            _logger?.LogDebug("Network unreachable during discovery broadcast to {Endpoint}: {Error}", endpoint, ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Build a Flex VITA-49 discovery packet.
+    /// 
+    /// [VITA-49 Header (28 bytes)] [Payload]
+    /// 
+    /// The payload contains "discovery_protocol_version=... key=value key=value..."
+    /// padded with null bytes to align to 32-bit word boundary.
+    /// </summary>
+    private byte[] BuildVita49DiscoveryPacket(LocalRadioInfo radio, string advertiseIp, int port)
+    {
+        // Build the payload with the radio info as space-separated key=value pairs
+        var tlvData =
+            $"discovery_protocol_version=3.1.0.2 " +
+            $"model={radio.Model} " +
+            $"serial={radio.SerialNumber} " +
+            $"version={radio.FirmwareVersion ?? "3.6.5.2"} " +
+            $"nickname={(radio.Nickname ?? "RemoteFlex").Replace(' ', '_')} " +
+            $"callsign= " +
+            $"ip={advertiseIp} " +
+            $"port={port} " +
+            $"status={radio.Status ?? "Available"} " +
+            $"inuse_ip= " +
+            $"inuse_host= " +
+            $"max_licensed_version=v4 " +
+            $"radio_license_id={GenerateRadioLicenseId(radio.SerialNumber)} " +
+            $"fpc_mac= " +
+            $"wan_connected=1 " +
+            $"licensed_clients={radio.MaxClients} " +
+            $"available_clients={Math.Max(0, radio.MaxClients - radio.ActiveClients)} " +
+            $"max_panadapters={Shared.Contracts.Radio.RadioCapabilities.ForModel(Shared.Contracts.Radio.RadioModel.FromName(radio.Model)).MaxPanadapters} " +
+            $"available_panadapters={Shared.Contracts.Radio.RadioCapabilities.ForModel(Shared.Contracts.Radio.RadioModel.FromName(radio.Model)).MaxPanadapters} " +
+            $"max_slices={Shared.Contracts.Radio.RadioCapabilities.ForModel(Shared.Contracts.Radio.RadioModel.FromName(radio.Model)).MaxSlices} " +
+            $"available_slices={Shared.Contracts.Radio.RadioCapabilities.ForModel(Shared.Contracts.Radio.RadioModel.FromName(radio.Model)).MaxSlices} ";
+
+        // Pairs are split on spaces, and only the nickname has its spaces replaced. ASCII encoding
+        // turns non-ASCII characters into '?'.
+        var payloadBytes = System.Text.Encoding.ASCII.GetBytes(tlvData);
+
+        // Pad to 32-bit boundary
+        var paddedPayload = new byte[((payloadBytes.Length + 3) / 4) * 4];
+        // The tail stays zero. E.g. a 301-byte payload becomes 304 bytes with three zero bytes.
+        Array.Copy(payloadBytes, paddedPayload, payloadBytes.Length);
+
+        // VITA-49 packet length in 32-bit words
+        var wordsCount = (7 + paddedPayload.Length / 4);
+
+        // Build 32-bit header
+        // bits 31-28 = packet type (0x3), bit 27 = Class ID present, bits 23-20 = 0x5,
+        // bits 19-16 = packet count (mod 16), bits 15-0 = packet length (in words)
+        uint hdr0 = (uint)(0x3 << 28 | 1 << 27 | 0x5 << 20) | (uint)((_packetCount & 0xF) << 16) | (uint)(wordsCount & 0xFFFF);
+        // Incremented after use, so the first packet carries count 0.
+        _packetCount++;
+
+        // Remaining header words (24 bytes = 6 words)
+        uint reserved1 = 0x00000800;
+        uint oui = 0x00001C2D;   // OUI 00-1C-2D
+        uint reserved2 = 0x534CFFFF;
+        uint reserved3 = 0x00000000;
+        uint reserved4 = 0x00000000;
+        uint reserved5 = 0x00000000;
+
+        // The header is 7 words, 28 bytes. E.g. a 304-byte payload gives wordsCount 7 + 76 = 83.
+        using var ms = new System.IO.MemoryStream();
+        using var bw = new System.IO.BinaryWriter(ms);
+
+        // Write 32-bit header
+        bw.Write(SwapEndian(hdr0));
+        // BinaryWriter always writes little-endian, so each swapped word lands on the wire
+        // big-endian.
+        bw.Write(SwapEndian(reserved1));
+        bw.Write(SwapEndian(oui));
+        bw.Write(SwapEndian(reserved2));
+        bw.Write(SwapEndian(reserved3));
+        bw.Write(SwapEndian(reserved4));
+        bw.Write(SwapEndian(reserved5));
+
+        // Write payload
+        bw.Write(paddedPayload);
+
+        return ms.ToArray();
+    }
+
+    private static uint SwapEndian(uint value)
+    {
+        // VITA-49 uses big-endian network byte order
+        return ((value & 0x000000FFu) << 24) |
+               ((value & 0x0000FF00u) << 8) |
+               ((value & 0x00FF0000u) >> 8) |
+               ((value & 0xFF000000u) >> 24);
+    }
+
+    private static string GenerateRadioLicenseId(string serialNumber)
+    {
+        // Use a hash of the serial number for license ID
+        var hash = serialNumber.GetHashCode();
+
+        // Keeps the low 24 bits of the hash, e.g. 0x12345678 gives 34-56-78. string.GetHashCode is
+        // randomized per process on .NET, so the ID stays fixed within one run but differs between
+        // runs. A null serial throws here.
+        var b1 = (byte)((hash >> 16) & 0xFF);
+        var b2 = (byte)((hash >> 8) & 0xFF);
+        var b3 = (byte)(hash & 0xFF);
+
+        return $"00-1C-2D-{b1:X2}-{b2:X2}-{b3:X2}";
+    }
+
+    public async Task StopAsync()
+    {
+        if (_broadcastTask == null)
+            return;
+
+        _logger?.LogInformation("Stopping local discovery broadcaster");
+
+        // Cancel first and let the loop finish; the socket is disposed only after that, so no send
+        // hits a disposed socket from this path.
+        await _cts.CancelAsync();
+
+        try
+        {
+            await _broadcastTask.ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // Expected
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Exception during discovery broadcaster shutdown");
+        }
+
+        _socket?.Dispose();
+        _socket = null;
+        _broadcastTask = null;
+
+        _logger?.LogInformation("Local discovery broadcaster stopped (sent {Count} packets)", PacketsSent);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_disposed) return;
+        _disposed = true;
+
+        await StopAsync();
+        // Disposed after StopAsync has awaited the loop that uses this token.
+        _cts.Dispose();
+    }
+}
