@@ -22,7 +22,7 @@ public sealed partial class UdpDatagramEnvelope
     /// <summary>
     /// Minimum envelope size: 1 byte version + 16 bytes GUID + 1 byte direction +
     /// 4 bytes src IP + 2 bytes src port + 4 bytes dst IP + 2 bytes dst port +
-    /// 2 bytes payload length + 8 bytes timestamp = 40 bytes.
+    /// 8 bytes timestamp + 2 bytes payload length = 40 bytes.
     /// </summary>
     public const int MinEnvelopeSize = 40;
 

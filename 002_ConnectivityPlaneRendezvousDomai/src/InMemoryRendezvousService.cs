@@ -87,7 +87,7 @@ public sealed class InMemoryRendezvousService : IRendezvousService
                     return Task.FromResult(GatewayRegistrationResult.Succeeded(
                         gatewayId: existing.Id,
                         refreshToken: existing.RefreshToken!,
-                        tokenExpiresAt: existing.TokenExpiresAt,
+                        expiresAt: existing.TokenExpiresAt,
                         stunServers: _config.StunServers));
                 }
 
@@ -113,7 +113,7 @@ public sealed class InMemoryRendezvousService : IRendezvousService
             return Task.FromResult(GatewayRegistrationResult.Succeeded(
                 gatewayId: registration.Id,
                 refreshToken: registration.RefreshToken!,
-                tokenExpiresAt: registration.TokenExpiresAt,
+                expiresAt: registration.TokenExpiresAt,
                 stunServers: _config.StunServers));
         }
     }

@@ -52,25 +52,6 @@ public enum RadioConnectionState
     Faulted,
 }
 
-/// <summary>
-/// Identifies which FlexRadio model is connected to the server.
-/// Model determines hardware capabilities, bandwidth limits, and available features.
-/// </summary>
-/// <param name="Name">SmartSDR model identifier
-/// (e.g., "FLEX-6500", "FLEX-8400", "ML-9600").
-/// See RadioCapabilities.ForModel for per-model feature sets.</param>
-public sealed record RadioModel(string Name)
-{
-    /// <summary>Gets whether this radio is a SmartSDR Maestro auto-tuner model.
-    /// Uses suffix matching so FLEX-6400M and FLEX-6600M match
-    /// while FLEX-6700 does not.</summary>
-    public bool IsMaestroModel =>
-        Name.EndsWith('M') ||
-        Name.EndsWith('W') ||
-        Name.EndsWith('X') ||
-        Name.Contains("MLS", StringComparison.OrdinalIgnoreCase) ||
-        Name.Contains("CLS", StringComparison.OrdinalIgnoreCase);
-}
 
 /// <summary>
 /// A discovered FlexRadio device from UDP network discovery.
