@@ -102,10 +102,10 @@ public sealed class TunnelGatewayListener : IAsyncDisposable
             try
             {
                 var result = await _transport.ReceiveAsync(buffer.Memory, linkedCts.Token).ConfigureAwait(false);
-                await ProcessPacketAsync(buffer, result.BytesReceived, result.RemoteEndPoint).ConfigureAwait(false);
-                // Once ProcessPacketAsync returns, it owns the buffer. The finally below disposes
-                // it only when the receive failed or was cancelled before ownership passed.
+                // Once ProcessPacketAsync is called, it owns the buffer, even if it throws. The
+                // finally below disposes it only when the receive failed or was cancelled.
                 bufferConsumed = true;
+                await ProcessPacketAsync(buffer, result.BytesReceived, result.RemoteEndPoint).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -221,9 +221,10 @@ public sealed class TunnelGatewayListener : IAsyncDisposable
         {
             if (_activeSessions.TryGetValue(header.SessionId, out var session))
             {
-                // A true result means the session took ownership of the packet. Otherwise it is
-                // disposed below.
-                handled = await session.ProcessIncomingPacketAsync(receivedPacket).ConfigureAwait(false);
+                // The session owns the packet from here on, whatever it returns: it keeps queued
+                // Data packets and disposes all others itself.
+                handled = true;
+                await session.ProcessIncomingPacketAsync(receivedPacket).ConfigureAwait(false);
             }
             else
             {

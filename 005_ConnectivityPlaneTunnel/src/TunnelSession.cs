@@ -334,7 +334,8 @@ public sealed class TunnelSession : IAsyncDisposable
     }
 
     /// <summary>
-    /// Processes an incoming packet routed from TunnelTransport.
+    /// Processes an incoming packet routed from TunnelTransport. The session takes ownership of
+    /// the packet whatever the result, so the caller must not dispose it afterwards.
     /// </summary>
     public async ValueTask<bool> ProcessIncomingPacketAsync(TunnelReceivedPacket packet)
     {

@@ -86,7 +86,7 @@ public sealed class AppUpdateCoordinator : IDisposable
                     _logger.LogDebug("Up to date: running {Running}, newest {Newest}",
                         _options.RunningVersion, upToDate.Version);
                     // With nothing newer published, no staged package is kept.
-                    _download.RemoveOthers(keepFile: null);
+                    _download.RemoveOthers(keep: null);
                     // Resets a Ready or Failed state as well, so the tray stops offering an update
                     // the feed no longer lists.
                     Set(new UpdateState.Idle());
@@ -188,7 +188,7 @@ public sealed class AppUpdateCoordinator : IDisposable
             // so a failed start lets checks resume.
             _installing = true;
             var outcome = await _installer
-                .StartAsync(plan, installerSource: ready.File, parentProcessId: _options.ProcessId)
+                .StartAsync(plan, verifiedFile: ready.File, processId: _options.ProcessId)
                 .ConfigureAwait(false);
             quitting = outcome is InstallStart.QuitNow;
             if (outcome is InstallStart.NotStarted notStarted)

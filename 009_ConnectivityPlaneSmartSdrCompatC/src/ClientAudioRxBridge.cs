@@ -136,9 +136,9 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
             packetIntervalMs: PacketIntervalMs,
             maxBufferMs: MaxBufferMs,
             streamIdExtractor: ExtractVitaStreamId,
-            onStats: OnPacerStats,
+            statsCallback: OnPacerStats,
             0,
-            bypassPaceOnInterruption: true);
+            concealOnUnderrun: true);
         
         _logger?.LogInformation("Audio RX stream pacer created: prefill={PrefillMs}ms ({PrefillPkt}pkt), interval={IntervalMs}ms, maxBuffer={MaxMs}ms ({MaxPkt}pkt) - fixed-cadence, concealment on underrun", 
             PrefillMs, PrefillMs / PacketIntervalMs, PacketIntervalMs, MaxBufferMs, MaxBufferMs / PacketIntervalMs);
@@ -240,7 +240,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
             _streamStartTime = DateTimeOffset.UtcNow;
 
             // Emit stream started event
-            EmitBillingEventAsync(RxMediaEventType.StreamStarted);
+            EmitBillingEventAsync(RxMediaEventType.Started);
 
             _logger?.LogInformation("Client audio RX bridge started with {PortCount} ports", _localSockets.Count);
         }
@@ -448,14 +448,14 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
         var level = RxStreamQualitySnapshot.DetermineLevel(snapshot.PacketLossPercent, snapshot.JitterMs, _config.QualityThresholds);
 
         // The level is updated on every change, but billing is told only on a move into Degraded
-        // or Critical. A recovery to a better level is recorded silently.
+        // or Unusable. A recovery to a better level is recorded silently.
         if (level != _lastQualityLevel)
         {
             _lastQualityLevel = level;
             
-            if (level is RxStreamQualityLevel.Degraded or RxStreamQualityLevel.Critical)
+            if (level is RxStreamQualityLevel.Degraded or RxStreamQualityLevel.Unusable)
             {
-                await EmitBillingEventAsync(RxMediaEventType.QualityChanged);
+                await EmitBillingEventAsync(RxMediaEventType.Degraded);
             }
         }
     }
@@ -508,7 +508,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
         _logger?.LogInformation("Stopping client audio RX bridge");
 
         // Emit stream ended event
-        await EmitBillingEventAsync(RxMediaEventType.StreamEnded);
+        await EmitBillingEventAsync(RxMediaEventType.Stopped);
 
         // Cancelling before disposing the pacer lets both loops see the token and exit through
         // OperationCanceledException or a null dequeue.

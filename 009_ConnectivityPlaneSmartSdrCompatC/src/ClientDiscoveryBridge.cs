@@ -35,7 +35,7 @@ public sealed class ClientDiscoveryBridge : IAsyncDisposable
     
     private UdpClient? _localSocket;
     private Task? _receiveTunnelTask;
-    private ClientDiscoveryBridgeState _state = ClientDiscoveryBridgeState.Created;
+    private ClientDiscoveryBridgeState _state = ClientDiscoveryBridgeState.Stopped;
     private bool _disposed;
 
     /// <summary>
@@ -73,9 +73,8 @@ public sealed class ClientDiscoveryBridge : IAsyncDisposable
     /// </summary>
     public void Start()
     {
-        // Start may run only once, from Created; a stopped or failed bridge cannot be restarted
-        // and needs a new instance.
-        if (_state != ClientDiscoveryBridgeState.Created)
+        // Start runs only from Stopped; a failed bridge cannot be restarted and needs a new instance.
+        if (_state != ClientDiscoveryBridgeState.Stopped)
         {
             throw new InvalidOperationException($"Cannot start in state {_state}");
         }
@@ -274,8 +273,8 @@ public sealed class ClientDiscoveryBridge : IAsyncDisposable
     public async Task StopAsync()
     {
         // A bridge that never started has no task or socket to release, so Stop does nothing and
-        // the state stays Created.
-        if (_state == ClientDiscoveryBridgeState.Created)
+        // the state stays Stopped.
+        if (_state == ClientDiscoveryBridgeState.Stopped)
         {
             return;
         }

@@ -24,7 +24,7 @@ public sealed class ClientFFTBridge : IAsyncDisposable
     private readonly ILogger<ClientFFTBridge>? _logger;
     private readonly CancellationTokenSource _cts = new();
     private readonly List<Task> _receiveTasks = new();
-    private readonly RxStreamStats _stats = new(windowSize: 20);
+    private readonly RxStreamStats _stats = new(expectedInterPacketMs: 20);
     private UdpClient? _sendSocket;
     private ClientFFTBridgeState _state;
     private bool _disposed;
@@ -174,9 +174,8 @@ public sealed class ClientFFTBridge : IAsyncDisposable
     /// </summary>
     public void Start()
     {
-        // A bridge is single-use. StopAsync moves it to Stopped, and Start accepts only
-        // Configured, so a stopped bridge cannot be restarted.
-        if (_state != ClientFFTBridgeState.Configured)
+        // Start accepts only Stopped, the state a new bridge starts in.
+        if (_state != ClientFFTBridgeState.Stopped)
             throw new InvalidOperationException($"Cannot start in state {_state}");
 
         // The caller must set RuntimeChannelActive before Start. SessionReady and LeaseActive are
@@ -200,13 +199,13 @@ public sealed class ClientFFTBridge : IAsyncDisposable
             _lastFpsCheckMs = Environment.TickCount64;
 
             // Emit stream started event
-            _ = EmitBillingEventAsync(RxMediaEventType.StreamStarted);
+            _ = EmitBillingEventAsync(RxMediaEventType.Started);
 
             _logger?.LogInformation("Client FFT bridge started");
         }
         catch (Exception ex)
         {
-            // Failed is terminal, because Start accepts only Configured and StopAsync does not
+            // Failed is terminal, because Start accepts only Stopped and StopAsync does not
             // return early from Failed.
             _state = ClientFFTBridgeState.Failed;
             _logger?.LogError(ex, "Failed to start FFT bridge");
@@ -384,15 +383,15 @@ public sealed class ClientFFTBridge : IAsyncDisposable
             _config.QualityThresholds);
 
         // An event is emitted only when the level changes, so a stream that stays Degraded reports
-        // once. Going from Degraded to Critical reports again, and recovering to Good reports
+        // once. Going from Degraded to Unusable reports again, and recovering to Good reports
         // nothing.
         if (newLevel != _lastQualityLevel)
         {
             _lastQualityLevel = newLevel;
 
-            if (newLevel == RxStreamQualityLevel.Degraded || newLevel == RxStreamQualityLevel.Critical)
+            if (newLevel == RxStreamQualityLevel.Degraded || newLevel == RxStreamQualityLevel.Unusable)
             {
-                await EmitBillingEventAsync(RxMediaEventType.StreamQualityDegraded);
+                await EmitBillingEventAsync(RxMediaEventType.Degraded);
             }
         }
     }
@@ -446,16 +445,16 @@ public sealed class ClientFFTBridge : IAsyncDisposable
     /// </summary>
     public async Task StopAsync()
     {
-        // Returns early only for Stopped or Configured. A Failed bridge goes through the stop path
-        // and reports StreamStopped even though it never reported StreamStarted.
-        if (_state == ClientFFTBridgeState.Stopped || _state == ClientFFTBridgeState.Configured)
+        // Returns early only for Stopped. A Failed bridge goes through the stop path
+        // and reports Stopped even though it never reported Started.
+        if (_state == ClientFFTBridgeState.Stopped)
             return;
 
         _state = ClientFFTBridgeState.Stopping;
         _logger?.LogInformation("Stopping client FFT bridge");
 
         // Emit stream stopped event
-        await EmitBillingEventAsync(RxMediaEventType.StreamStopped);
+        await EmitBillingEventAsync(RxMediaEventType.Stopped);
 
         await _cts.CancelAsync();
 

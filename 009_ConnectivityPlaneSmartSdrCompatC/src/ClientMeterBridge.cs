@@ -22,7 +22,7 @@ public sealed class ClientMeterBridge : IAsyncDisposable
     private readonly ILogger<ClientMeterBridge>? _logger;
     private readonly CancellationTokenSource _cts = new();
     private readonly List<Task> _receiveTasks = new();
-    private readonly RxStreamStats _stats = new(windowSize: 20);
+    private readonly RxStreamStats _stats = new(expectedInterPacketMs: 20);
     private UdpClient? _sendSocket;
 
     // Forward addresses as an immutable set for lock-free concurrent access.
@@ -143,7 +143,7 @@ public sealed class ClientMeterBridge : IAsyncDisposable
     /// </summary>
     public void Start()
     {
-        if (_state != ClientMeterBridgeState.Configured)
+        if (_state != ClientMeterBridgeState.Stopped)
             throw new InvalidOperationException($"Cannot start in state {_state}");
 
         // The caller must set RuntimeChannelActive before Start. SessionReady and LeaseActive are
@@ -163,7 +163,7 @@ public sealed class ClientMeterBridge : IAsyncDisposable
             _streamStartTime = DateTimeOffset.UtcNow;
 
             // Emit stream started event
-            _ = EmitBillingEventAsync(RxMediaEventType.StreamStarted);
+            _ = EmitBillingEventAsync(RxMediaEventType.Started);
 
             _logger?.LogInformation("Client meter bridge started");
         }
@@ -287,9 +287,9 @@ public sealed class ClientMeterBridge : IAsyncDisposable
         {
             _lastQualityLevel = newLevel;
 
-            if (newLevel == RxStreamQualityLevel.Degraded || newLevel == RxStreamQualityLevel.Critical)
+            if (newLevel == RxStreamQualityLevel.Degraded || newLevel == RxStreamQualityLevel.Unusable)
             {
-                await EmitBillingEventAsync(RxMediaEventType.StreamQualityDegraded);
+                await EmitBillingEventAsync(RxMediaEventType.Degraded);
             }
         }
     }
@@ -339,16 +339,16 @@ public sealed class ClientMeterBridge : IAsyncDisposable
     /// </summary>
     public async Task StopAsync()
     {
-        // Returns early only for Stopped or Configured. A Failed bridge still reports
-        // StreamStopped.
-        if (_state == ClientMeterBridgeState.Stopped || _state == ClientMeterBridgeState.Configured)
+        // Returns early only for Stopped. A Failed bridge still reports
+        // Stopped.
+        if (_state == ClientMeterBridgeState.Stopped)
             return;
 
         _state = ClientMeterBridgeState.Stopping;
         _logger?.LogInformation("Stopping client meter bridge");
 
         // Emit stream stopped event
-        await EmitBillingEventAsync(RxMediaEventType.StreamStopped);
+        await EmitBillingEventAsync(RxMediaEventType.Stopped);
 
         await _cts.CancelAsync();
 

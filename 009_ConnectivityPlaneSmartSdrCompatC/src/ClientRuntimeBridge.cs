@@ -32,7 +32,7 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
     private readonly ILogger<ClientRuntimeBridge>? _logger;
     private readonly FlexRuntimeStats _stats = new();
     
-    private ClientRuntimeBridgeState _state = ClientRuntimeBridgeState.Created;
+    private ClientRuntimeBridgeState _state = ClientRuntimeBridgeState.Stopped;
     private bool _disposed;
 
     // Debug counters for packet tracing
@@ -89,8 +89,8 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
     /// </summary>
     public void Start()
     {
-        // Start may run only once; after Stopped or Failed a new instance is needed.
-        if (_state != ClientRuntimeBridgeState.Created)
+        // Start runs only from Stopped; after Failed a new instance is needed.
+        if (_state != ClientRuntimeBridgeState.Stopped)
         {
             throw new InvalidOperationException($"Cannot start in state {_state}");
         }
@@ -177,7 +177,7 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
 
                 // Forward through tunnel
                 await _channel.SendAsync(envelope, cancellationToken).ConfigureAwait(false);
-                _stats.RecordForwarded(UdpDirection.Request, result.Buffer.Length);
+                _stats.RecordForwarded(UdpDirection.ClientToGateway, result.Buffer.Length);
 
                 // Debug log
                 var count = Interlocked.Increment(ref _packetsToGateway);
@@ -253,7 +253,7 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
                 // Payload goes to the address and port named in the envelope; with only key 0
                 // present, the sending socket is always used.
                 await localSocket.SendAsync(envelope.Payload, destination, cancellationToken).ConfigureAwait(false);
-                _stats.RecordForwarded(UdpDirection.Response, envelope.Payload.Length);
+                _stats.RecordForwarded(UdpDirection.GatewayToClient, envelope.Payload.Length);
 
                 // Debug log
                 var count = Interlocked.Increment(ref _packetsFromGateway);
@@ -292,8 +292,8 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
     /// </summary>
     public async Task StopAsync()
     {
-        // Nothing was started in Created, so there is nothing to cancel or dispose.
-        if (_state == ClientRuntimeBridgeState.Created)
+        // Nothing was started in Stopped, so there is nothing to cancel or dispose.
+        if (_state == ClientRuntimeBridgeState.Stopped)
         {
             return;
         }
@@ -333,4 +333,34 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
         await StopAsync();
         _cts.Dispose();
     }
+}
+
+/// <summary>Client-side Meter bridge lifecycle state.</summary>
+public enum ClientMeterBridgeState
+{
+    /// <summary>Bridge is stopped.</summary>
+    Stopped = 0,
+    /// <summary>Bridge is starting up.</summary>
+    Starting = 1,
+    /// <summary>Bridge is running and integrated.</summary>
+    Running = 2,
+    /// <summary>Bridge is stopping.</summary>
+    Stopping = 3,
+    /// <summary>Bridge encountered a failure.</summary>
+    Failed = 4
+}
+
+/// <summary>Client-side Runtime bridge lifecycle state.</summary>
+public enum ClientRuntimeBridgeState
+{
+    /// <summary>Bridge is stopped.</summary>
+    Stopped = 0,
+    /// <summary>Bridge is starting up.</summary>
+    Starting = 1,
+    /// <summary>Bridge is running and integrated.</summary>
+    Running = 2,
+    /// <summary>Bridge is stopping.</summary>
+    Stopping = 3,
+    /// <summary>Bridge encountered a failure.</summary>
+    Failed = 4
 }

@@ -166,7 +166,7 @@ public sealed class ClientTxBridge : IAsyncDisposable
 
         if (wasNotAuthorized && authorization.IsValid)
         {
-            await EmitBillingEventAsync(TxBillingEventType.Authorized);
+            await EmitBillingEventAsync(TxBillingEventType.TxEnabled);
         }
     }
 
@@ -197,10 +197,10 @@ public sealed class ClientTxBridge : IAsyncDisposable
         {
             _isTxActive = false;
             _stats.RecordTxStop();
-            await EmitBillingEventAsync(TxBillingEventType.Stopped);
+            await EmitBillingEventAsync(TxBillingEventType.TxStopped);
         }
 
-        await EmitBillingEventAsync(TxBillingEventType.Revoked);
+        await EmitBillingEventAsync(TxBillingEventType.TxRevoked);
     }
 
     /// <summary>
@@ -258,7 +258,7 @@ public sealed class ClientTxBridge : IAsyncDisposable
         {
             _isTxActive = true;
             _stats.RecordTxStart();
-            await EmitBillingEventAsync(TxBillingEventType.Started);
+            await EmitBillingEventAsync(TxBillingEventType.TxStarted);
         }
 
         // Send through control channel
@@ -279,7 +279,7 @@ public sealed class ClientTxBridge : IAsyncDisposable
         {
             _isTxActive = false;
             _stats.RecordTxStop();
-            await EmitBillingEventAsync(TxBillingEventType.Stopped);
+            await EmitBillingEventAsync(TxBillingEventType.TxStopped);
         }
     }
 
@@ -348,7 +348,7 @@ public sealed class ClientTxBridge : IAsyncDisposable
             SessionId = _sessionId,
             LeaseId = _leaseId,
             AuthorizationId = auth?.AuthorizationId,
-            EventType = TxBillingEventType.Blocked,
+            EventType = TxBillingEventType.TxBlocked,
             Callsign = auth?.Callsign,
             BlockReasonCode = reasonCode,
             BlockDetail = detail,

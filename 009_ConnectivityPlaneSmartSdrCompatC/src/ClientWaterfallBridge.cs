@@ -9,7 +9,7 @@ namespace ConnectivityPlane.SmartSdrCompat.Client;
 /// <summary>
 /// Client-side waterfall bridge that receives waterfall frames from tunnel
 /// and forwards to local SmartSDR waterfall client ports.
-/// State: Idle → Starting → Running → Stopping → Stopped
+/// State: Stopped → Starting → Running → Stopping → Stopped
 ///
 /// No pacer — SmartSDR handles bursty delivery natively.
 /// Direct forwarding preserves original timing (~24fps).
@@ -142,9 +142,9 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
     /// </summary>
     public void Start()
     {
-        // Start works only from Idle. A stopped or failed bridge cannot be restarted and needs a
-        // new instance.
-        if (_state != ClientWaterfallBridgeState.Idle)
+        // Start works only from Stopped. A failed bridge cannot be restarted and needs a new
+        // instance.
+        if (_state != ClientWaterfallBridgeState.Stopped)
             throw new InvalidOperationException($"Cannot start in state {_state}");
 
         if (!RuntimeChannelActive)
@@ -172,7 +172,7 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
 
             // The start event is not awaited, so a failure in the billing hook does not stop
             // Start. Any exception from it is left unobserved.
-            _ = EmitBillingEventAsync(RxMediaEventType.StreamStarted);
+            _ = EmitBillingEventAsync(RxMediaEventType.Started);
 
             _logger?.LogInformation("Client waterfall bridge started with {PortCount} ports", _localSockets.Count);
         }
@@ -369,7 +369,7 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
 
     /// <summary>
     /// The stored level changes on every transition, but a billing event is sent only on a move
-    /// into Degraded or Poor. A return to a better level is recorded without an event.
+    /// into Degraded or Unusable. A return to a better level is recorded without an event.
     /// </summary>
     private async Task CheckQualityAsync()
     {
@@ -382,9 +382,9 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
         if (quality != _lastQualityLevel)
         {
             _lastQualityLevel = quality;
-            if (quality == RxStreamQualityLevel.Degraded || quality == RxStreamQualityLevel.Poor)
+            if (quality == RxStreamQualityLevel.Degraded || quality == RxStreamQualityLevel.Unusable)
             {
-                await EmitBillingEventAsync(RxMediaEventType.StreamQualityChanged);
+                await EmitBillingEventAsync(RxMediaEventType.Degraded);
             }
         }
     }
@@ -429,9 +429,9 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
 
     public async Task StopAsync()
     {
-        // Only Idle is skipped. Calling this again on a Stopped or Failed bridge emits another
-        // StreamStopped event.
-        if (_state == ClientWaterfallBridgeState.Idle)
+        // Only Stopped is skipped. Calling this again on a Failed bridge emits another
+        // Stopped event.
+        if (_state == ClientWaterfallBridgeState.Stopped)
             return;
 
         _state = ClientWaterfallBridgeState.Stopping;
@@ -439,7 +439,7 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
 
         // The stop event is emitted before cancellation, so its stats snapshot is taken while
         // frames may still be arriving.
-        await EmitBillingEventAsync(RxMediaEventType.StreamStopped);
+        await EmitBillingEventAsync(RxMediaEventType.Stopped);
 
         // Cancellation must come before the sockets are disposed. The receive loop is awaited
         // first so it never sends on a disposed socket.

@@ -41,7 +41,7 @@ public sealed class RealNoiseHandshake : INoiseHandshake, IDisposable
     {
         if (!_isInitiator)
             return NoiseHandshakeResult.Failed("Cannot initiate handshake as responder");
-        if (_state != NoiseHandshakeState.Idle)
+        if (_state != NoiseHandshakeState.Initial)
             return NoiseHandshakeResult.Failed("Handshake already started");
 
         try
@@ -105,7 +105,7 @@ public sealed class RealNoiseHandshake : INoiseHandshake, IDisposable
     {
         if (_isInitiator)
             return NoiseHandshakeResult.Failed("Cannot respond as initiator");
-        if (_state != NoiseHandshakeState.Idle)
+        if (_state != NoiseHandshakeState.Initial)
             return NoiseHandshakeResult.Failed("Handshake already started");
 
         if (firstMessage.Length < 32 + 2)

@@ -205,7 +205,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
                         _logger?.LogError(
                             "Tunnel dead: keepalive errors, closing session {SessionId}",
                             Session.SessionId);
-                        _closeReasonCode = 4010;
+                        SetCloseReason(4010);
                         await _cts.CancelAsync().ConfigureAwait(false);
                         return;
                     }

@@ -2,8 +2,6 @@ using System.Runtime.CompilerServices;
 
 using Microsoft.Extensions.Logging;
 
-using DesktopClient.Settings;
-
 namespace DesktopClient.Updates.Install;
 
 /// <summary>

@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 
 using Microsoft.Extensions.Logging;
 
-using DesktopClient.Settings;
-
 namespace DesktopClient.Updates.Install;
 
 /// <summary>
