@@ -342,15 +342,16 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
     }
     
     /// <summary>
-    /// Extract VITA-49 sequence from packet payload (offset byte 1, bits 4-7).
+    /// Extract VITA-49 sequence from packet payload (offset byte 1, bits 0-3: the packet count,
+    /// header bits 19-16).
     /// </summary>
     private static int ExtractVitaSequence(UdpDatagramEnvelope envelope)
     {
         // Returns -1 when the payload is too short to reach byte 1's header word. Diagnostics then
         // get a sequence value that is outside the real 0..15 range.
         if (envelope.Payload.Length < 4) return -1;
-        // Mask with 0xF0 then shift right by 4 to extract the 4-bit sequence number from byte 1
-        return (envelope.Payload[1] & 0xF0) >> 4;
+        // The low nibble of byte 1 is the 4-bit packet count; the high nibble holds TSI/TSF.
+        return envelope.Payload[1] & 0x0F;
     }
 
     /// <summary>

@@ -272,8 +272,13 @@ public sealed partial class ClientTcpBridge : IAsyncDisposable
             }
         }
 
-        foreach (var connection in _connections.Values)
-            CloseFromGateway(connection);
+        // When the channel itself ended, no gateway is left to answer; on stop, StopAsync closes
+        // the connections and tells the gateway.
+        if (!cancellationToken.IsCancellationRequested)
+        {
+            foreach (var connection in _connections.Values)
+                CloseFromGateway(connection);
+        }
     }
 
     /// <summary>
@@ -293,11 +298,8 @@ public sealed partial class ClientTcpBridge : IAsyncDisposable
             return;
 
         var output = new StringBuilder(end + 32);
-        foreach (var line in text[..end].Split('\n'))
-        {
-            if (line.Length > 0)
-                output.Append(RewriteRadioLine(line)).Append('\n');
-        }
+        foreach (var line in text[..(end - 1)].Split('\n'))
+            output.Append(RewriteRadioLine(line)).Append('\n');
 
         await connection.Stream.WriteAsync(Encoding.Latin1.GetBytes(output.ToString()), cancellationToken).ConfigureAwait(false);
     }

@@ -105,7 +105,7 @@ public sealed class RadioStub : IAsyncDisposable
 
                 await writer.WriteLineAsync($"R{seq}|0|");
                 if (words is ["xmit", var state])
-                    await writer.WriteLineAsync($"S{handle:X8}|transmit state={(state == "1" ? "TRANSMITTING" : "READY")}");
+                    await writer.WriteLineAsync($"S{handle:X8}|interlock state={(state == "1" ? "TRANSMITTING" : "READY")}");
             }
         }
         catch (Exception) when (_cts.IsCancellationRequested || client.Connected == false) { }

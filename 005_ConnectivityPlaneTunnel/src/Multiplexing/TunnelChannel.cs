@@ -226,8 +226,9 @@ internal sealed class TunnelChannel : ITunnelChannel
             timeoutCts.CancelAfter(TimeSpan.FromSeconds(5));
 
             // Polls every 10 ms until DeliverAsync sees CLOSE-ACK and sets Closed, giving up after
-            // 5 seconds or on caller cancellation.
-            while (_state == ChannelState.Closing && !timeoutCts.Token.IsCancellationRequested)
+            // 5 seconds, on caller cancellation, or once the multiplexer's receive loop has
+            // stopped, since no CLOSE-ACK can be delivered then.
+            while (_state == ChannelState.Closing && _multiplexer.IsRunning && !timeoutCts.Token.IsCancellationRequested)
             {
                 await Task.Delay(10, timeoutCts.Token).ConfigureAwait(false);
             }
