@@ -10,7 +10,7 @@ public sealed partial class RadioController
     [GeneratedRegex(
         @"\bxmit\s*=?\s*0*1\b|\bmox\s*=?\s*0*1\b|\btransmit\s*=?\s*0*1\b|\bptt\s*=?\s*0*1\b|\btransmit\s+(?:set\s+)?tune\s*=?\s*0*1\b|\batu\s+start\b|\btgxl\s+autotune\b|\bcwx\b|\bcw\s+(?:key|ptt)\s*=?\s*0*1\b",
         RegexOptions.IgnoreCase)]
-    private static partial Regex KeyCommandRegex();
+    internal static partial Regex KeyCommandRegex();
 
     [GeneratedRegex(
         @"\bstream\s+0x([0-9A-Fa-f]+)\s+type=(remote_audio_tx|dax_tx)",
@@ -23,5 +23,5 @@ public sealed partial class RadioController
     [GeneratedRegex(
         @"\b(?:audio_)?stream\s+0x([0-9A-Fa-f]+)\b.*?\btype=dax_rx\b.*?\bdax(?:_channel)?=(\d+)",
         RegexOptions.IgnoreCase)]
-    private static partial Regex DaxChannelRegex();
+    internal static partial Regex DaxChannelRegex();
 }

@@ -1,0 +1,9 @@
+namespace ConnectivityPlane.SmartSdrCompat.Gateway;
+
+/// <summary>
+/// Source of the radios a gateway announces.
+/// </summary>
+public interface IDiscoveredRadioProvider
+{
+    IReadOnlyList<DiscoveredRadioInfo> GetDiscoveredRadios();
+}
