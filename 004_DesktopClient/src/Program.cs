@@ -34,7 +34,9 @@ internal static class Program
 
         try
         {
-            var host = CreateHost(args);
+            // --debug is the program's own switch; handed to the configuration it would take the
+            // next argument as its value.
+            var host = CreateHost(args.Where(a => !a.Equals("--debug", StringComparison.OrdinalIgnoreCase)).ToArray());
             return BuildAvaloniaApp()
                 .AfterSetup(builder =>
                 {
@@ -70,7 +72,7 @@ internal static class Program
             .LogToTrace()
             .With(new Avalonia.X11PlatformOptions { WmClass = "syvevo" });
 
-    private static IHost CreateHost(string[] args)
+    internal static IHost CreateHost(string[] args)
     {
         var builder = Host.CreateApplicationBuilder(args);
         var loggerProvider = new InMemoryLoggerProvider(2000);

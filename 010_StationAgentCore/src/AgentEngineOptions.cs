@@ -47,6 +47,9 @@ public sealed record AgentEngineOptions
     /// </summary>
     public string? RadioModel { get; init; } = "FLEX";
 
+    /// <summary>Where the UPnP router search is sent ("host:port"); null keeps the SSDP multicast group.</summary>
+    public string? UpnpSearchEndpoint { get; init; }
+
     /// <summary>Nothing to proxy towards without a serial *and* an address.</summary>
     public bool GatewayEnabled =>
         !string.IsNullOrWhiteSpace(RadioSerial) && !string.IsNullOrWhiteSpace(RadioIpAddress);

@@ -43,12 +43,15 @@ public sealed class AgentPortMapper : IAsyncDisposable
     // rather than the mapping silently disappearing mid-QSO.
     private static readonly TimeSpan RenewalMargin = TimeSpan.FromMinutes(15);
 
-    public AgentPortMapper(ILoggerFactory loggerFactory)
+    /// <param name="searchEndpoint">Where the router search is sent; null keeps the SSDP multicast group.</param>
+    public AgentPortMapper(ILoggerFactory loggerFactory, string? searchEndpoint = null)
     {
         _logger = loggerFactory.CreateLogger<AgentPortMapper>();
+        var options = new UpnpOptions { ApplicationName = "RemoteFlex Station Agent" };
+        options.SearchEndpoint = searchEndpoint ?? options.SearchEndpoint;
         _upnp = new UpnpService(
             loggerFactory.CreateLogger<UpnpService>(),
-            Options.Create(new UpnpOptions { ApplicationName = "RemoteFlex Station Agent" }));
+            Options.Create(options));
     }
 
     /// <summary>The endpoint to advertise, or <see langword="null"/> to advertise nothing.</summary>

@@ -48,6 +48,9 @@ public sealed class StationAgentEngine : IAsyncDisposable
 
     public AgentEngineState State => _state;
 
+    /// <summary>Tunnel sessions the LAN gateway is serving; 0 while it is not running.</summary>
+    public int ActiveSessionCount => _gateway?.ActiveSessionCount ?? 0;
+
     /// <summary>The agent's public Noise key (Base64).</summary>
     public string? NoisePublicKeyBase64 { get; private set; }
 
@@ -190,7 +193,7 @@ public sealed class StationAgentEngine : IAsyncDisposable
 
         connection.Reconnecting += _ =>
         {
-            SetState(AgentEngineState.Connecting);
+            SetState(AgentEngineState.ConnectingToControlPlane);
             return Task.CompletedTask;
         };
 
@@ -200,7 +203,7 @@ public sealed class StationAgentEngine : IAsyncDisposable
             // Registration is repeated on every reconnect because the hub may have lost the
             // agent's state; failures are logged inside and do not stop the state change.
             await TryRegisterAsync(connection, ct);
-            SetState(AgentEngineState.Connected);
+            SetState(AgentEngineState.Online);
         };
 
         await ConnectWithRetryAsync(connection, ct);
@@ -212,7 +215,7 @@ public sealed class StationAgentEngine : IAsyncDisposable
         // fails.
         await TryStartGatewayAsync(connection, ct);
         await TryRegisterAsync(connection, ct);
-        SetState(AgentEngineState.Connected);
+        SetState(AgentEngineState.Online);
 
         using var timer = new PeriodicTimer(_options.HeartbeatInterval);
         while (await WaitForNextTickSafeAsync(timer, ct))
@@ -257,7 +260,7 @@ public sealed class StationAgentEngine : IAsyncDisposable
     /// </summary>
     private async Task ConnectWithRetryAsync(HubConnection connection, CancellationToken ct)
     {
-        SetState(AgentEngineState.Connecting);
+        SetState(AgentEngineState.ConnectingToControlPlane);
         var retry = new AgentRetryPolicy();
         long attempt = 0;
         while (!ct.IsCancellationRequested)
@@ -455,7 +458,7 @@ public sealed class StationAgentEngine : IAsyncDisposable
     {
         try
         {
-            var mapper = new AgentPortMapper(_loggerFactory);
+            var mapper = new AgentPortMapper(_loggerFactory, _options.UpnpSearchEndpoint);
             // Stored before mapping so StopAsync disposes the mapper and removes any lease even if
             // mapping is still in progress.
             _portMapper = mapper;
@@ -555,4 +558,26 @@ public sealed class StationAgentEngine : IAsyncDisposable
             return false;
         }
     }
+}
+
+/// <summary>
+/// The agent's connection to its service, from idle to established.
+/// </summary>
+public enum AgentEngineState
+{
+    Stopped,
+    ConnectingToControlPlane,
+    Online,
+}
+
+/// <summary>
+/// Operator-facing surface for changing a live client session's transmit state or ending it.
+/// </summary>
+public interface IAgentSessionController
+{
+    /// <summary>Blocks transmitting for a session.</summary>
+    Task BlockTxAsync(Guid sessionId, string reason);
+
+    /// <summary>Terminates a session.</summary>
+    Task TerminateSessionAsync(Guid sessionId, string reason);
 }

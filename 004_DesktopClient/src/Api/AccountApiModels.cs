@@ -155,3 +155,88 @@ internal sealed record VerifyCallsignResponse
     public string? ExpirationDate { get; init; }
     public string? Message { get; init; }
 }
+
+/// <summary>
+/// Result of fetching the signed-in user's profile.
+/// </summary>
+public sealed record UserProfileResult
+{
+    public required bool Success { get; init; }
+    public UserProfile? Profile { get; init; }
+    public string? ErrorMessage { get; init; }
+
+    public static UserProfileResult Succeeded(UserProfile profile) => new()
+    {
+        Success = true,
+        Profile = profile
+    };
+
+    public static UserProfileResult Failed(string error) => new()
+    {
+        Success = false,
+        ErrorMessage = error
+    };
+}
+
+/// <summary>
+/// One entry of the account's balance history.
+/// </summary>
+public sealed record BalanceTransaction
+{
+    public Guid Id { get; init; }
+    public DateTimeOffset CreatedAt { get; init; }
+    public string? Type { get; init; }
+    public string? Description { get; init; }
+    public decimal Amount { get; init; }
+    public decimal BalanceAfter { get; init; }
+}
+
+/// <summary>
+/// Result of fetching the account's transaction history.
+/// </summary>
+public sealed record TransactionsResult
+{
+    public required bool Success { get; init; }
+    public IEnumerable<BalanceTransaction> Transactions { get; init; } = [];
+    public string? ErrorMessage { get; init; }
+
+    public static TransactionsResult Succeeded(BalanceTransaction[] transactions) => new()
+    {
+        Success = true,
+        Transactions = transactions
+    };
+
+    public static TransactionsResult Failed(string error) => new()
+    {
+        Success = false,
+        ErrorMessage = error
+    };
+}
+
+/// <summary>
+/// Request body for changing the profile's display name.
+/// </summary>
+public sealed record UpdateProfileRequest
+{
+    public string? DisplayName { get; init; }
+}
+
+/// <summary>
+/// Request body for changing the billing address.
+/// </summary>
+public sealed record UpdateBillingAddressRequest
+{
+    public string? BillingName { get; init; }
+    public string? AddressLine1 { get; init; }
+    public string? AddressLine2 { get; init; }
+    public string? City { get; init; }
+    public string? State { get; init; }
+    public string? PostalCode { get; init; }
+    public string? Country { get; init; }
+}
+
+// Server response model for the balance request.
+internal sealed record BalanceResponse
+{
+    public decimal? Balance { get; init; }
+}

@@ -1,9 +1,7 @@
 using System.Collections.Immutable;
 using System.Net.Http.Json;
 using System.Text.Json;
-using DesktopClient.Infrastructure.Logging;
 using Microsoft.Extensions.Logging;
-using StationAgent.Core.Api;
 
 namespace DesktopClient.Api;
 

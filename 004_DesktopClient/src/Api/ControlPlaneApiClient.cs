@@ -33,9 +33,10 @@ public sealed class ControlPlaneApiClient : IDisposable
     public Guid? UserId => _userId;
 
     /// <summary>
-    /// Gets whether the client is authenticated with a valid token.
+    /// Gets whether the client is signed in. An expired access token still counts: the next call
+    /// renews it with the refresh token, and a failed renewal signs the client out.
     /// </summary>
-    public bool IsAuthenticated => _accessToken is not null && _tokenExpiry > DateTimeOffset.UtcNow;
+    public bool IsAuthenticated => _accessToken is not null;
 
     /// <summary>
     /// Gets the base URL of the control plane API.
@@ -426,7 +427,7 @@ public sealed class ControlPlaneApiClient : IDisposable
     /// </summary>
     /// <param name="stationId">The station to connect to.</param>
     /// <param name="requestTx">Whether to request TX permission (start as TX operator).</param>
-    /// <param name="sessionMode">The SmartSDR radio mode (e.g., "USB", "AM"). Optional.</param>
+    /// <param name="sessionMode">"Rx" for a listen-only session; null for duplex. Optional.</param>
     public async Task<SessionStartResult> StartSessionAsync(
         Guid stationId,
         bool requestTx = true,

@@ -648,27 +648,30 @@ public sealed class BridgeManager : IAsyncDisposable
         };
 
         // Aggregate media bridge stats from lease-scoped bounded queues
-        stats.AudioRxPacketsReceived = _audioRxBridge?.Stats.GetSnapshot().PacketsReceived ?? 0;
-        stats.AudioRxPacketsDropped = _audioRxBridge?.Stats.GetSnapshot().PacketsDropped ?? 0;
-        stats.WaterfallFramesReceived = _waterfallBridge?.Stats.GetSnapshot().PacketsReceived ?? 0;
-        stats.WaterfallFramesDropped = _waterfallBridge?.Stats.GetSnapshot().PacketsDropped ?? 0;
-        stats.WaterfallFps = _waterfallBridge?.AchievedFps ?? 0;
-        stats.FFTFramesReceived = _fftBridge?.Stats.GetSnapshot().PacketsReceived ?? 0;
-        stats.FFTFramesDropped = _fftBridge?.Stats.GetSnapshot().PacketsDropped ?? 0;
-        stats.FFTFps = _fftBridge?.AchievedFps ?? 0;
-        stats.MeterPacketsReceived = _meterBridge?.Stats.GetSnapshot().PacketsReceived ?? 0;
-        stats.MeterPacketsDropped = _meterBridge?.Stats.GetSnapshot().PacketsDropped ?? 0;
+        stats = stats with
+        {
+            AudioRxPacketsReceived = _audioRxBridge?.Stats.GetSnapshot().PacketsReceived ?? 0,
+            AudioRxPacketsDropped = _audioRxBridge?.Stats.GetSnapshot().PacketsDropped ?? 0,
+            WaterfallFramesReceived = _waterfallBridge?.Stats.GetSnapshot().PacketsReceived ?? 0,
+            WaterfallFramesDropped = _waterfallBridge?.Stats.GetSnapshot().PacketsDropped ?? 0,
+            WaterfallFps = _waterfallBridge?.AchievedFps ?? 0,
+            FFTFramesReceived = _fftBridge?.Stats.GetSnapshot().PacketsReceived ?? 0,
+            FFTFramesDropped = _fftBridge?.Stats.GetSnapshot().PacketsDropped ?? 0,
+            FFTFps = _fftBridge?.AchievedFps ?? 0,
+            MeterPacketsReceived = _meterBridge?.Stats.GetSnapshot().PacketsReceived ?? 0,
+            MeterPacketsDropped = _meterBridge?.Stats.GetSnapshot().PacketsDropped ?? 0,
 
-        // Sums discovery filter counts, runtime drops and RX media drops. TCP and TX bridges
-        // contribute nothing to this total.
-        stats.TotalDropped = (_discoveryBridge?.Stats.PacketsRateLimited ?? 0) +
+            // Sums discovery filter counts, runtime drops and RX media drops. TCP and TX bridges
+            // contribute nothing to this total.
+            TotalDropped = (_discoveryBridge?.Stats.PacketsRateLimited ?? 0) +
                           (_discoveryBridge?.Stats.PacketsPortFiltered ?? 0) +
                           (_discoveryBridge?.Stats.PacketsSizeFiltered ?? 0) +
                           (_runtimeBridge?.Stats.GetSnapshot().TotalPacketsDropped ?? 0) +
                           (_audioRxBridge?.Stats.GetSnapshot().PacketsDropped ?? 0) +
                           (_waterfallBridge?.Stats.GetSnapshot().PacketsDropped ?? 0) +
                           (_fftBridge?.Stats.GetSnapshot().PacketsDropped ?? 0) +
-                          (_meterBridge?.Stats.GetSnapshot().PacketsDropped ?? 0);
+                          (_meterBridge?.Stats.GetSnapshot().PacketsDropped ?? 0),
+        };
 
         return stats;
     }

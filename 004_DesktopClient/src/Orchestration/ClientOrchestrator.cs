@@ -1,11 +1,5 @@
 using System.Net.Sockets;
 using DesktopClient.Api;
-using DesktopClient.Core.Diagnostics;
-using DesktopClient.Core.Interfaces;
-using DesktopClient.Core.Services;
-using DesktopClient.Core.Ssdp;
-using DesktopClient.Core.Tunnel;
-using DesktopClient.Core.UPnP;
 using Microsoft.Extensions.Options;
 
 namespace DesktopClient.Orchestration;

@@ -139,7 +139,9 @@ public sealed class ClientTxAudioListener : IAsyncDisposable
                         if (socket != null)
                         {
                             _localSockets[port] = socket;
-                            _receiveTasks.Add(ReceiveLoopAsync(socket, port, _cts.Token));
+                            // A fallback socket stands in for a busy static port, so its packets
+                            // still name the radio's static TX port.
+                            _receiveTasks.Add(ReceiveLoopAsync(socket, port, _cts.Token, _config.AllowedPorts.Min()));
                             _logger?.LogInformation("TX audio listener bound to dynamic port {Port}", port);
                         }
                     }
@@ -232,7 +234,7 @@ public sealed class ClientTxAudioListener : IAsyncDisposable
         }
     }
 
-    private async Task ReceiveLoopAsync(UdpClient socket, int port, CancellationToken cancellationToken)
+    private async Task ReceiveLoopAsync(UdpClient socket, int port, CancellationToken cancellationToken, int? radioPort = null)
     {
         _logger?.LogDebug("TX audio receive loop started on port {Port}", port);
 
@@ -273,11 +275,11 @@ public sealed class ClientTxAudioListener : IAsyncDisposable
                 {
                     Version = 1,
                     SessionId = _sessionId,
-                    Direction = UdpDirection.ClientToRadio,
+                    Direction = UdpDirection.ClientToGateway,
                     SourceAddress = result.RemoteEndPoint.Address,
                     SourcePort = (ushort)result.RemoteEndPoint.Port,
                     DestinationAddress = IPAddress.Any,
-                    DestinationPort = (ushort)port,
+                    DestinationPort = (ushort)(radioPort ?? port),
                     Payload = result.Buffer,
                     TimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                 };

@@ -4,6 +4,7 @@ namespace DesktopClient.Orchestration;
 
 public enum ClientTxAudioListenerState
 {
+    Idle,
     Stopped,
     Starting,
     Running,

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using ConnectivityPlane.SmartSdrCompat.Gateway;
 using Microsoft.Extensions.Logging;
 
 namespace DesktopClient.Orchestration;
@@ -195,109 +196,13 @@ public sealed class LocalDiscoveryBroadcaster : IAsyncDisposable
     }
 
     /// <summary>
-    /// Build a Flex VITA-49 discovery packet.
-    /// 
-    /// [VITA-49 Header (28 bytes)] [Payload]
-    /// 
-    /// The payload contains "discovery_protocol_version=... key=value key=value..."
-    /// padded with null bytes to align to 32-bit word boundary.
+    /// Build a Flex VITA-49 discovery packet (<see cref="FlexDiscoveryPacket.Build"/>) for the radio.
     /// </summary>
     private byte[] BuildVita49DiscoveryPacket(LocalRadioInfo radio, string advertiseIp, int port)
     {
-        // Build the payload with the radio info as space-separated key=value pairs
-        var tlvData =
-            $"discovery_protocol_version=3.1.0.2 " +
-            $"model={radio.Model} " +
-            $"serial={radio.SerialNumber} " +
-            $"version={radio.FirmwareVersion ?? "3.6.5.2"} " +
-            $"nickname={(radio.Nickname ?? "RemoteFlex").Replace(' ', '_')} " +
-            $"callsign= " +
-            $"ip={advertiseIp} " +
-            $"port={port} " +
-            $"status={radio.Status ?? "Available"} " +
-            $"inuse_ip= " +
-            $"inuse_host= " +
-            $"max_licensed_version=v4 " +
-            $"radio_license_id={GenerateRadioLicenseId(radio.SerialNumber)} " +
-            $"fpc_mac= " +
-            $"wan_connected=1 " +
-            $"licensed_clients={radio.MaxClients} " +
-            $"available_clients={Math.Max(0, radio.MaxClients - radio.ActiveClients)} " +
-            $"max_panadapters={Shared.Contracts.Radio.RadioCapabilities.ForModel(Shared.Contracts.Radio.RadioModel.FromName(radio.Model)).MaxPanadapters} " +
-            $"available_panadapters={Shared.Contracts.Radio.RadioCapabilities.ForModel(Shared.Contracts.Radio.RadioModel.FromName(radio.Model)).MaxPanadapters} " +
-            $"max_slices={Shared.Contracts.Radio.RadioCapabilities.ForModel(Shared.Contracts.Radio.RadioModel.FromName(radio.Model)).MaxSlices} " +
-            $"available_slices={Shared.Contracts.Radio.RadioCapabilities.ForModel(Shared.Contracts.Radio.RadioModel.FromName(radio.Model)).MaxSlices} ";
-
-        // Pairs are split on spaces, and only the nickname has its spaces replaced. ASCII encoding
-        // turns non-ASCII characters into '?'.
-        var payloadBytes = System.Text.Encoding.ASCII.GetBytes(tlvData);
-
-        // Pad to 32-bit boundary
-        var paddedPayload = new byte[((payloadBytes.Length + 3) / 4) * 4];
-        // The tail stays zero. E.g. a 301-byte payload becomes 304 bytes with three zero bytes.
-        Array.Copy(payloadBytes, paddedPayload, payloadBytes.Length);
-
-        // VITA-49 packet length in 32-bit words
-        var wordsCount = (7 + paddedPayload.Length / 4);
-
-        // Build 32-bit header
-        // bits 31-28 = packet type (0x3), bit 27 = Class ID present, bits 23-20 = 0x5,
-        // bits 19-16 = packet count (mod 16), bits 15-0 = packet length (in words)
-        uint hdr0 = (uint)(0x3 << 28 | 1 << 27 | 0x5 << 20) | (uint)((_packetCount & 0xF) << 16) | (uint)(wordsCount & 0xFFFF);
         // Incremented after use, so the first packet carries count 0.
-        _packetCount++;
-
-        // Remaining header words (24 bytes = 6 words)
-        uint reserved1 = 0x00000800;
-        uint oui = 0x00001C2D;   // OUI 00-1C-2D
-        uint reserved2 = 0x534CFFFF;
-        uint reserved3 = 0x00000000;
-        uint reserved4 = 0x00000000;
-        uint reserved5 = 0x00000000;
-
-        // The header is 7 words, 28 bytes. E.g. a 304-byte payload gives wordsCount 7 + 76 = 83.
-        using var ms = new System.IO.MemoryStream();
-        using var bw = new System.IO.BinaryWriter(ms);
-
-        // Write 32-bit header
-        bw.Write(SwapEndian(hdr0));
-        // BinaryWriter always writes little-endian, so each swapped word lands on the wire
-        // big-endian.
-        bw.Write(SwapEndian(reserved1));
-        bw.Write(SwapEndian(oui));
-        bw.Write(SwapEndian(reserved2));
-        bw.Write(SwapEndian(reserved3));
-        bw.Write(SwapEndian(reserved4));
-        bw.Write(SwapEndian(reserved5));
-
-        // Write payload
-        bw.Write(paddedPayload);
-
-        return ms.ToArray();
-    }
-
-    private static uint SwapEndian(uint value)
-    {
-        // VITA-49 uses big-endian network byte order
-        return ((value & 0x000000FFu) << 24) |
-               ((value & 0x0000FF00u) << 8) |
-               ((value & 0x00FF0000u) >> 8) |
-               ((value & 0xFF000000u) >> 24);
-    }
-
-    private static string GenerateRadioLicenseId(string serialNumber)
-    {
-        // Use a hash of the serial number for license ID
-        var hash = serialNumber.GetHashCode();
-
-        // Keeps the low 24 bits of the hash, e.g. 0x12345678 gives 34-56-78. string.GetHashCode is
-        // randomized per process on .NET, so the ID stays fixed within one run but differs between
-        // runs. A null serial throws here.
-        var b1 = (byte)((hash >> 16) & 0xFF);
-        var b2 = (byte)((hash >> 8) & 0xFF);
-        var b3 = (byte)(hash & 0xFF);
-
-        return $"00-1C-2D-{b1:X2}-{b2:X2}-{b3:X2}";
+        return FlexDiscoveryPacket.Build(radio.Model, radio.SerialNumber, radio.FirmwareVersion, radio.Nickname,
+            radio.Status, radio.MaxClients, radio.ActiveClients, advertiseIp, port, _packetCount++);
     }
 
     public async Task StopAsync()

@@ -396,7 +396,7 @@ public sealed class SmartSdrClient : IAsyncDisposable
                     .Select(m => Enum.TryParse<TxMode>(m, true, out var mode) ? mode : (TxMode?)null)
                     .Where(m => m.HasValue).Select(m => m!.Value).ToHashSet(),
                 ValidUntil = DateTimeOffset.UtcNow.AddHours(24),
-                State = TxAuthorizationState.Authorized
+                State = TxAuthorizationState.Granted
             };
 
             await _bridgeManager.GrantTxAuthorizationAsync(tx);

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using ConnectivityPlane.UPnP;
 using DesktopClient.Api;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using StationAgent.Core;
 using StationAgent.Core.Gateway;
 
@@ -29,6 +31,10 @@ public sealed class StationAgentManager : IStationAgentManager, IAsyncDisposable
     private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger _logger;
     /// <summary>
+    /// The client's own UPnP search target, so the agent asks the same router.
+    /// </summary>
+    private readonly string _upnpSearchEndpoint;
+    /// <summary>
     /// Serializes enable, disable and auto-start so engine start and stop never interleave.
     /// </summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
@@ -40,13 +46,15 @@ public sealed class StationAgentManager : IStationAgentManager, IAsyncDisposable
         IAppSettingsService settings,
         ICredentialStorage credentials,
         ControlPlaneApiClient apiClient,
-        ILoggerFactory loggerFactory)
+        ILoggerFactory loggerFactory,
+        IOptions<UpnpOptions> upnpOptions)
     {
         _settings = settings;
         _credentials = credentials;
         _apiClient = apiClient;
         _loggerFactory = loggerFactory;
         _logger = loggerFactory.CreateLogger<StationAgentManager>();
+        _upnpSearchEndpoint = upnpOptions.Value.SearchEndpoint;
     }
 
     public bool IsEnabled => _settings.StationAgentEnabled;
@@ -162,6 +170,8 @@ public sealed class StationAgentManager : IStationAgentManager, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await StopEngineAsync();
+        if (_discovery is not null)
+            await _discovery.DisposeAsync();
         _gate.Dispose();
     }
 
@@ -175,6 +185,7 @@ public sealed class StationAgentManager : IStationAgentManager, IAsyncDisposable
             DataDir = AgentDataDir,
             RadioSerial = _settings.StationAgentRadioSerial,
             RadioIpAddress = _settings.StationAgentRadioIp,
+            UpnpSearchEndpoint = _upnpSearchEndpoint,
         };
         var controller = new LoggingAgentSessionController(
             _loggerFactory.CreateLogger<LoggingAgentSessionController>());

@@ -358,7 +358,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
         _logger?.LogDebug("Opening discovery channel");
 
         var channel = await _multiplexer!.OpenChannelAsync(
-            ChannelType.DiscoveryControl,
+            ChannelType.FlexDiscoveryUdp,
             ChannelId.FlexDiscovery,
             cancellationToken).ConfigureAwait(false);
 
@@ -376,7 +376,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
         _logger?.LogDebug("Opening runtime channel");
 
         var channel = await _multiplexer!.OpenChannelAsync(
-            ChannelType.RuntimeControl,
+            ChannelType.FlexRuntimeUdp,
             ChannelId.FlexRuntime,
             cancellationToken).ConfigureAwait(false);
 
@@ -391,7 +391,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
         EnsureConnected();
         _logger?.LogDebug("Opening TCP passthrough channel");
         var channel = await _multiplexer!.OpenChannelAsync(
-            ChannelType.TcpPassthrough,
+            ChannelType.FlexTcpPassthrough,
             ChannelId.FlexTcp,
             cancellationToken).ConfigureAwait(false);
         return new TcpChannelAdapter(channel, _session!.SessionId, _loggerFactory?.CreateLogger<TcpChannelAdapter>());
@@ -408,7 +408,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
         _logger?.LogDebug("Opening audio RX channel");
 
         var channel = await _multiplexer!.OpenChannelAsync(
-            ChannelType.AudioFrames,
+            ChannelType.FlexAudioRxUdp,
             ChannelId.FlexAudioRx,
             cancellationToken).ConfigureAwait(false);
 
@@ -426,7 +426,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
         _logger?.LogDebug("Opening waterfall channel");
 
         var channel = await _multiplexer!.OpenChannelAsync(
-            ChannelType.WaterfallFrames,
+            ChannelType.FlexWaterfallUdp,
             ChannelId.FlexWaterfall,
             cancellationToken).ConfigureAwait(false);
 
@@ -444,7 +444,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
         _logger?.LogDebug("Opening FFT channel");
 
         var channel = await _multiplexer!.OpenChannelAsync(
-            ChannelType.FFTFrames,
+            ChannelType.FlexFFTUdp,
             ChannelId.FlexFFT,
             cancellationToken).ConfigureAwait(false);
 
@@ -462,7 +462,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
         _logger?.LogDebug("Opening meter channel");
 
         var channel = await _multiplexer!.OpenChannelAsync(
-            ChannelType.MeterControl,
+            ChannelType.FlexMeterUdp,
             ChannelId.FlexMeter,
             cancellationToken).ConfigureAwait(false);
 
@@ -480,7 +480,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
         _logger?.LogDebug("Opening TX channel");
 
         var channel = await _multiplexer!.OpenChannelAsync(
-            ChannelType.TxIqFrames,
+            ChannelType.FlexTxUdp,
             ChannelId.FlexTx,
             cancellationToken).ConfigureAwait(false);
 
@@ -557,7 +557,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
                     // A new buffer is rented on every pass, because an accepted buffer leaves with
                     // its packet and is not returned here.
                     buffer = PooledBuffer.Rent(16384); // Max packet size
-                    var transportResult = await _transport.ReceiveAsync(buffer.Memory, cancellationToken).ConfigureAwait(false);
+                    var transportResult = await _transport.ReceiveAsync(buffer.Value.Memory, cancellationToken).ConfigureAwait(false);
                     totalReceived++;
 
                     // Logs the first three packets, then one packet in every thousand. Example:
@@ -572,11 +572,11 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
                     }
 
                     // Parse packet header
-                    var span = buffer.Span.Slice(0, transportResult.BytesReceived);
+                    var span = buffer.Value.Span.Slice(0, transportResult.BytesReceived);
                     TunnelPacketHeader header = default;
                     // A datagram without a readable tunnel header is dropped; its buffer is
                     // released by the finally block.
-                    if (!TunnelPacketHeader.TryReadFrom((System.ReadOnlySpan<byte>)span, ref header))
+                    if (!TunnelPacketHeader.TryReadFrom((System.ReadOnlySpan<byte>)span, out header))
                     {
                         _logger?.LogWarning("Received malformed packet #{Count}, {Bytes} bytes", totalReceived, transportResult.BytesReceived);
                         // Not a valid tunnel packet - drop
@@ -586,7 +586,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
                     // Create received packet and pass to session
                     var receivedPacket = new ConnectivityPlane.Tunnel.Framing.TunnelReceivedPacket(
                         header,
-                        buffer,
+                        buffer.Value,
                         transportResult.BytesReceived - 24);
 
                     // Process - session will handle dispatch via event

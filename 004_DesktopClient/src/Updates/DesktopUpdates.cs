@@ -51,7 +51,7 @@ internal static class DesktopUpdates
     /// not a published release, a platform no release is built for, or a run without an https
     /// update server. The caller then runs without one; nothing else changes.
     /// </summary>
-    public static AppUpdateCoordinator Create(
+    public static AppUpdateCoordinator? Create(
         IConfiguration configuration, IAppSettingsService settings, ILoggerFactory loggers)
     {
         var logger = loggers.CreateLogger(typeof(DesktopUpdates));
@@ -85,12 +85,12 @@ internal static class DesktopUpdates
         // TryAddWithoutValidation sends the value as it is, without a header format check.
         http.DefaultRequestHeaders.TryAddWithoutValidation("X-Client-Version", ClientIdentity.HeaderValue);
 
-        // Enabled and Plan are delegates, so the setting and the install context are read at each
-        // use rather than fixed at startup.
+        // ChecksEnabled and Plan are delegates, so the setting and the install context are read at
+        // each use rather than fixed at startup.
         var options = new AppUpdateOptions(
             Platform: platform,
-            CurrentVersion: running,
-            Enabled: () => settings.CheckForUpdates,
+            RunningVersion: running,
+            ChecksEnabled: () => settings.CheckForUpdates,
             Plan: () => InstallPlanner.Plan(Context(platform)),
             ProcessId: Environment.ProcessId);
 
@@ -103,11 +103,13 @@ internal static class DesktopUpdates
             loggers.CreateLogger<AppUpdateCoordinator>());
     }
 
-    private static Uri Server(IConfiguration configuration)
+    private static Uri? Server(IConfiguration configuration)
     {
+        // FeedVariable, when set, comes before Api:BaseUrl.
         // A missing Api:BaseUrl falls back to the default. A relative address or any scheme but
         // https gives null, and null turns self-update off.
         return Uri.TryCreate(
+                Environment.GetEnvironmentVariable(FeedVariable) ??
                 configuration["Api:BaseUrl"] ?? "https://syvevo.example", UriKind.Absolute, out var uri) &&
             uri.Scheme == Uri.UriSchemeHttps
                 ? uri
@@ -133,9 +135,9 @@ internal static class DesktopUpdates
         // APPIMAGE is null unless the environment sets it.
         return new InstallContext(
             Platform: platform,
-            ExecutablePath: Environment.ProcessPath,
-            AppImagePath: Environment.GetEnvironmentVariable("APPIMAGE"),
-            InstallerFolders: InstallerFolders(),
+            ProcessPath: Environment.ProcessPath,
+            AppImage: Environment.GetEnvironmentVariable("APPIMAGE"),
+            ProgramFolders: InstallerFolders(),
             IsWritableFolder: IsWritableFolder);
     }
 

@@ -224,7 +224,7 @@ public class MainViewModel : ViewModelBase, IDisposable
         Dispatcher.UIThread.Post(() =>
         {
             CurrentView = StationAgent;
-            StationAgent.LoadAsync();
+            StationAgent.LoadCommand.Execute().Subscribe();
         });
     }
 

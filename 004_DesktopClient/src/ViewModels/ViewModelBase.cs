@@ -1,5 +1,7 @@
 using ReactiveUI;
 
+[assembly: PropertyChanged.FilterType("DesktopClient.ViewModels.")]
+
 namespace DesktopClient.ViewModels;
 
 /// <summary>
@@ -7,4 +9,8 @@ namespace DesktopClient.ViewModels;
 /// </summary>
 public class ViewModelBase : ReactiveObject
 {
+    /// <summary>
+    /// Raises the change through ReactiveUI, so WhenAnyValue sees every [Reactive] property.
+    /// </summary>
+    protected void OnPropertyChanged(string propertyName) => this.RaisePropertyChanged(propertyName);
 }

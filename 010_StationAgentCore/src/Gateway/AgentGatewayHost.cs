@@ -165,7 +165,7 @@ public sealed class AgentGatewayHost : IAsyncDisposable
 
         // Both Closed and the end of RunAsync call CleanupAsync; TryRemove lets only the first
         // caller dispose the session, so the double call is harmless.
-        session.Closed += _ => _ = CleanupAsync(session.SessionId);
+        session.Closed += reason => _ = CleanupAsync(session.SessionId);
         _ = Task.Run(async () =>
         {
             try

@@ -126,22 +126,22 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         {
             switch (channel.Type)
             {
-                case ChannelType.Discovery:
+                case ChannelType.FlexDiscoveryUdp:
                     await HandleDiscoveryAsync(channel);
                     break;
-                case ChannelType.Runtime:
+                case ChannelType.FlexRuntimeUdp:
                     await HandleRuntimeAsync(channel);
                     break;
-                case ChannelType.Tx:
+                case ChannelType.FlexTxUdp:
                     await HandleTxAsync(channel);
                     break;
-                case ChannelType.Tcp:
+                case ChannelType.FlexTcpPassthrough:
                     await HandleTcpAsync(channel);
                     break;
-                case ChannelType.AudioRx:
-                case ChannelType.WaterfallRx:
-                case ChannelType.FftRx:
-                case ChannelType.MeterRx:
+                case ChannelType.FlexAudioRxUdp:
+                case ChannelType.FlexWaterfallUdp:
+                case ChannelType.FlexFFTUdp:
+                case ChannelType.FlexMeterUdp:
                     await HandleMediaAsync(channel);
                     break;
                 default:
@@ -321,16 +321,16 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         {
             switch (channel.Type)
             {
-                case ChannelType.AudioRx:
+                case ChannelType.FlexAudioRxUdp:
                     _audioAdapter = new GatewayAudioRxChannelAdapter(channel, _loggerFactory.CreateLogger<GatewayAudioRxChannelAdapter>());
                     break;
-                case ChannelType.WaterfallRx:
+                case ChannelType.FlexWaterfallUdp:
                     _waterfallAdapter = new GatewayWaterfallChannelAdapter(channel, _loggerFactory.CreateLogger<GatewayWaterfallChannelAdapter>());
                     break;
-                case ChannelType.FftRx:
+                case ChannelType.FlexFFTUdp:
                     _fftAdapter = new GatewayFFTChannelAdapter(channel, _loggerFactory.CreateLogger<GatewayFFTChannelAdapter>());
                     break;
-                case ChannelType.MeterRx:
+                case ChannelType.FlexMeterUdp:
                     _meterAdapter = new GatewayMeterChannelAdapter(channel, _loggerFactory.CreateLogger<GatewayMeterChannelAdapter>());
                     break;
             }
@@ -442,7 +442,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
             MaxPowerWatts = ticket.Permissions.MaxPowerWatts > 0 ? ticket.Permissions.MaxPowerWatts : 100,
             AllowedBands = bands.ToHashSet(),
             AllowedModes = Enum.GetValues<TxMode>().ToHashSet(),
-            State = TxAuthorizationState.Active
+            State = TxAuthorizationState.Granted
         };
     }
 
@@ -596,6 +596,12 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         await SafeDisposeAsync(_fftAdapter);
         await SafeDisposeAsync(_meterAdapter);
         await SafeDisposeAsync(_multiplexer);
+        // Disposing the multiplexer leaves the tunnel itself open; closing it ends the session on
+        // the operator's side as well.
+        if (ranBeforeDispose)
+        {
+            await _session.CloseAsync(ReasonCodes.Close.NormalClose);
+        }
 
         _cts.Dispose();
     }

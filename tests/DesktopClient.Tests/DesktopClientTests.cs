@@ -1,0 +1,201 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reactive.Linq;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using DesktopClient.Api;
+using DesktopClient.Services;
+using DesktopClient.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Stubs.ControlPlane;
+using Stubs.Radio;
+
+namespace DesktopClient.Tests;
+
+public sealed class DesktopClientTests
+{
+    private const string AnyLocalPort = "http://127.0.0.1:0";
+    private static readonly Guid OperatorId = Guid.Parse("a084ca3e-4744-4fa0-bb24-144120506cb1");
+    private static readonly Guid HilltopId = Guid.Parse("ea8f6eda-d9cd-4ab0-b22e-05debd668191");
+
+    public DesktopClientTests() => ClientRun.ForgetSavedState();
+
+    /// <summary>A control plane that tells station agents to listen on a UDP port that is free now.</summary>
+    private static ControlPlaneOptions AgentPlane()
+    {
+        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return new() { Urls = AnyLocalPort, GatewayUdpPort = ((IPEndPoint)probe.Client.LocalEndPoint!).Port };
+    }
+
+    [AvaloniaFact]
+    public async Task Window_opens_on_the_sign_in_screen_with_saved_credentials_filled_in()
+    {
+        await using var controlPlane = await ControlPlaneServer.StartAsync(AnyLocalPort);
+        using (var earlierRun = ClientRun.CreateHost(controlPlane.BaseUrl))
+            earlierRun.Services.GetService<ICredentialStorage>()!.SaveCredentials("operator@example.test", "operator");
+
+        await using var client = ClientRun.Start(controlPlane.BaseUrl);
+
+        Assert.IsType<LoginViewModel>(client.Main.CurrentView);
+        var email = client.Window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Watermark == "you@example.com");
+        Assert.Equal("operator@example.test", email.Text);
+        Assert.True(client.Main.Login.RememberMe);
+    }
+
+    [AvaloniaFact]
+    public async Task Wrong_password_shows_the_failure_and_the_right_one_opens_the_station_list()
+    {
+        await using var controlPlane = await ControlPlaneServer.StartAsync(AnyLocalPort);
+        await using var client = ClientRun.Start(controlPlane.BaseUrl);
+        var login = client.Main.Login;
+
+        login.Email = "operator@example.test";
+        login.Password = "wrong";
+        Assert.False(await login.LoginCommand.Execute());
+        await ClientRun.Until(() => client.Main.StatusText.Contains("Invalid e-mail or password"));
+        Assert.Equal("Login failed. Check your credentials.", login.ErrorMessage);
+        Assert.IsType<LoginViewModel>(client.Main.CurrentView);
+
+        await client.SignInAsync(controlPlane, "operator@example.test", "operator");
+        Assert.Equal(2, client.Main.StationBrowser.Stations.Count());
+    }
+
+    [AvaloniaFact]
+    public async Task Two_factor_sign_in_sends_again_switches_method_goes_back_and_verifies()
+    {
+        await using var controlPlane = await ControlPlaneServer.StartAsync(AnyLocalPort);
+        var codes = new List<string>();
+        controlPlane.CodeSent += (_, code) => { lock (codes) codes.Add(code); };
+        await using var client = ClientRun.Start(controlPlane.BaseUrl);
+        var login = client.Main.Login;
+        login.Email = "owner@example.test";
+        login.Password = "owner";
+
+        Assert.False(await login.LoginCommand.Execute());
+        Assert.True(login.ShowTwoFactorEntry);
+        await login.ResendTwoFactorCodeCommand.Execute();
+        await login.SwitchTwoFactorMethodCommand.Execute("sms");
+        Assert.Equal("Codes cannot be sent by sms", login.ErrorMessage);
+        await login.SwitchTwoFactorMethodCommand.Execute("email");
+        Assert.Null(login.ErrorMessage);
+        Assert.Equal(3, codes.Count);
+
+        await login.CancelTwoFactorCommand.Execute();
+        Assert.False(login.ShowTwoFactorEntry);
+        Assert.False(await login.LoginCommand.Execute());
+        login.TwoFactorCode = codes[^1];
+        Assert.True(await login.VerifyTwoFactorCommand.Execute());
+
+        await ClientRun.Until(() => client.Main.CurrentView is StationBrowserViewModel);
+        Assert.NotNull(client.Service<ICredentialStorage>().LoadTrustedDeviceToken());
+    }
+
+    [AvaloniaFact]
+    public async Task Station_list_shows_the_notice_sends_the_mode_choice_refreshes_and_logs_out()
+    {
+        await using var controlPlane = await ControlPlaneServer.StartAsync(AnyLocalPort);
+        // Covers a receive-only session on the paid station but not a transmitting one.
+        controlPlane.SetBalance(OperatorId, 1.00m);
+        await using var client = ClientRun.Start(controlPlane.BaseUrl);
+        await client.SignInAsync(controlPlane, "operator@example.test", "operator");
+        var browser = client.Main.StationBrowser;
+
+        var banner = client.Window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == browser.WarningMessage);
+        Assert.Contains("local stand-in", banner.Text);
+        Assert.True(banner.IsEffectivelyVisible);
+
+        var coastal = browser.Stations.Single(s => s.Name == "Coastal Contest Station");
+        await browser.ConnectCommand.Execute(coastal);
+        await ClientRun.Until(() => client.Main.StatusText.Contains("balance does not cover"));
+
+        client.Window.GetVisualDescendants().OfType<RadioButton>().Single(r => (string?)r.Content == "RX Only").IsChecked = true;
+        Assert.False(browser.WantsTransmit);
+        await browser.ConnectCommand.Execute(browser.Stations.Single(s => s.Name == "Coastal Contest Station"));
+        await ClientRun.Until(() => client.Main.StatusText.Contains("The station is offline"));
+
+        controlPlane.SetBalance(OperatorId, 0m);
+        await browser.RefreshCommand.Execute();
+        Assert.Equal(2, browser.Stations.Count());
+        Assert.Null(browser.ErrorMessage);
+
+        await browser.LogoutCommand.Execute();
+        await ClientRun.Until(() => client.Main.CurrentView is LoginViewModel);
+        Assert.False(client.Service<ControlPlaneApiClient>().IsAuthenticated);
+    }
+
+    [AvaloniaFact]
+    public async Task Station_list_still_refreshes_once_the_access_token_has_expired()
+    {
+        await using var controlPlane = await ControlPlaneServer.StartAsync(
+            new ControlPlaneOptions { Urls = AnyLocalPort, AccessTokenSeconds = 1 });
+        await using var client = ClientRun.Start(controlPlane.BaseUrl);
+        await client.SignInAsync(controlPlane, "operator@example.test", "operator");
+
+        await Task.Delay(TimeSpan.FromSeconds(1.2));
+        await client.Main.StationBrowser.RefreshCommand.Execute();
+
+        Assert.Null(client.Main.StationBrowser.ErrorMessage);
+        Assert.Equal(2, client.Main.StationBrowser.Stations.Count());
+    }
+
+    [AvaloniaFact]
+    public async Task Station_agent_page_enables_the_agent_for_the_radio_on_the_lan_and_disables_it()
+    {
+        await using var controlPlane = await ControlPlaneServer.StartAsync(AgentPlane());
+        await using var radio = RadioStub.Start(new RadioStubOptions { TcpPort = 0, VitaPort = 0 });
+        await using var client = ClientRun.Start(controlPlane.BaseUrl);
+        await client.SignInAsync(controlPlane, "owner@example.test", "owner");
+
+        await client.Main.StationBrowser.OpenStationAgentCommand.Execute();
+        await ClientRun.Until(() => client.Main.CurrentView is StationAgentViewModel);
+        var agent = client.Main.StationAgent;
+        await ClientRun.Until(() => client.Service<IStationAgentManager>().GetLocalRadios().Count > 0);
+        await agent.LoadCommand.Execute();
+        Assert.Equal("Hilltop Club Station", Assert.Single(agent.MyStations).Name);
+        Assert.StartsWith("Found FLEX-6600 (1234-5678-9012-3456)", agent.LocalRadioSummary);
+
+        await agent.EnableCommand.Execute();
+        await ClientRun.Until(() => agent.StatusText == "Online — serving Hilltop Club Station");
+        Assert.True(agent.AgentEnabled);
+        Assert.False(string.IsNullOrEmpty(client.Service<ICredentialStorage>().LoadStationAgentKey()));
+
+        await agent.DisableCommand.Execute();
+        await ClientRun.Until(() => agent.StatusText == "Disabled");
+        Assert.Null(client.Service<ICredentialStorage>().LoadStationAgentKey());
+
+        await agent.BackCommand.Execute();
+        await ClientRun.Until(() => client.Main.CurrentView is StationBrowserViewModel);
+    }
+
+    [AvaloniaFact]
+    public async Task Next_launch_restarts_the_enabled_agent_and_stops_the_session_left_open()
+    {
+        await using var controlPlane = await ControlPlaneServer.StartAsync(AgentPlane());
+        await using var radio = RadioStub.Start(new RadioStubOptions { TcpPort = 0, VitaPort = 0 });
+        await using (var earlier = ClientRun.Start(controlPlane.BaseUrl))
+        {
+            await earlier.SignInAsync(controlPlane, "owner@example.test", "owner");
+            var manager = earlier.Service<IStationAgentManager>();
+            await ClientRun.Until(() => manager.GetLocalRadios().Count > 0);
+            await manager.EnableAsync(HilltopId, "Hilltop Club Station", manager.GetLocalRadios()[0]);
+            await ClientRun.Until(() => manager.EngineState == StationAgent.Core.AgentEngineState.Online);
+            // The run ends while connected, leaving its session open on the server.
+            var started = await earlier.Service<ControlPlaneApiClient>().StartSessionAsync(HilltopId);
+            Assert.True(started.Success, started.ErrorMessage);
+        }
+
+        await using var client = ClientRun.Start(controlPlane.BaseUrl);
+        var agent = client.Main.StationAgent;
+        await ClientRun.Until(() => agent.StatusText == "Online — serving Hilltop Club Station");
+
+        await client.SignInAsync(controlPlane, "owner@example.test", "owner");
+        var browser = client.Main.StationBrowser;
+        var hilltop = browser.Stations.Single(s => s.Name == "Hilltop Club Station");
+        Assert.True(hilltop.HasActiveSession);
+        Assert.Equal("Rejoin", hilltop.ConnectButtonText);
+
+        await browser.StopSessionCommand.Execute(hilltop);
+        Assert.False(browser.Stations.Single(s => s.Name == "Hilltop Club Station").HasActiveSession);
+    }
+}
