@@ -21,7 +21,7 @@ internal static class Program
     private const string ControlPlaneHttpClientName = "controlplane";
 
     // Set from --debug at startup
-    internal static bool IsDebugMode { get; private set; }
+    internal static bool IsDebugMode { get; set; }
 
     /// <summary>
     /// Desktop UI and clipboard access on Windows need a single-threaded apartment.

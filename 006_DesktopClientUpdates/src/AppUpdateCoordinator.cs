@@ -92,9 +92,11 @@ public sealed class AppUpdateCoordinator : IDisposable
                     Set(new UpdateState.Idle());
                     break;
                 // Leaves the state unchanged, so a Ready update can still be installed while the
-                // feed cannot be reached.
+                // feed cannot be reached. A refused manifest is reported as Failed with no version.
                 case UpdateCheck.Unavailable unavailable:
                     _logger.LogInformation("Update check: {Reason}", unavailable.Reason);
+                    if (unavailable.Refused)
+                        Set(new UpdateState.Failed("", unavailable.Reason));
                     break;
             }
         }

@@ -20,5 +20,6 @@ public abstract record UpdateCheck
     public sealed record UpToDate(string Version) : UpdateCheck;
 
     /// <param name="Reason">Logged. Never external content.</param>
-    public sealed record Unavailable(string Reason) : UpdateCheck;
+    /// <param name="Refused">The feed answered with a manifest that no trusted key signed.</param>
+    public sealed record Unavailable(string Reason, bool Refused = false) : UpdateCheck;
 }

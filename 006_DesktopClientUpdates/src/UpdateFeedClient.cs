@@ -123,7 +123,7 @@ public sealed class UpdateFeedClient
 
         // First: a feed that is not signed by somebody we trust is not believable about anything else in it.
         if (!ManifestSignature.Verify(bytes, response!.Signature, _trustedKeys))
-            return new UpdateCheck.Unavailable("the manifest is not signed by a trusted key");
+            return new UpdateCheck.Unavailable("the manifest is not signed by a trusted key", Refused: true);
 
         // Parsed only after the signature holds, so no field is read from unverified bytes.
         var manifest = UpdateManifest.TryParse(bytes, out var reason);

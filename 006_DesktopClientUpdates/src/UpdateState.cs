@@ -23,6 +23,7 @@ public abstract record UpdateState
     /// <summary>The verified package of <paramref name="Version"/> is staged at File and can be installed.</summary>
     public sealed record Ready(string Version, string File, UpdateManifest Manifest) : UpdateState;
 
-    /// <summary>The package of <paramref name="Version"/> could not be fetched; Reason says why.</summary>
+    /// <summary>The package of <paramref name="Version"/> could not be fetched, or the feed's manifest was
+    /// refused (Version empty); Reason says why.</summary>
     public sealed record Failed(string Version, string Reason) : UpdateState;
 }

@@ -48,14 +48,19 @@ internal sealed class ClientRun : IAsyncDisposable
     {
         if (Directory.Exists(DataRoot))
             Directory.Delete(DataRoot, recursive: true);
+        // For a folder that does not exist .NET names an empty path, and the program would then
+        // save into the working directory.
+        Directory.CreateDirectory(Path.Combine(DataRoot, "config"));
+        Directory.CreateDirectory(Path.Combine(DataRoot, "data"));
     }
 
-    public static IHost CreateHost(string baseUrl)
-        => Program.CreateHost([$"--Api:BaseUrl={baseUrl}", "--Upnp:Enabled=false", "--Upnp:SearchEndpoint=127.0.0.1:9"]);
+    /// <summary>Builds the container; later settings override the ones before them.</summary>
+    public static IHost CreateHost(string baseUrl, params string[] settings)
+        => Program.CreateHost([$"--Api:BaseUrl={baseUrl}", "--Upnp:Enabled=false", "--Upnp:SearchEndpoint=127.0.0.1:9", .. settings]);
 
-    public static ClientRun Start(string baseUrl)
+    public static ClientRun Start(string baseUrl, params string[] settings)
     {
-        var host = CreateHost(baseUrl);
+        var host = CreateHost(baseUrl, settings);
         var app = (App)Application.Current!;
         app.Services = host.Services;
         var window = app.OpenMainWindow();

@@ -49,13 +49,11 @@ public sealed class UpdateTests : IDisposable
     {
         using var feed = Feed(Package);
         using var coordinator = Coordinator(feed, TrustedUpdateKeys.Published);
-        var changes = new List<UpdateState>();
-        coordinator.StateChanged += changes.Add;
 
         await coordinator.CheckNowAsync();
 
-        Assert.IsType<UpdateState.Idle>(coordinator.State);
-        Assert.Empty(changes);
+        var failed = Assert.IsType<UpdateState.Failed>(coordinator.State);
+        Assert.Equal("the manifest is not signed by a trusted key", failed.Reason);
         Assert.Equal([FeedPath], feed.Requests);
     }
 

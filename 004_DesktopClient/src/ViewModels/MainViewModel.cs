@@ -172,8 +172,9 @@ public class MainViewModel : ViewModelBase, IDisposable
                 _ => CurrentView
             };
 
-            // Auto-close chat when disconnected to prevent binding errors
-            if (state == SmartSdrClientState.Disconnected && Chat.IsOpen)
+            // Auto-close chat when disconnected to prevent binding errors; this also leaves the
+            // chat joined at sign-in.
+            if (state == SmartSdrClientState.Disconnected && (Chat.IsOpen || Chat.IsConnected))
             {
                 // A ReactiveCommand's Execute only runs when subscribed to, so the Subscribe call
                 // is what actually closes the chat.
@@ -186,6 +187,9 @@ public class MainViewModel : ViewModelBase, IDisposable
                 // This is not awaited. The view has already switched, and the stations keep
                 // loading after this handler returns.
                 StationBrowser.LoadStationsAsync();
+                // Joined at sign-in, so messages that arrive while the panel is closed count as
+                // unread.
+                _ = Chat.ConnectAsync();
             }
 
             // Auto-update dashboard when connected
