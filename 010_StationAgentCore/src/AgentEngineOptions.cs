@@ -50,6 +50,9 @@ public sealed record AgentEngineOptions
     /// <summary>Where the UPnP router search is sent ("host:port"); null keeps the SSDP multicast group.</summary>
     public string? UpnpSearchEndpoint { get; init; }
 
+    /// <summary>UDP port the radio is told to stream VITA-49 to; the radio's own 4991 by default.</summary>
+    public int VitaPort { get; init; } = 4991;
+
     /// <summary>Nothing to proxy towards without a serial *and* an address.</summary>
     public bool GatewayEnabled =>
         !string.IsNullOrWhiteSpace(RadioSerial) && !string.IsNullOrWhiteSpace(RadioIpAddress);

@@ -314,6 +314,7 @@ public sealed class StationAgentEngine : IAsyncDisposable
                     RadioSerial = _options.RadioSerial,
                     RadioIpAddress = _options.RadioIpAddress,
                     RadioModel = _options.RadioModel,
+                    VitaPort = _options.VitaPort,
                 },
                 _loggerFactory);
 

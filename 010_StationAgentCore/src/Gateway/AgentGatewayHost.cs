@@ -84,7 +84,8 @@ public sealed class AgentGatewayHost : IAsyncDisposable
             OnTxStateChanged = (sessionId, txActive, timestamp) =>
                 TxStateChanged?.Invoke(sessionId, txActive, timestamp),
         };
-        _sharedVitaListener = new SharedVitaListener(loggerFactory.CreateLogger<SharedVitaListener>());
+        _sharedVitaListener = new SharedVitaListener(
+            loggerFactory.CreateLogger<SharedVitaListener>(), new IPEndPoint(IPAddress.Any, options.VitaPort));
         _radioProvider = new LanRadioProvider(options.RadioSerial, options.RadioIpAddress, options.RadioModel);
         _ticketValidator = new AgentTicketValidator(options.CloudTicketPublicKeyBase64, _logger);
     }

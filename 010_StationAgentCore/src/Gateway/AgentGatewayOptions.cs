@@ -19,4 +19,7 @@ public sealed record AgentGatewayOptions
     /// Used when the station does not configure a model.
     /// </summary>
     public string RadioModel { get; init; } = "FLEX";
+
+    /// <summary>UDP port the radio is told to stream VITA-49 to, on all interfaces.</summary>
+    public int VitaPort { get; init; } = 4991;
 }

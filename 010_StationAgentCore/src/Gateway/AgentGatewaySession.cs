@@ -80,8 +80,9 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         var sessionId = _session.SessionId;
 
         // Pin this session's VITA RX to the port the radio will stream to.
-        _portAllocator.RegisterFixedPort(sessionId, 4991, 0);
-        _interceptor.SetSessionVitaPort(sessionId, 4991);
+        var vitaPort = ((IPEndPoint)_sharedVitaListener.Socket!.Client.LocalEndPoint!).Port;
+        _portAllocator.RegisterFixedPort(sessionId, vitaPort, 0);
+        _interceptor.SetSessionVitaPort(sessionId, vitaPort);
         // Only an explicit true allows TX; a null ticket or a false allowance both block, so the
         // default is refused.
         if (_ticket?.Permissions.TxAllowed != true)
@@ -481,8 +482,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
     private IPEndPoint? ResolveRadioEndpoint()
     {
         var address = ResolveRadioAddress();
-        // The endpoint port matches the VITA port pinned in RunAsync and the only port
-        // FlexTxConfig allows.
+        // The radio's own VITA port, the only port FlexTxConfig allows.
         return address is not null ? new IPEndPoint(address, 4991) : null;
     }
 
