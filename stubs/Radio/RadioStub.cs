@@ -119,8 +119,7 @@ public sealed class RadioStub : IAsyncDisposable
             try
             {
                 await _vita.ReceiveAsync(_cts.Token);
-                var count = Interlocked.Increment(ref _txPackets);
-                if (count % 100 == 1) Console.WriteLine($"radio: {count} TX packets received");
+                Interlocked.Increment(ref _txPackets);
             }
             catch (OperationCanceledException) { return; }
             catch (SocketException) { }
@@ -146,10 +145,13 @@ public sealed class RadioStub : IAsyncDisposable
 
     private async Task StreamLoopAsync()
     {
+        long reported = 0;
         while (!_cts.IsCancellationRequested)
         {
             try { await Task.Delay(_options.StreamInterval, _cts.Token); }
             catch (OperationCanceledException) { return; }
+            if (TxPackets != reported)
+                Console.WriteLine($"radio: {reported = TxPackets} TX packets received");
             if (_streamTarget is not { } target) continue;
 
             for (var i = 0; i < StreamClasses.Length; i++)

@@ -142,10 +142,12 @@ public sealed class BridgeManager : IAsyncDisposable
 
         _discoveryChannel = channel;
         // The manager takes ownership of the channel. StopAsync disposes it along with the bridge.
+        // In local mode the announcements go to the address the station announced (loopback)
+        // instead of the global broadcast address.
         _discoveryBridge = new ClientDiscoveryBridge(
             sessionId,
             channel,
-            null,
+            IsLocalSmartSdrMode ? new FlexDiscoveryConfig { UseSubnetBroadcast = true } : null,
             _loggerFactory?.CreateLogger<ClientDiscoveryBridge>());
 
         _discoveryBridge.Start();
