@@ -107,6 +107,10 @@ public sealed class EndToEndTests(ITestOutputHelper output)
                 }
             }
 
+            // The dashboard's statistics count what crossed the tunnel.
+            var statistics = client.GetStatistics();
+            Assert.True(statistics.MeterPacketsReceived > 0 && statistics.TcpConnectionsActive == 1 && statistics.DiscoveryAnnouncementsReceived > 0);
+
             // TX audio reaches the radio while TX is granted, and no longer once the owner blocks it.
             using var tx = new UdpClient(AddressFamily.InterNetwork);
             var txPacket = new byte[64];
@@ -128,6 +132,11 @@ public sealed class EndToEndTests(ITestOutputHelper output)
             // Disconnect ends the session at the control plane.
             await client.DisconnectAsync();
             Assert.Empty(await client.GetMyActiveSessionsAsync());
+
+            // A tunnel that the station closes (the owner ends the session) leaves the client failed, not connected.
+            Assert.True(await client.ConnectToStationAsync(StationId, "Hilltop Club Station", "FLEX-6600", requestTx: false));
+            (await http.PostAsync($"{controlPlane.BaseUrl}/api/sessions/{client.CurrentSession!.SessionId}/force-stop", null)).EnsureSuccessStatusCode();
+            await Eventually(() => Task.FromResult(client.State == SmartSdrClientState.Failed && client.CurrentSession is null), station);
         }
         finally
         {
