@@ -221,10 +221,9 @@ public sealed class TunnelGatewayListener : IAsyncDisposable
         {
             if (_activeSessions.TryGetValue(header.SessionId, out var session))
             {
-                // The session owns the packet from here on, whatever it returns: it keeps queued
-                // Data packets and disposes all others itself.
-                handled = true;
-                await session.ProcessIncomingPacketAsync(receivedPacket).ConfigureAwait(false);
+                // A true result means the session took ownership of the packet. Otherwise it is
+                // disposed below.
+                handled = await session.ProcessIncomingPacketAsync(receivedPacket).ConfigureAwait(false);
             }
             else
             {

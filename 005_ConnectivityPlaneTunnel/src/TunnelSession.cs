@@ -334,8 +334,8 @@ public sealed class TunnelSession : IAsyncDisposable
     }
 
     /// <summary>
-    /// Processes an incoming packet routed from TunnelTransport. The session takes ownership of
-    /// the packet whatever the result, so the caller must not dispose it afterwards.
+    /// Processes an incoming packet routed from TunnelTransport. On a true result the session owns
+    /// the packet; on false, or when handling throws, the caller still owns it.
     /// </summary>
     public async ValueTask<bool> ProcessIncomingPacketAsync(TunnelReceivedPacket packet)
     {
@@ -344,12 +344,13 @@ public sealed class TunnelSession : IAsyncDisposable
         // ReceiveAsync/ReceiveAllAsync are the designated owners of those packets 
         // and will call packet.Dispose() via their 'using' blocks.
         // For all other packets (Ping, Pong, Close), we retain ownership 
-        // and are responsible for disposing them ourselves.
+        // and are responsible for disposing them ourselves once handled.
         bool queuedSuccessfully = false;
+        bool handled = false;
 
         try
         {
-            // Packets for another session are refused, and the finally block disposes them.
+            // Packets for another session are refused and left to the caller.
             if (packet.Header.SessionId != SessionId)
             {
                 return false;
@@ -369,18 +370,22 @@ public sealed class TunnelSession : IAsyncDisposable
                     _logger?.LogWarning("ProcessIncomingPacketAsync: DROPPED data packet - buffer full");
                     // True means the packet belonged to this session, even though it was not
                     // queued.
+                    handled = true;
                     return true;
 
                 case TunnelMessageType.Ping:
                     await HandlePingAsync(packet).ConfigureAwait(false);
+                    handled = true;
                     return true;
 
                 case TunnelMessageType.Pong:
                     HandlePong(packet);
+                    handled = true;
                     return true;
 
                 case TunnelMessageType.Close:
                     await HandleCloseAsync(packet).ConfigureAwait(false);
+                    handled = true;
                     return true;
 
                 default:
@@ -390,10 +395,10 @@ public sealed class TunnelSession : IAsyncDisposable
         }
         finally
         {
-            // Protect against memory leaks: if the packet was not successfully handed off to 
+            // Protect against memory leaks: if a packet handled here was not handed off to 
             // the session's internal channel, we immediately return the underlying 
             // byte[] to the shared ArrayPool.
-            if (!queuedSuccessfully)
+            if (handled && !queuedSuccessfully)
             {
                 packet.Dispose();
             }

@@ -51,8 +51,7 @@ public sealed class GatewayRuntimeBridge : IAsyncDisposable
         {
             while (await _channel.ReceiveAsync(cancellationToken).ConfigureAwait(false) is { } envelope)
             {
-                // 6414: the session-not-ready code of the runtime policy's range.
-                var reason = SessionReady ? _policy.ValidatePacket(envelope).ReasonCode : 6414;
+                var reason = SessionReady ? _policy.ValidatePacket(envelope).ReasonCode : ReasonCodes.FlexRuntime.SessionNotReady;
                 _logger?.LogDebug("Runtime datagram to port {Port} dropped (reason {Reason})", envelope.DestinationPort, reason);
             }
         }

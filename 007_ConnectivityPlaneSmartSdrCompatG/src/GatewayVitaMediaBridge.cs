@@ -129,7 +129,7 @@ public sealed class GatewayVitaMediaBridge : IAsyncDisposable
 
     /// <summary>The port the program named with <c>client udpport</c>, else the radio's default.</summary>
     private int ClientPort() =>
-        _portAllocator.GetAllocation(_sessionId)?.ClientRequestedPort is > 0 and var port ? port : SharedVitaListener.DefaultVitaPort;
+        _portAllocator.GetAllocation(_sessionId)?.ClientRequestedPort is > 0 and var port ? port : FlexRuntimeConfig.DefaultVitaPort;
 
     private async Task EmitAsync(RxMediaEventType eventType)
     {

@@ -12,8 +12,6 @@ namespace ConnectivityPlane.SmartSdrCompat.Gateway;
 /// </summary>
 public sealed class SharedVitaListener : IAsyncDisposable
 {
-    public const int DefaultVitaPort = 4991;
-
     private readonly ILogger<SharedVitaListener>? _logger;
     private readonly IPEndPoint _localEndPoint;
     private readonly CancellationTokenSource _cts = new();
@@ -23,11 +21,11 @@ public sealed class SharedVitaListener : IAsyncDisposable
     private bool _disposed;
 
     /// <param name="logger">Logger.</param>
-    /// <param name="localEndPoint">Where to bind; all interfaces on <see cref="DefaultVitaPort"/> when null.</param>
-    public SharedVitaListener(ILogger<SharedVitaListener>? logger = null, IPEndPoint? localEndPoint = null)
+    /// <param name="localEndPoint">Where to bind: the port the radio is told to stream to.</param>
+    public SharedVitaListener(ILogger<SharedVitaListener>? logger, IPEndPoint localEndPoint)
     {
         _logger = logger;
-        _localEndPoint = localEndPoint ?? new IPEndPoint(IPAddress.Any, DefaultVitaPort);
+        _localEndPoint = localEndPoint;
     }
 
     /// <summary>The bound socket; null before <see cref="Start"/>.</summary>

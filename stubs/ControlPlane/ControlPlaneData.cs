@@ -158,13 +158,11 @@ public sealed class ControlPlaneState
 
     public decimal BalanceOf(Guid userId) => Balances.GetValueOrDefault(userId);
 
-    /// <summary>The user behind a bearer access token (header, or the query string a WebSocket may use).</summary>
+    /// <summary>The user behind the request's bearer access token.</summary>
     public UserRecord? Authenticate(HttpContext context)
     {
         var header = context.Request.Headers.Authorization.ToString();
-        var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
-            ? header["Bearer ".Length..].Trim()
-            : context.Request.Query["access_token"].ToString();
+        var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header["Bearer ".Length..].Trim() : "";
         return AccessTokens.TryGetValue(token, out var entry) && entry.Expires > DateTimeOffset.UtcNow
             ? FindUser(entry.UserId)
             : null;

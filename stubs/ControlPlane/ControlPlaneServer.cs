@@ -59,8 +59,7 @@ public sealed class ControlPlaneServer : IAsyncDisposable
     /// <summary>Sets a user's balance. Reachable only in-process: no route or setting leads here.</summary>
     public void SetBalance(Guid userId, decimal balance) => _state.Balances[userId] = balance;
 
-    public static Task<ControlPlaneServer> StartAsync(string urls, string? dataFile = null)
-        => StartAsync(dataFile is null ? new ControlPlaneOptions { Urls = urls } : new ControlPlaneOptions { Urls = urls, DataFile = dataFile });
+    public static Task<ControlPlaneServer> StartAsync(string urls) => StartAsync(new ControlPlaneOptions { Urls = urls });
 
     public static async Task<ControlPlaneServer> StartAsync(ControlPlaneOptions options)
     {
@@ -424,10 +423,10 @@ public sealed class ControlPlaneServer : IAsyncDisposable
     }
 
     private sealed record LoginRequest(string Email, string Password, string? DeviceFingerprint, string? TrustedDeviceToken);
-    private sealed record VerifyRequest(string SessionToken, string Code, bool TrustDevice, string? DeviceFingerprint, string? DeviceName, string? Method);
+    private sealed record VerifyRequest(string SessionToken, string Code, bool TrustDevice, string? DeviceFingerprint);
     private sealed record SendCodeRequest(string SessionToken, string Method);
     private sealed record RefreshRequest(string RefreshToken);
-    private sealed record StartRequest(Guid StationId, bool RequestTx = true, string? SessionMode = null);
+    private sealed record StartRequest(Guid StationId, bool RequestTx = true);
     private sealed record StopRequest(Guid SessionId);
     private sealed record ReasonRequest(string? Reason);
     private sealed record ProfileRequest(string? DisplayName);

@@ -13,13 +13,7 @@ public sealed class ChatHub(ControlPlaneState state) : Hub
 {
     public override async Task OnConnectedAsync()
     {
-        var user = state.Authenticate(Context.GetHttpContext()!);
-        if (user is null)
-        {
-            Context.Abort();
-            return;
-        }
-
+        var user = state.Authenticate(Context.GetHttpContext()!)!;
         state.ChatUsers[Context.ConnectionId] = user;
         await Clients.Caller.SendAsync("OnlineUsers", state.ChatUsers.Values.DistinctBy(u => u.Id).Select(ToChatUser).ToList());
         await Clients.Others.SendAsync("UserJoined", ToChatUser(user));

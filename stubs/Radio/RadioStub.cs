@@ -18,15 +18,13 @@ public sealed record RadioStubOptions
     public IPEndPoint DiscoveryTarget { get; init; } = new(IPAddress.Loopback, 4992);
     public string Serial { get; init; } = "1234-5678-9012-3456";
     public string Model { get; init; } = "FLEX-6600";
-    public string Nickname { get; init; } = "Stand-in";
-    public TimeSpan StreamInterval { get; init; } = TimeSpan.FromMilliseconds(100);
 }
 
 /// <summary>A running radio stand-in.</summary>
 public sealed class RadioStub : IAsyncDisposable
 {
     /// <summary>VITA-49 packet class codes the radio streams: meter, panadapter (FFT), waterfall, audio.</summary>
-    public static readonly ushort[] StreamClasses = [0x8002, 0x8003, 0x8004, 0x03E3];
+    private static readonly ushort[] StreamClasses = [0x8002, 0x8003, 0x8004, 0x03E3];
 
     private readonly RadioStubOptions _options;
     private readonly TcpListener _listener;
@@ -52,9 +50,6 @@ public sealed class RadioStub : IAsyncDisposable
 
     /// <summary>TX packets received on the VITA port.</summary>
     public long TxPackets => Interlocked.Read(ref _txPackets);
-
-    /// <summary>Commands received on the TCP API, in order.</summary>
-    public List<string> Commands { get; } = [];
 
     public static RadioStub Start(RadioStubOptions options)
     {
@@ -96,7 +91,6 @@ public sealed class RadioStub : IAsyncDisposable
                 if (!line.StartsWith('C') || bar < 0) continue;
                 var seq = line[1..bar];
                 var command = line[(bar + 1)..].Trim();
-                lock (Commands) Commands.Add(command);
                 Console.WriteLine($"radio: {command}");
 
                 var words = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -132,7 +126,7 @@ public sealed class RadioStub : IAsyncDisposable
         while (!_cts.IsCancellationRequested)
         {
             var text = $"discovery_protocol_version=3.0.0.2 model={_options.Model} serial={_options.Serial} " +
-                       $"version=3.4.0.0 nickname={_options.Nickname.Replace(' ', '_')} callsign=N0CALL " +
+                       $"version=3.4.0.0 nickname=Stand-in callsign=N0CALL " +
                        $"ip={_options.BindAddress} port={TcpPort} status=Available";
             var packet = BuildPacket(0x00000800, 0x534CFFFF, Encoding.ASCII.GetBytes(text));
             try { await socket.SendAsync(packet, _options.DiscoveryTarget, _cts.Token); }
@@ -148,7 +142,7 @@ public sealed class RadioStub : IAsyncDisposable
         long reported = 0;
         while (!_cts.IsCancellationRequested)
         {
-            try { await Task.Delay(_options.StreamInterval, _cts.Token); }
+            try { await Task.Delay(TimeSpan.FromMilliseconds(100), _cts.Token); }
             catch (OperationCanceledException) { return; }
             if (TxPackets != reported)
                 Console.WriteLine($"radio: {reported = TxPackets} TX packets received");

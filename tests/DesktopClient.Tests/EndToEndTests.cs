@@ -57,7 +57,6 @@ public sealed class EndToEndTests(ITestOutputHelper output)
                 ownerToken = ownerHost.Services.GetRequiredService<ControlPlaneApiClient>().AccessToken!;
                 await ownerHost.Services.GetRequiredService<IStationAgentManager>().EnableAsync(StationId, "Hilltop Club Station",
                     new LanRadio { SerialNumber = RadioSerial, Model = "FLEX-6600", IpAddress = "10.77.1.2" });
-                ownerHost.Services.GetRequiredService<IAppSettingsService>().LocalSmartSdrMode = true;
             }
 
             // Next launch of the owner's program, on the station: the agent starts again by itself.
@@ -72,6 +71,8 @@ public sealed class EndToEndTests(ITestOutputHelper output)
             var client = operatorHost.Services.GetRequiredService<SmartSdrClient>();
             await SignInAsync(client, controlPlane, "operator@example.test", "operator");
             await Eventually(async () => (await client.GetStationsAsync()).Single(s => s.StationId == StationId.ToString()).IsOnline, station);
+            // The operator ticks "Local SmartSDR": the radio-control program runs on this machine.
+            operatorHost.Services.GetRequiredService<IAppSettingsService>().LocalSmartSdrMode = true;
 
             using var discovery = new UdpClient(new IPEndPoint(IPAddress.Loopback, 4992));
             Assert.True(await client.ConnectToStationAsync(StationId, "Hilltop Club Station", "FLEX-6600", requestTx: true),

@@ -141,11 +141,8 @@ public class TunnelSessionTests
             {
                 var buffer = PooledBuffer.Rent(PooledBuffer.ReceiveBufferSize);
                 var received = await transport.ReceiveAsync(buffer.Memory, ct);
-                if (TunnelPacketHeader.TryReadFrom(buffer.Span[..received.BytesReceived], out var header))
-                {
-                    await session.ProcessIncomingPacketAsync(new TunnelReceivedPacket(header, buffer, received.BytesReceived - TunnelPacketHeader.HeaderSize));
-                }
-                else
+                if (!TunnelPacketHeader.TryReadFrom(buffer.Span[..received.BytesReceived], out var header)
+                    || !await session.ProcessIncomingPacketAsync(new TunnelReceivedPacket(header, buffer, received.BytesReceived - TunnelPacketHeader.HeaderSize)))
                 {
                     buffer.Dispose();
                 }

@@ -9,18 +9,14 @@ namespace Upnp.Tests;
 
 public class UpnpServiceTests
 {
-    private static UpnpService CreateService(int searchPort, TimeSpan timeout) =>
-        new(NullLogger<UpnpService>.Instance, Options.Create(new UpnpOptions
-        {
-            SearchEndpoint = $"127.0.0.1:{searchPort}",
-            DiscoveryTimeout = timeout,
-        }));
+    private static UpnpService CreateService(int searchPort) =>
+        new(NullLogger<UpnpService>.Instance, Options.Create(new UpnpOptions { SearchEndpoint = $"127.0.0.1:{searchPort}" }));
 
     [Fact]
     public async Task MapsReadsAndDeletesPortOnRouter()
     {
         await using var router = await RouterStub.StartAsync();
-        await using var upnp = CreateService(router.SsdpPort, TimeSpan.FromSeconds(5));
+        await using var upnp = CreateService(router.SsdpPort);
 
         var discovery = await upnp.DiscoverAsync();
         Assert.True(discovery.Found, discovery.ErrorMessage);
@@ -50,7 +46,7 @@ public class UpnpServiceTests
     public async Task ReportsNoDeviceWhenNothingAnswers()
     {
         using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        await using var upnp = CreateService(((IPEndPoint)silent.Client.LocalEndPoint!).Port, TimeSpan.FromMilliseconds(300));
+        await using var upnp = CreateService(((IPEndPoint)silent.Client.LocalEndPoint!).Port);
 
         var discovery = await upnp.DiscoverAsync();
 

@@ -183,9 +183,7 @@ public sealed record UserProfileResult
 /// </summary>
 public sealed record BalanceTransaction
 {
-    public Guid Id { get; init; }
     public DateTimeOffset CreatedAt { get; init; }
-    public string? Type { get; init; }
     public string? Description { get; init; }
     public decimal Amount { get; init; }
     public decimal BalanceAfter { get; init; }

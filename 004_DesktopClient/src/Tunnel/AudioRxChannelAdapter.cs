@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 namespace DesktopClient.Tunnel;
 
 /// <summary>
-/// Adapter that wraps ITunnelChannel for audio RX streaming.
+/// Adapter that converts TunnelChannel to IAudioRxChannel.
 /// </summary>
 public sealed class AudioRxChannelAdapter(ITunnelChannel tunnelChannel, ILogger<AudioRxChannelAdapter>? logger = null)
     : TunnelEnvelopeChannelAdapter(tunnelChannel, logger);

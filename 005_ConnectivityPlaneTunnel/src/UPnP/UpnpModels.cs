@@ -32,11 +32,6 @@ public sealed class UpnpOptions
     /// Where the SSDP search is sent: the UPnP multicast group, or a single host and port.
     /// </summary>
     public string SearchEndpoint { get; set; } = "239.255.255.250:1900";
-
-    /// <summary>
-    /// How long to wait for an internet gateway device to answer the search.
-    /// </summary>
-    public TimeSpan DiscoveryTimeout { get; set; } = TimeSpan.FromSeconds(3);
 }
 
 /// <summary>
@@ -127,11 +122,6 @@ public interface IUpnpService
     /// Adds (or renews) a port mapping on the device found by <see cref="DiscoverAsync"/>.
     /// </summary>
     Task<UpnpMappingResult> CreateMappingAsync(UpnpPortMappingRequest request, CancellationToken ct = default);
-
-    /// <summary>
-    /// Removes a port mapping; throws when the router refuses.
-    /// </summary>
-    Task DeleteMappingAsync(UpnpPortMapping mapping, CancellationToken ct = default);
 
     /// <summary>
     /// Asks the device for its external address; null without a device.

@@ -16,6 +16,11 @@ public sealed class UpnpService : IUpnpService, IAsyncDisposable
 {
     private const string SearchTarget = "urn:schemas-upnp-org:device:InternetGatewayDevice:1";
 
+    /// <summary>
+    /// Devices answer within the search's MX (2 s); one more second covers the round trip.
+    /// </summary>
+    private static readonly TimeSpan SearchTimeout = TimeSpan.FromSeconds(3);
+
     private static readonly string[] WanServiceTypes =
     {
         "urn:schemas-upnp-org:service:WANIPConnection:2",
@@ -74,7 +79,7 @@ public sealed class UpnpService : IUpnpService, IAsyncDisposable
         SetStatus("Searching for a UPnP gateway");
         using var udp = new UdpClient(target.AddressFamily);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeout.CancelAfter(_options.DiscoveryTimeout);
+        timeout.CancelAfter(SearchTimeout);
 
         string error;
         try
@@ -122,7 +127,7 @@ public sealed class UpnpService : IUpnpService, IAsyncDisposable
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            error = $"no internet gateway device answered within {_options.DiscoveryTimeout.TotalSeconds:0.#} s";
+            error = $"no internet gateway device answered within {SearchTimeout.TotalSeconds:0} s";
         }
         catch (SocketException ex)
         {
@@ -173,6 +178,9 @@ public sealed class UpnpService : IUpnpService, IAsyncDisposable
         return new UpnpMappingResult(true, mapping, null);
     }
 
+    /// <summary>
+    /// Removes a port mapping; throws when the router refuses.
+    /// </summary>
     public async Task DeleteMappingAsync(UpnpPortMapping mapping, CancellationToken ct = default)
     {
         var device = _device ?? throw new InvalidOperationException("no UPnP gateway discovered");

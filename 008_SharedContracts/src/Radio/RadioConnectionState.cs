@@ -52,7 +52,6 @@ public enum RadioConnectionState
     Faulted,
 }
 
-
 /// <summary>
 /// A discovered FlexRadio device from UDP network discovery.
 /// Populated by scanning the network for VITA-49 discovery packets.
