@@ -476,14 +476,17 @@ public sealed class StationAgentEngine : IAsyncDisposable
     private void AddCandidate(AgentEndpoint endpoint)
     {
         // Duplicates are matched on address and port only; transport is ignored.
-        if (_candidates.Any(c => c.Address == endpoint.Address && c.Port == endpoint.Port))
+        // The array is immutable and swapped whole, so a heartbeat reading it mid-update sees
+        // either the old or new list, never a partial one. The UPnP mapping and the reflexive
+        // probe add at the same time, so the swap is atomic and neither addition is lost.
+        if (!ImmutableInterlocked.Update(ref _candidates, candidates =>
+                candidates.Any(c => c.Address == endpoint.Address && c.Port == endpoint.Port)
+                    ? candidates
+                    : candidates.Add(endpoint)))
         {
             return;
         }
 
-        // The array is immutable and swapped whole, so a heartbeat reading it mid-update sees
-        // either the old or new list, never a partial one.
-        _candidates = _candidates.Add(endpoint);
         _logger.LogInformation(
             "Advertising {Count} candidates (public endpoint {Address}:{Port} added)",
             _candidates.Length, endpoint.Address, endpoint.Port);
