@@ -51,7 +51,9 @@ public sealed class ChatHub(ControlPlaneState state) : Hub
 /// <summary>The station agents' hub; the connection was admitted with the station's agent key.</summary>
 public sealed class AgentHub(ControlPlaneState state) : Hub
 {
-    private Guid StationId => Guid.Parse(Context.GetHttpContext()!.Request.Query[AgentHubPaths.StationIdQueryParam]!);
+    /// <summary>Read from the query on connect and kept with the connection, since the request may be gone by the time it closes.</summary>
+    private Guid StationId => (Guid)(Context.Items[nameof(StationId)] ??=
+        Guid.Parse(Context.GetHttpContext()!.Request.Query[AgentHubPaths.StationIdQueryParam]!));
 
     public override Task OnConnectedAsync()
     {
