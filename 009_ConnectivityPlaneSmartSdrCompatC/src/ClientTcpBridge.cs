@@ -290,15 +290,12 @@ public sealed partial class ClientTcpBridge : IAsyncDisposable
         using (_statsLock.EnterScope())
             _stats.TotalBytesReceived += data.Length;
 
-        // Latin-1 maps every byte to one char and back, so bytes outside ASCII pass unchanged.
-        var text = connection.PendingLine + Encoding.Latin1.GetString(data.Span);
-        var end = text.LastIndexOf('\n') + 1;
-        connection.PendingLine = text[end..];
-        if (end == 0)
+        var lines = connection.Lines.Append(data.Span);
+        if (lines.Length == 0)
             return;
 
-        var output = new StringBuilder(end + 32);
-        foreach (var line in text[..(end - 1)].Split('\n'))
+        var output = new StringBuilder();
+        foreach (var line in lines)
             output.Append(RewriteRadioLine(line)).Append('\n');
 
         await connection.Stream.WriteAsync(Encoding.Latin1.GetBytes(output.ToString()), cancellationToken).ConfigureAwait(false);
@@ -440,8 +437,8 @@ public sealed partial class ClientTcpBridge : IAsyncDisposable
         /// <summary>Completes true on Connected, false when the gateway refuses or closes.</summary>
         public TaskCompletionSource<bool> Opened { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        /// <summary>Tail of the radio's text after the last newline, read only by the tunnel loop.</summary>
-        public string PendingLine { get; set; } = string.Empty;
+        /// <summary>The radio's text cut into lines; used only by the tunnel loop.</summary>
+        public TcpLineBuffer Lines { get; } = new();
 
         public bool ClosedByGateway { get; set; }
         public Task? PumpTask { get; set; }
