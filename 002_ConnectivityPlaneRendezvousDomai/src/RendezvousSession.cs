@@ -221,8 +221,10 @@ public sealed class RendezvousSession
     {
         lock (_lock)
         {
-            // There is no guard on the previous state. Any state, including Ended, can be
-            // overwritten with Connected.
+            // A session that already failed or ended stays finished.
+            if (_state is RendezvousState.Failed or RendezvousState.Ended)
+                return;
+
             _state = RendezvousState.Connected;
             ConnectedAt = DateTimeOffset.UtcNow;
 
@@ -244,8 +246,11 @@ public sealed class RendezvousSession
     {
         lock (_lock)
         {
-            // This sets EndedAt and Failed from any state. A later End call still records an Ended
-            // event, because only Ended itself is idempotent.
+            // This sets EndedAt and Failed from any state but Ended. A later End call still records
+            // an Ended event for a failed session.
+            if (_state == RendezvousState.Ended)
+                return;
+
             _state = RendezvousState.Failed;
             EndedAt = DateTimeOffset.UtcNow;
 

@@ -69,4 +69,24 @@ public class RendezvousTests
         Assert.False(noGateway.Success);
         Assert.Equal(2008, noGateway.ReasonCode);
     }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void FinishedSessionIsNotMarkedConnected(bool failed)
+    {
+        var session = RendezvousSession.Create(new CryptoService().CreateTicket(
+            Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), null, ConnectionPermissions.Full, TimeSpan.FromMinutes(5)));
+        if (failed)
+            session.MarkFailed(2001);
+        else
+            session.End("closed");
+        var finished = session.State;
+
+        session.MarkConnected(ConnectionPath.DirectUdp);
+
+        Assert.Equal(finished, session.State);
+        Assert.Null(session.ConnectedAt);
+        Assert.DoesNotContain(session.UncommittedEvents, e => e is RendezvousConnectedEvent);
+    }
 }
