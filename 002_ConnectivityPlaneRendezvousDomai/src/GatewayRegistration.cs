@@ -128,7 +128,13 @@ public sealed class GatewayRegistration
     /// <summary>
     /// Gets the uncommitted domain events.
     /// </summary>
-    public IReadOnlyList<RegistrationEvent> UncommittedEvents => _uncommittedEvents;
+    public IReadOnlyList<RegistrationEvent> UncommittedEvents
+    {
+        get
+        {
+            lock (_lock) return [.. _uncommittedEvents];
+        }
+    }
 
     private readonly Lock _lock = new();
     private readonly List<RegistrationEvent> _uncommittedEvents = [];
@@ -326,9 +332,11 @@ public sealed class GatewayRegistration
     /// </summary>
     public void ClearUncommittedEvents()
     {
-        // Events are listed and cleared without the lock, while status changes add them under it;
-        // clearing while another thread changes status can lose or race on events.
-        _uncommittedEvents.Clear();
+        // Events are listed and cleared under the same lock that status changes add them under.
+        lock (_lock)
+        {
+            _uncommittedEvents.Clear();
+        }
     }
 
     private void AddEvent(RegistrationEvent @event)

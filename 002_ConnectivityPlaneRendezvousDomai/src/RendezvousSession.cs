@@ -99,7 +99,10 @@ public sealed class RendezvousSession
     /// <summary>
     /// Gets uncommitted events for persistence.
     /// </summary>
-    public IReadOnlyList<RendezvousEvent> UncommittedEvents => _uncommittedEvents;
+    public IReadOnlyList<RendezvousEvent> UncommittedEvents
+    {
+        get { lock (_lock) { return [.. _uncommittedEvents]; } }
+    }
 
     private RendezvousSession(
         Guid id,
@@ -294,8 +297,10 @@ public sealed class RendezvousSession
     /// </summary>
     public void ClearUncommittedEvents()
     {
-        // This is not taken under the lock, unlike the mutators that append events.
-        _uncommittedEvents.Clear();
+        lock (_lock)
+        {
+            _uncommittedEvents.Clear();
+        }
     }
 
     private void CheckReadyToConnect()
