@@ -4,8 +4,16 @@ using System.Reactive.Linq;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
+using ConnectivityPlane.Contracts;
+using ConnectivityPlane.SmartSdrCompat.Client;
+using ConnectivityPlane.Tunnel;
+using ConnectivityPlane.Tunnel.Crypto;
+using ConnectivityPlane.Tunnel.Multiplexing;
+using ConnectivityPlane.Tunnel.Transport;
 using DesktopClient.Api;
+using DesktopClient.Orchestration;
 using DesktopClient.Services;
+using DesktopClient.Tunnel;
 using DesktopClient.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Stubs.ControlPlane;
@@ -197,5 +205,27 @@ public sealed class DesktopClientTests
 
         await browser.StopSessionCommand.Execute(hilltop);
         Assert.False(browser.Stations.Single(s => s.Name == "Hilltop Club Station").HasActiveSession);
+    }
+
+    [AvaloniaFact]
+    public async Task A_connect_that_fails_once_the_tunnel_is_up_stops_the_session_on_the_server()
+    {
+        await using var controlPlane = await ControlPlaneServer.StartAsync(AgentPlane());
+        await using var radio = RadioStub.Start(new RadioStubOptions { TcpPort = 0, VitaPort = 0 });
+        await using var client = ClientRun.Start(controlPlane.BaseUrl);
+        await client.SignInAsync(controlPlane, "owner@example.test", "owner");
+        var manager = client.Service<IStationAgentManager>();
+        await ClientRun.Until(() => manager.GetLocalRadios().Count > 0);
+        await manager.EnableAsync(HilltopId, "Hilltop Club Station", manager.GetLocalRadios()[0]);
+        await ClientRun.Until(() => manager.EngineState == StationAgent.Core.AgentEngineState.Online);
+
+        // The connect is cancelled as soon as the tunnel is up, before the first channel opens.
+        var smartSdr = client.Service<SmartSdrClient>();
+        using var cancel = new CancellationTokenSource();
+        smartSdr.StatusMessage += message => { if (message == "Starting discovery bridge...") cancel.Cancel(); };
+        Assert.False(await smartSdr.ConnectToStationAsync(HilltopId, "Hilltop Club Station", cancellationToken: cancel.Token));
+
+        Assert.Equal(SmartSdrClientState.Failed, smartSdr.State);
+        Assert.Empty(await smartSdr.GetMyActiveSessionsAsync());
     }
 }

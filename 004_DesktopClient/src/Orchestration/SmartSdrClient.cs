@@ -217,10 +217,11 @@ public sealed class SmartSdrClient : IAsyncDisposable
         SetState(SmartSdrClientState.Connecting);
         RaiseStatus($"Starting session for " + stationName + "...");
 
+        SessionStartResult? sessionResult = null;
         try
         {
             // Step 1: Start session and get tunnel info
-            var sessionResult = await _apiClient.StartSessionAsync(stationId, requestTx, sessionMode, cancellationToken).ConfigureAwait(false);
+            sessionResult = await _apiClient.StartSessionAsync(stationId, requestTx, sessionMode, cancellationToken).ConfigureAwait(false);
 
             // Nothing local has been opened yet, so returning to Authenticated needs no cleanup.
             if (!sessionResult.Success)
@@ -264,10 +265,14 @@ public sealed class SmartSdrClient : IAsyncDisposable
         catch (Exception ex)
         {
             // Any exception, including cancellation, tears down the bridges and tunnel and ends in
-            // Failed. _currentSession is not set on this path.
+            // Failed. _currentSession is not set on this path. Once the tunnel was up, the session
+            // is stopped on the server too.
             _logger?.LogError(ex, "Connection failed");
             RaiseStatus("Connection failed: " + ex.Message);
+            var tunnelUp = _tunnelOrchestrator.Session is not null;
             await CleanupAsync();
+            if (tunnelUp)
+                await _apiClient.StopSessionAsync(sessionResult!.SessionId!.Value, CancellationToken.None).ConfigureAwait(false);
             SetState(SmartSdrClientState.Failed);
             return false;
         }
@@ -632,11 +637,17 @@ public sealed class SmartSdrClient : IAsyncDisposable
         _tunnelOrchestrator.TunnelClosed -= OnTunnelClosed;
 
         // The bridge manager, tunnel orchestrator and API client are disposed here, so this
-        // instance owns them.
-        await DisconnectAsync().ConfigureAwait(false);
-        await _bridgeManager.DisposeAsync();
-        await _tunnelOrchestrator.DisposeAsync();
-        _apiClient.Dispose();
+        // instance owns them, even when the disconnect throws.
+        try
+        {
+            await DisconnectAsync().ConfigureAwait(false);
+        }
+        finally
+        {
+            await _bridgeManager.DisposeAsync();
+            await _tunnelOrchestrator.DisposeAsync();
+            _apiClient.Dispose();
+        }
     }
 
     private static string FormatAsFlexSerial(Guid stationId)
