@@ -228,4 +228,48 @@ public sealed class DesktopClientTests
         Assert.Equal(SmartSdrClientState.Failed, smartSdr.State);
         Assert.Empty(await smartSdr.GetMyActiveSessionsAsync());
     }
+
+    [Fact]
+    public async Task Tunnel_keeps_receiving_after_a_receive_error_on_its_socket()
+    {
+        var gatewayKey = NoiseKeyPair.Generate();
+        var gatewayTransport = new UdpTransport();
+        gatewayTransport.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        await using var listener = new TunnelGatewayListener(gatewayTransport, gatewayKey, new RealNoiseHandshakeFactory(),
+            _ => TicketValidationResult.Valid(Guid.NewGuid()));
+        var gatewaySession = new TaskCompletionSource<TunnelSession>();
+        listener.SessionEstablished += session => { gatewaySession.SetResult(session); return ValueTask.CompletedTask; };
+        _ = listener.AcceptAsync();
+        await using var tunnel = new TunnelOrchestrator(new RealNoiseHandshakeFactory());
+        Assert.True((await tunnel.ConnectAsync(gatewayTransport.LocalEndPoint.ToString()!, gatewayKey.PublicKey, [1])).Success);
+        await using var gatewayMux = new TunnelMultiplexer(await gatewaySession.Task);
+        gatewayMux.Start();
+
+        // The next receive after the one already waiting reports an error, as a UDP socket does
+        // for a port-unreachable reset.
+        var field = typeof(TunnelOrchestrator).GetField("_transport", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        field.SetValue(tunnel, new OneReceiveErrorTransport((ITunnelTransport)field.GetValue(tunnel)!));
+        var channel = await tunnel.Multiplexer!.OpenChannelAsync(ChannelType.FlexMeterUdp, ChannelId.FlexMeter);
+        var gatewayChannel = await gatewayMux.AcceptChannelAsync(ChannelType.FlexMeterUdp);
+
+        await gatewayChannel.WriteAsync("meters"u8.ToArray());
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        await using var reader = channel.ReadAllAsync(timeout.Token).GetAsyncEnumerator();
+        Assert.True(await reader.MoveNextAsync());
+        Assert.Equal("meters"u8.ToArray(), reader.Current.ToArray());
+    }
+
+    private sealed class OneReceiveErrorTransport(ITunnelTransport inner) : ITunnelTransport
+    {
+        private int _receives;
+        public EndPoint LocalEndPoint => inner.LocalEndPoint;
+        public void Bind(EndPoint localEndPoint) => inner.Bind(localEndPoint);
+        public ValueTask SendAsync(ReadOnlyMemory<byte> data, EndPoint remoteEndPoint, CancellationToken cancellationToken = default)
+            => inner.SendAsync(data, remoteEndPoint, cancellationToken);
+        public ValueTask<TransportReceiveResult> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+            => Interlocked.Increment(ref _receives) == 1
+                ? throw new SocketException((int)SocketError.ConnectionReset)
+                : inner.ReceiveAsync(buffer, cancellationToken);
+        public ValueTask DisposeAsync() => inner.DisposeAsync();
+    }
 }

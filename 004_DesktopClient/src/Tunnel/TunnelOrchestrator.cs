@@ -607,6 +607,12 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
                         buffer = null;
                     }
                 }
+                catch (SocketException ex)
+                {
+                    // A UDP socket reports an earlier send's error, such as a port-unreachable
+                    // reset, on a later receive; the socket still works, so receiving goes on.
+                    _logger?.LogWarning("Client receive error after {Count} packets: {Error}", totalReceived, ex.Message);
+                }
                 finally
                 {
                     // Only buffers the loop still owns reach this point: a malformed packet (the
