@@ -259,6 +259,28 @@ public sealed class DesktopClientTests
         Assert.Equal("meters"u8.ToArray(), reader.Current.ToArray());
     }
 
+    [Fact]
+    public async Task Tx_listener_stopped_after_a_forwarding_error_ends_stopped()
+    {
+        int port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        var sessionId = Guid.NewGuid();
+        var config = new FlexTxConfig { UseDynamicPorts = false, AllowedPorts = [port], PortsPerSession = 1 };
+        var channel = new FailingTxChannel();
+        var bridge = new ClientTxBridge(sessionId, sessionId, channel, config) { ControlTxEnabled = true };
+        await bridge.GrantAuthorizationAsync(new TxAuthorization { SessionId = sessionId });
+        var listener = new ClientTxAudioListener(sessionId, bridge, config) { LocalNetworkAddress = IPAddress.Loopback };
+        listener.Start();
+
+        using var program = new UdpClient(AddressFamily.InterNetwork);
+        await program.SendAsync(new byte[64], new IPEndPoint(IPAddress.Loopback, port));
+        await channel.Failed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await listener.StopAsync();
+
+        Assert.Equal(ClientTxAudioListenerState.Stopped, listener.State);
+    }
+
     private sealed class OneReceiveErrorTransport(ITunnelTransport inner) : ITunnelTransport
     {
         private int _receives;
@@ -271,5 +293,18 @@ public sealed class DesktopClientTests
                 ? throw new SocketException((int)SocketError.ConnectionReset)
                 : inner.ReceiveAsync(buffer, cancellationToken);
         public ValueTask DisposeAsync() => inner.DisposeAsync();
+    }
+
+    private sealed class FailingTxChannel : ITxChannel
+    {
+        public TaskCompletionSource Failed { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public bool IsConnected => true;
+        public ValueTask SendAsync(UdpDatagramEnvelope envelope, CancellationToken cancellationToken = default)
+        {
+            Failed.TrySetResult();
+            throw new IOException("The tunnel channel is closed");
+        }
+        public ValueTask<UdpDatagramEnvelope> ReceiveAsync(CancellationToken cancellationToken = default)
+            => throw new NotSupportedException();
     }
 }

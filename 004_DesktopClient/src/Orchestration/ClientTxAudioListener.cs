@@ -202,7 +202,7 @@ public sealed class ClientTxAudioListener : IAsyncDisposable
                 // Linux also supports SO_REUSEPORT but uses different constant
                 try
                 {
-                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.AddSourceMembership, true); // Actually SO_REUSEPORT
+                    socket.SetRawSocketOption(1, 15, BitConverter.GetBytes(1)); // SOL_SOCKET, SO_REUSEPORT
                     _logger?.LogInformation("SO_REUSEPORT enabled for TX socket on Linux");
                 }
                 catch (SocketException ex)
@@ -220,8 +220,12 @@ public sealed class ClientTxAudioListener : IAsyncDisposable
             socket.Bind(endpoint);
             
             _logger?.LogInformation("TX audio socket bound to {Address}:{Port}", bindAddress, port);
-            // The UdpClient takes over the socket, so disposing the client releases the port.
-            return new UdpClient { Client = socket };
+            // The UdpClient takes over the socket, so disposing the client releases the port. The
+            // socket it made for itself is released first.
+            var client = new UdpClient();
+            client.Client.Dispose();
+            client.Client = socket;
+            return client;
         }
         catch (SocketException ex)
         {
@@ -260,14 +264,14 @@ public sealed class ClientTxAudioListener : IAsyncDisposable
                 }
                 
                 // Increment received counter
-                Interlocked.Increment(ref _totalPacketsReceived);
+                var received = Interlocked.Increment(ref _totalPacketsReceived);
                 
                 // Log every 1000th packet (or first few for debugging)
-                if (_totalPacketsReceived <= 3 || _totalPacketsReceived % 1000 == 0)
+                if (received <= 3 || received % 1000 == 0)
                 {
                     _logger?.LogInformation(
                         "TX audio packet #{Count} received on port {Port}, size {Size} bytes, from {RemoteEP}",
-                        _totalPacketsReceived, port, result.Buffer.Length, result.RemoteEndPoint);
+                        received, port, result.Buffer.Length, result.RemoteEndPoint);
                 }
 
                 // Create envelope for TX packet
@@ -293,7 +297,7 @@ public sealed class ClientTxAudioListener : IAsyncDisposable
                 {
                     _logger?.LogWarning(
                         "TX packet #{Count} blocked: {ReasonCode} - {Detail}",
-                        _totalPacketsReceived, txResult.ReasonCode, txResult.Detail);
+                        received, txResult.ReasonCode, txResult.Detail);
                 }
                 else
                 {
@@ -324,11 +328,11 @@ public sealed class ClientTxAudioListener : IAsyncDisposable
             catch (Exception ex)
             {
                 // The loop keeps running after other errors. The 100 ms pause keeps a persistent
-                // socket error from spinning the loop.
+                // socket error from spinning the loop; a stop during it ends the loop.
                 _logger?.LogError(ex, "Error receiving TX audio on port {Port}", port);
                 
                 // Brief delay before retry on error
-                await Task.Delay(100, cancellationToken);
+                await Task.Delay(100, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
         }
 
