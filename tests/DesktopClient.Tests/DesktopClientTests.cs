@@ -281,6 +281,22 @@ public sealed class DesktopClientTests
         Assert.Equal(ClientTxAudioListenerState.Stopped, listener.State);
     }
 
+    [Fact]
+    public async Task Discovery_broadcaster_started_again_after_a_stop_runs_again()
+    {
+        await using var broadcaster = new LocalDiscoveryBroadcaster
+        {
+            RadioInfo = new LocalRadioInfo { SerialNumber = "1234-5678-9012-3456", Model = "FLEX-6600" },
+            LocalNetworkAddress = IPAddress.Loopback,
+        };
+        broadcaster.Start();
+        await broadcaster.StopAsync();
+
+        // Stopped again at once, before its first packet is due.
+        broadcaster.Start();
+        Assert.True(broadcaster.IsRunning);
+    }
+
     private sealed class OneReceiveErrorTransport(ITunnelTransport inner) : ITunnelTransport
     {
         private int _receives;

@@ -18,7 +18,7 @@ public sealed class LocalDiscoveryBroadcaster : IAsyncDisposable
     public static readonly TimeSpan BroadcastInterval = TimeSpan.FromSeconds(3);
 
     private readonly ILogger<LocalDiscoveryBroadcaster>? _logger;
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private UdpClient? _socket;
     private Task? _broadcastTask;
     /// <summary>
@@ -60,8 +60,8 @@ public sealed class LocalDiscoveryBroadcaster : IAsyncDisposable
     /// </summary>
     public void Start()
     {
-        // StopAsync clears the task but leaves _cts cancelled, so a later Start gets a loop that
-        // ends at once.
+        // StopAsync clears the task and replaces the cancelled _cts, so a later Start runs a new
+        // loop.
         if (_broadcastTask != null)
             throw new InvalidOperationException("Already running");
 
@@ -232,6 +232,8 @@ public sealed class LocalDiscoveryBroadcaster : IAsyncDisposable
         _socket?.Dispose();
         _socket = null;
         _broadcastTask = null;
+        _cts.Dispose();
+        _cts = new CancellationTokenSource();
 
         _logger?.LogInformation("Local discovery broadcaster stopped (sent {Count} packets)", PacketsSent);
     }
