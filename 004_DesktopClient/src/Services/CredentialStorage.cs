@@ -140,20 +140,30 @@ public sealed class CredentialStorage : ICredentialStorage
 
         var key = new byte[32];
         System.Security.Cryptography.RandomNumberGenerator.Fill(key);
-        // On Windows the file keeps its inherited permissions. Elsewhere it is restricted to owner
-        // read and write below, but only after it has been written.
-        File.WriteAllBytes(KeyFile, key);
-
-        if (!OperatingSystem.IsWindows())
+        // The file is created for its owner alone, so no one else can read the key beside the
+        // .dat files: on Windows with an access list of the current user that inherits nothing,
+        // elsewhere with owner read and write only.
+        if (OperatingSystem.IsWindows())
         {
-            try
+            var security = new System.Security.AccessControl.FileSecurity();
+            security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+            security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
+                System.Security.Principal.WindowsIdentity.GetCurrent().User!,
+                System.Security.AccessControl.FileSystemRights.FullControl,
+                System.Security.AccessControl.AccessControlType.Allow));
+            using var stream = new FileInfo(KeyFile).Create(FileMode.Create,
+                System.Security.AccessControl.FileSystemRights.FullControl, FileShare.None, 4096, FileOptions.None, security);
+            stream.Write(key);
+        }
+        else
+        {
+            using var stream = new FileStream(KeyFile, new FileStreamOptions
             {
-                File.SetUnixFileMode(KeyFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-            }
-            catch
-            {
-                // Ignore permission errors
-            }
+                Mode = FileMode.Create,
+                Access = FileAccess.Write,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
+            });
+            stream.Write(key);
         }
 
         return key;
