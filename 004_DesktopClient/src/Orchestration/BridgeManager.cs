@@ -747,6 +747,8 @@ public sealed class BridgeManager : IAsyncDisposable
             disposeTasks.Add(_txListener.DisposeAsync());
             _txListener = null;
         }
+        // The listener's port goes with it, so a later session's TCP bridge does not advertise it.
+        _pendingTxAudioPort = null;
 
         if (_txBridge != null)
         {

@@ -35,6 +35,10 @@ public sealed class ChatService : IAsyncDisposable
         if (_connection is not null && _connection.State != HubConnectionState.Disconnected)
             return;
 
+        // A connection that failed to start or closed for good is released before it is replaced.
+        if (_connection is not null)
+            await _connection.DisposeAsync();
+
         var hubUrl = baseUrl.TrimEnd('/') + "/ws/chat";
 
         _connection = new HubConnectionBuilder()
