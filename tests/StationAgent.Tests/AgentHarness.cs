@@ -42,7 +42,8 @@ internal sealed class AgentHarness : IAsyncDisposable
     private string DataFile => Path.Combine(DataDir, "control-plane.json");
 
     /// <param name="upnpSearchEndpoint">Where the agent looks for a router; by default a port nobody answers on.</param>
-    public static async Task<AgentHarness> StartAsync(string? upnpSearchEndpoint = null)
+    /// <param name="stationRadioSerial">The radio the control plane holds for the station and names in its tickets.</param>
+    public static async Task<AgentHarness> StartAsync(string? upnpSearchEndpoint = null, string stationRadioSerial = RadioSerial)
     {
         var harness = new AgentHarness();
         File.WriteAllText(harness.DataFile, $$"""
@@ -51,7 +52,7 @@ internal sealed class AgentHarness : IAsyncDisposable
               "stations": [ {
                 "id": "{{StationId}}", "name": "Test Station", "owner": "owner@example.test", "agentKey": "{{AgentKey}}",
                 "pricing": { "isFree": true },
-                "radios": [ { "serialNumber": "{{RadioSerial}}", "model": "FLEX-6600", "isPrimary": true } ]
+                "radios": [ { "serialNumber": "{{stationRadioSerial}}", "model": "FLEX-6600", "isPrimary": true } ]
               } ]
             }
             """);

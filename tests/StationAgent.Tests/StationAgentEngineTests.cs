@@ -62,6 +62,19 @@ public sealed class StationAgentEngineTests
         Assert.Equal(PanadapterPacket(), (await received)!.Payload);
     }
 
+    [Fact]
+    public async Task Tunnel_WhoseTicketNamesAnotherRadio_ReachesNoRadio()
+    {
+        await using var agent = await StartAsync(stationRadioSerial: "9999-8888-7777-6666");
+        await using var radio = RadioApi.Start(agent.RadioAddress);
+        var session = await agent.StartSessionAsync();
+        await using var tunnel = await OperatorTunnel.ConnectAsync(agent.GatewayPort, session);
+
+        var tcp = new TunnelTcpChannelAdapter(await tunnel.OpenAsync(ChannelType.FlexTcpPassthrough), Guid.Empty);
+        await tcp.SendConnectAsync(RadioConnection, 4992);
+        Assert.Equal(TcpTunnelMessageType.Disconnected, (await Within(tcp.ReceiveAsync()))!.Type);
+    }
+
     [Theory]
     [InlineData(true, ReasonCodes.Handshake.TicketExpired)]
     [InlineData(false, ReasonCodes.Handshake.TicketInvalidSignature)]

@@ -504,15 +504,11 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         var radios = _radioProvider.GetDiscoveredRadios();
         if (!string.IsNullOrEmpty(_ticket?.RadioSerial))
         {
-            var match = radios.FirstOrDefault(r =>
+            // A ticket that names a serial reaches only that radio; none discovered gives null.
+            return radios.FirstOrDefault(r =>
                 string.Equals(r.SerialNumber, _ticket.RadioSerial, StringComparison.OrdinalIgnoreCase));
-            if (match is not null)
-            {
-                return match;
-            }
         }
-        // Without a serial match, the first discovered radio is used, even when the ticket named a
-        // different serial; an empty list gives null.
+        // A ticket without a serial uses the first discovered radio; an empty list gives null.
         return radios.Count > 0 ? radios[0] : null;
     }
 
