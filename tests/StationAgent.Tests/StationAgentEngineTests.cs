@@ -29,7 +29,7 @@ public sealed class StationAgentEngineTests
 
         await agent.RestartServerAsync();
         await Until(async () => await agent.StationStatusAsync() != "Offline");
-        Assert.Equal(AgentEngineState.Online, agent.Engine.State);
+        await Until(() => agent.Engine.State == AgentEngineState.Online);
     }
 
     [Fact]
