@@ -47,8 +47,18 @@ public static class NoiseKeyStore
         }
         else
         {
-            File.WriteAllText(path, json);
-            // The owner-only mode is applied after the write, to the file the write just created.
+            // The file is created owner-only, so the key is never readable by others, not even
+            // before the mode below is applied.
+            using (var writer = new StreamWriter(path, new FileStreamOptions
+            {
+                Mode = FileMode.Create,
+                Access = FileAccess.Write,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+            }))
+            {
+                writer.Write(json);
+            }
+            // The owner-only mode is applied again after the write, for a file that already existed.
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
         return pair;

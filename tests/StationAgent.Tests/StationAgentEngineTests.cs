@@ -33,6 +33,33 @@ public sealed class StationAgentEngineTests
     }
 
     [Fact]
+    public async Task NoiseKey_IsReadableByItsOwnerOnly_FromTheMomentItIsCreated()
+    {
+        var dir = Directory.CreateTempSubdirectory("agent-key-").FullName;
+        var file = new FileInfo(Path.Combine(dir, NoiseKeyStore.FileName));
+        var creating = true;
+        var seen = UnixFileMode.None;
+        var watch = Task.Run(() =>
+        {
+            while (Volatile.Read(ref creating))
+            {
+                file.Refresh();
+                if (file.Exists) seen |= file.UnixFileMode;
+            }
+        });
+        for (var i = 0; i < 100; i++)
+        {
+            NoiseKeyStore.LoadOrCreate(dir);
+            File.Delete(file.FullName);
+        }
+        Volatile.Write(ref creating, false);
+        await watch;
+        Directory.Delete(dir);
+
+        Assert.Equal(UnixFileMode.None, seen & ~(UnixFileMode.UserRead | UnixFileMode.UserWrite));
+    }
+
+    [Fact]
     public async Task Tunnel_WithTheControlPlanesTicket_IsAccepted_AndItsChannelsAreBridged()
     {
         await using var agent = await StartAsync();
