@@ -89,9 +89,10 @@ public sealed class LanRadioDiscovery : IAsyncDisposable
         // null, so Start may try again.
         if (_socket is not null) return;
 
+        UdpClient? socket = null;
         try
         {
-            var socket = new UdpClient();
+            socket = new UdpClient();
             // A second listener on a port something else has bound: this is what allows a
             // machine with SmartSDR already running on 4992 to listen at all.
             socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -106,6 +107,8 @@ public sealed class LanRadioDiscovery : IAsyncDisposable
         }
         catch (Exception ex)
         {
+            // The socket that could not be set up is released, so a later Start binds afresh.
+            socket?.Dispose();
             // Discovery is a convenience. If the port cannot be bound the agent still works
             // for a remote radio; it just cannot enumerate the LAN.
             _logger.LogWarning(ex, "Could not listen for radio discovery on UDP {Port}; no local radios will be offered",
