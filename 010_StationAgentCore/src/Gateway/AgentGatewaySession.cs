@@ -33,6 +33,8 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
     private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger _logger;
     private readonly CancellationTokenSource _cts = new();
+    // Ends the handlers' park once the bridges are disposed, so their channels outlive the bridges.
+    private readonly CancellationTokenSource _parkCts = new();
 
     private TunnelMultiplexer? _multiplexer;
     private GatewayDiscoveryBridge? _discoveryBridge;
@@ -74,9 +76,13 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
     /// <summary>Runs the session until the tunnel closes or <see cref="DisposeAsync"/>.</summary>
     public async Task RunAsync()
     {
-        // Created→Running is a plain exchange; DisposeAsync reads the previous value, so a session
-        // disposed before RunAsync never releases interceptor keys it did not register.
-        Interlocked.Exchange(ref _lifecycle, (int)Lifecycle.Running);
+        // Created→Running only; DisposeAsync reads the previous value, so a session disposed
+        // before RunAsync neither registers interceptor keys nor releases them.
+        if (Interlocked.CompareExchange(ref _lifecycle, (int)Lifecycle.Running, (int)Lifecycle.Created)
+            != (int)Lifecycle.Created)
+        {
+            return;
+        }
         var sessionId = _session.SessionId;
 
         // Pin this session's VITA RX to the port the radio will stream to.
@@ -518,8 +524,8 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         // tear the others down, so each handler parks until shutdown.
         try
         {
-            // Cancellation of _cts by DisposeAsync is the only thing that ends the park.
-            await Task.Delay(Timeout.Infinite, _cts.Token);
+            // Cancellation of _parkCts by DisposeAsync is the only thing that ends the park.
+            await Task.Delay(Timeout.Infinite, _parkCts.Token);
         }
         catch (OperationCanceledException)
         {
@@ -591,6 +597,11 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         await SafeDisposeAsync(_waterfallAdapter);
         await SafeDisposeAsync(_fftAdapter);
         await SafeDisposeAsync(_meterAdapter);
+        // Only now do the parked handlers return and dispose their channels.
+        if (!_parkCts.IsCancellationRequested)
+        {
+            await _parkCts.CancelAsync();
+        }
         await SafeDisposeAsync(_multiplexer);
         // Disposing the multiplexer leaves the tunnel itself open; closing it ends the session on
         // the operator's side as well.
@@ -600,6 +611,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         }
 
         _cts.Dispose();
+        _parkCts.Dispose();
     }
 
     private async ValueTask SafeDisposeAsync(IAsyncDisposable? disposable)
