@@ -73,8 +73,13 @@ public sealed class StationAgentEngine : IAsyncDisposable
         var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, _stopSource.Token);
         // CancellationToken.None keeps Task.Run from skipping the loop when the caller's token is
         // already cancelled; the loop observes cancellation itself.
+        // Nothing else observes a fault of the loop, so the continuation logs it.
         _runLoop = Task.Run(() => RunAsync(noiseKeyPair, linked.Token), CancellationToken.None)
-                       .ContinueWith(_ => { linked.Dispose(); }, TaskScheduler.Default);
+                       .ContinueWith(run =>
+                       {
+                           linked.Dispose();
+                           if (run.IsFaulted) _logger.LogError(run.Exception, "Agent run loop failed");
+                       }, TaskScheduler.Default);
         return Task.CompletedTask;
     }
 
