@@ -121,6 +121,21 @@ public class TunnelSessionTests
         Assert.Equal(6002, result.ReasonCode);
     }
 
+    [Fact]
+    public void StubHandshakeCarriesPayloadsBothWaysWithTheSameGatewayKey()
+    {
+        // The gateway's key pair serves one handshake after another, as in a listener.
+        for (var i = 0; i < 2; i++)
+        {
+            using var initiator = StubNoiseHandshake.CreateInitiator();
+            using var responder = StubNoiseHandshake.CreateResponder();
+            var first = initiator.InitiateHandshake(_gatewayKey.PublicKey, "ticket"u8.ToArray());
+            Assert.Equal("ticket"u8.ToArray(), responder.RespondToHandshake(_gatewayKey, first.MessageToSend!).DecryptedPayload);
+            var second = responder.CompleteHandshake("welcome"u8.ToArray());
+            Assert.Equal("welcome"u8.ToArray(), initiator.ProcessMessage(second.MessageToSend!).DecryptedPayload);
+        }
+    }
+
     private static async Task<ReadOnlyMemory<byte>> FirstAsync(ITunnelChannel channel)
     {
         await foreach (var data in channel.ReadAllAsync().WithCancellation(new CancellationTokenSource(Timeout).Token))

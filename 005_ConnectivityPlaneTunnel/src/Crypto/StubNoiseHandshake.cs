@@ -51,10 +51,10 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         // Add ephemeral public key
         payloadList.AddRange(_localEphemeralPublic);
         
-        // Add encrypted payload if any (XOR with derived key)
+        // Add encrypted payload if any (XOR with a key from DH(e, rs))
         if (payload is { Length: > 0 })
         {
-            var encryptionKey = DeriveKey(_localEphemeralPrivate, _remotePublicKey);
+            var encryptionKey = DeriveSharedSecret(_localEphemeralPrivate, _remotePublicKey, _remotePublicKey);
             var encrypted = XorEncrypt(payload, encryptionKey);
             var lenLe = BitConverter.GetBytes((ushort)encrypted.Length);
             if (BitConverter.IsLittleEndian) Array.Reverse(lenLe);
@@ -86,7 +86,8 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         if (firstMessage.Length < 34) // 32 key + 2 len
             return NoiseHandshakeResult.Failed("Message too short");
 
-        _staticKeyPair = staticKeyPair;
+        // A copy, so that Dispose zeroes only this handshake's key and not the caller's.
+        _staticKeyPair = staticKeyPair with { PrivateKey = (byte[])staticKeyPair.PrivateKey.Clone() };
         
         // Extract remote ephemeral public key
         _remoteEphemeralPublic = firstMessage[..32].ToArray();
@@ -101,8 +102,8 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         {
             var encrypted = firstMessage.Slice(34, payloadLen).ToArray();
             
-            // Decrypt payload using derived key from static keys
-            var decryptionKey = DeriveKey(staticKeyPair.PrivateKey, _remoteEphemeralPublic);
+            // Decrypt payload using the key from DH(s, re), the initiator's DH(e, rs)
+            var decryptionKey = DeriveSharedSecret(staticKeyPair.PrivateKey, _remoteEphemeralPublic, staticKeyPair.PublicKey);
             _receivedPayload = XorEncrypt(encrypted, decryptionKey);
         }
 
@@ -139,8 +140,8 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         // Add encrypted payload if any
         if (payload is { Length: > 0 })
         {
-            // Derive encryption key from ephemeral keys
-            var encryptionKey = _sharedSecret ?? DeriveKey(_localEphemeralPrivate!, _remoteEphemeralPublic!);
+            // Derive encryption key from ephemeral keys, as ProcessMessage derives its decryption key
+            var encryptionKey = DeriveKey(_sharedSecret ?? DeriveKey(_localEphemeralPrivate!, _remoteEphemeralPublic!), [2]);
             var encrypted = XorEncrypt(payload, encryptionKey);
             var lenLe = BitConverter.GetBytes((ushort)encrypted.Length);
             if (BitConverter.IsLittleEndian) Array.Reverse(lenLe);
