@@ -136,6 +136,28 @@ public class TunnelSessionTests
         }
     }
 
+    [Fact]
+    public async Task OpenPendingWhenTheMultiplexerStopsFails()
+    {
+        var gatewayTransport = new UdpTransport();
+        gatewayTransport.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        await using var listener = new TunnelGatewayListener(gatewayTransport, _gatewayKey, new RealNoiseHandshakeFactory(), Validate);
+        _ = listener.AcceptAsync();
+        await using var clientTransport = new UdpTransport();
+        clientTransport.BindAny(AddressFamily.InterNetwork);
+        await using var client = new TunnelClient(new RealNoiseHandshakeFactory());
+        var result = await client.ConnectAsync(clientTransport, [gatewayTransport.LocalEndPoint], _gatewayKey.PublicKey, "good"u8.ToArray());
+
+        // No multiplexer runs on the gateway side, so the Open is never acknowledged.
+        var clientMux = new TunnelMultiplexer(result.Session!);
+        clientMux.Start();
+        var open = clientMux.OpenChannelAsync(ChannelType.FlexMeterUdp).AsTask();
+        await Task.Delay(100);
+        await clientMux.DisposeAsync();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => open.WaitAsync(Timeout));
+    }
+
     private static async Task<ReadOnlyMemory<byte>> FirstAsync(ITunnelChannel channel)
     {
         await foreach (var data in channel.ReadAllAsync().WithCancellation(new CancellationTokenSource(Timeout).Token))

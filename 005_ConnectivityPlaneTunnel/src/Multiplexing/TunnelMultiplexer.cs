@@ -434,6 +434,9 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
                 // the same Open frame again.
                 if (await Task.WhenAny(tcs.Task, retryTask).ConfigureAwait(false) == tcs.Task)
                 {
+                    // A shutdown cancels the pending open instead of acknowledging it, and this
+                    // await then throws.
+                    await tcs.Task.ConfigureAwait(false);
                     _logger?.LogDebug("Channel {ChannelId} opened, type {Type} (attempt {Attempt})", channelId, type, attempt);
                     return channel;
                 }
