@@ -337,7 +337,12 @@ public sealed class TunnelGatewayListener : IAsyncDisposable
             _logger,
             ownsTransport: false);
         // The session shares the listener's transport (ownsTransport: false), so only DisposeAsync
-        // below disposes it.
+        // below disposes it. A repeated hello for a tracked session ID replaces that session,
+        // which is disposed before the new one is tracked.
+        if (_activeSessions.TryRemove(sessionId, out var replaced))
+        {
+            await replaced.DisposeAsync().ConfigureAwait(false);
+        }
         _activeSessions[sessionId] = session;
 
         // Subscribe to session closed to remove from tracking

@@ -158,6 +158,36 @@ public class TunnelSessionTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => open.WaitAsync(Timeout));
     }
 
+    [Fact]
+    public async Task RepeatedHelloForATrackedSessionReplacesIt()
+    {
+        var gatewayTransport = new UdpTransport();
+        gatewayTransport.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        await using var listener = new TunnelGatewayListener(gatewayTransport, _gatewayKey, new RealNoiseHandshakeFactory(), Validate);
+        var established = new List<TunnelSession>();
+        listener.SessionEstablished += session => { established.Add(session); return ValueTask.CompletedTask; };
+        _ = listener.AcceptAsync();
+
+        // Two hellos with the same ticket get the same session ID, the second from a new address.
+        await using var firstTransport = new UdpTransport();
+        firstTransport.BindAny(AddressFamily.InterNetwork);
+        await using var firstClient = new TunnelClient(new RealNoiseHandshakeFactory());
+        Assert.True((await firstClient.ConnectAsync(firstTransport, [gatewayTransport.LocalEndPoint], _gatewayKey.PublicKey, "good"u8.ToArray())).Success);
+        await using var secondTransport = new UdpTransport();
+        secondTransport.BindAny(AddressFamily.InterNetwork);
+        await using var secondClient = new TunnelClient(new RealNoiseHandshakeFactory());
+        var second = await secondClient.ConnectAsync(secondTransport, [gatewayTransport.LocalEndPoint], _gatewayKey.PublicKey, "good"u8.ToArray());
+
+        // The answered ping shows the gateway tracks the second session.
+        using var pumpCts = new CancellationTokenSource();
+        var pump = PumpAsync(secondTransport, second.Session!, pumpCts.Token);
+        Assert.NotNull(await second.Session!.PingAsync());
+        Assert.Equal(2, established.Count);
+        Assert.False(established[0].IsActive);
+        await pumpCts.CancelAsync();
+        await pump;
+    }
+
     private static async Task<ReadOnlyMemory<byte>> FirstAsync(ITunnelChannel channel)
     {
         await foreach (var data in channel.ReadAllAsync().WithCancellation(new CancellationTokenSource(Timeout).Token))
