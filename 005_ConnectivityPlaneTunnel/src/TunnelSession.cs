@@ -86,7 +86,7 @@ public sealed class TunnelSession : IAsyncDisposable
         _logger = logger;
         _ownsTransport = ownsTransport;
         
-        // A buffer of 2000 packets with the DropOldest policy discards the
+        // A buffer of 2000 packets with the DropOldest policy discards (and disposes) the
         // oldest packet instead of blocking the socket when the queue fills up.
         _incomingDataPackets = Channel.CreateBounded<TunnelReceivedPacket>(
             new BoundedChannelOptions(2000)
@@ -94,7 +94,8 @@ public sealed class TunnelSession : IAsyncDisposable
                 FullMode = BoundedChannelFullMode.DropOldest,
                 SingleReader = true, // One session, one consumer
                 SingleWriter = false
-            });
+            },
+            dropped => dropped.Dispose());
         _lastPongReceivedMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     }
 
