@@ -112,6 +112,11 @@ internal sealed class TunnelChannel : ITunnelChannel
                         // Timeout - close channel with error
                         await CloseInternalAsync(6331).ConfigureAwait(false);
                     }
+                    catch (ChannelClosedException)
+                    {
+                        // Closed locally while waiting: the frame is dropped like any frame
+                        // arriving after close.
+                    }
                 }
 
                 _receiveSequence = frame.Header.Sequence;
