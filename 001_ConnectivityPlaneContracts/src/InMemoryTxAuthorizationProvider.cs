@@ -15,8 +15,8 @@ public sealed class InMemoryTxAuthorizationProvider : ITxAuthorizationProvider
         LicenseClass licenseClass,
         CancellationToken cancellationToken = default)
     {
-        // Only LicenseClass.None is refused; every other class is granted with the same default
-        // authorization.
+        // Only LicenseClass.None is refused; every other class is granted an authorization of its
+        // own class.
         if (licenseClass == LicenseClass.None)
         {
             return ValueTask.FromResult(TxAuthorizationResult.Denied(
@@ -25,9 +25,20 @@ public sealed class InMemoryTxAuthorizationProvider : ITxAuthorizationProvider
                 "LicenseClass.None is not valid for TX"));
         }
 
-        // The authorization is built from the session and callsign only; the licence class does
-        // not shape it.
-        var auth = TxAuthorization.DefaultExtra(sessionId, callsign);
+        // The authorization carries the requested licence class. Technicians hold the bands from
+        // 6 m up; the other classes keep the bands, modes and power of the default.
+        var template = TxAuthorization.DefaultExtra(sessionId, callsign);
+        var auth = new TxAuthorization
+        {
+            SessionId = sessionId,
+            Callsign = callsign,
+            LicenseClass = licenseClass,
+            MaxPowerWatts = template.MaxPowerWatts,
+            AllowedBands = licenseClass == LicenseClass.Technician
+                ? [TxBand.Band6m, TxBand.Band2m, TxBand.Band70cm]
+                : template.AllowedBands,
+            AllowedModes = template.AllowedModes
+        };
         auth.State = TxAuthorizationState.Granted;
         using (_lock.EnterScope())
         {

@@ -54,4 +54,19 @@ public class TxGatingTests
         Assert.Equal(6447, policy.ValidatePacket(Datagram(size: 1473), true, true, true).ReasonCode);
         Assert.Equal(6443, policy.ValidatePacket(Datagram(), true, true, true, band: TxBand.Band2m).ReasonCode);
     }
+
+    [Fact]
+    public async Task AuthorizationKeepsTheRequestedLicenceClass()
+    {
+        var provider = new InMemoryTxAuthorizationProvider();
+
+        var technician = (await provider.RequestAuthorizationAsync(Guid.NewGuid(), "KD9ABC", LicenseClass.Technician)).Authorization!;
+        Assert.Equal(LicenseClass.Technician, technician.LicenseClass);
+        Assert.True(technician.IsBandAllowed(TxBand.Band2m));
+        Assert.False(technician.IsBandAllowed(TxBand.Band20m));
+
+        var general = (await provider.RequestAuthorizationAsync(Guid.NewGuid(), "N0GEN", LicenseClass.General)).Authorization!;
+        Assert.Equal(LicenseClass.General, general.LicenseClass);
+        Assert.True(general.IsBandAllowed(TxBand.Band20m));
+    }
 }
