@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Immutable;
 
 namespace ConnectivityPlane.Contracts;
@@ -48,12 +49,11 @@ public sealed class FlexMeterConfig
 public sealed class FlexMeterPortPolicy
 {
     private readonly FlexMeterConfig _config;
-    private readonly TokenBucketRateLimiter _rateLimiter;
+    private readonly ConcurrentDictionary<int, TokenBucketRateLimiter> _rateLimiters = new();
 
     public FlexMeterPortPolicy(FlexMeterConfig config)
     {
         _config = config;
-        _rateLimiter = new TokenBucketRateLimiter(_config.RateLimitPps);
     }
 
     /// <summary>Validate a PCC datagram envelope.</summary>
@@ -71,8 +71,8 @@ public sealed class FlexMeterPortPolicy
             return RxValidationResult.Invalid(6480, $"Port {envelope.DestinationPort} not in allowed set");
         }
 
-        // Rate limit
-        if (!_rateLimiter.TryAcquire())
+        // Rate limit, one bucket per destination port
+        if (!_rateLimiters.GetOrAdd(envelope.DestinationPort, _ => new TokenBucketRateLimiter(_config.RateLimitPps)).TryAcquire())
         {
             return RxValidationResult.Invalid(6481, "Rate limit exceeded");
         }

@@ -346,10 +346,15 @@ public sealed class FlexFFTPortPolicy
     }
 
     /// <summary>
-    /// Validate FFT datagram against size, bandwidth, and rate policies.
+    /// Validate FFT datagram against port, size, bandwidth, and rate policies.
     /// </summary>
     public RxValidationResult ValidatePacket(UdpDatagramEnvelope envelope)
     {
+        if (_config.AllowedPorts != null && !_config.AllowedPorts.Contains(envelope.DestinationPort))
+        {
+            return RxValidationResult.Invalid(6470, $"Port {envelope.DestinationPort} not allowed");
+        }
+
         // Size check
         if (envelope.Payload.Length > _config.MaxDatagramSize)
         {

@@ -60,4 +60,28 @@ public class ContractsTests
         Assert.Throws<ArgumentException>(() =>
             NatProbeProtocol.WriteResponse(new byte[NatProbeProtocol.ResponseSize], echoed, new IPEndPoint(IPAddress.IPv6Loopback, 1)));
     }
+
+    private static UdpDatagramEnvelope RxDatagram(ushort port) => new()
+    {
+        SessionId = Guid.NewGuid(),
+        Direction = UdpDirection.GatewayToClient,
+        DestinationAddress = IPAddress.Loopback,
+        DestinationPort = port,
+        Payload = new byte[100],
+    };
+
+    [Fact]
+    public void RxPortPoliciesHoldTheirPortsAndRates()
+    {
+        var meter = new FlexMeterPortPolicy(FlexMeterConfig.Default);
+        for (var i = 0; i < FlexMeterConfig.Default.RateLimitPps; i++)
+        {
+            Assert.True(meter.ValidatePacket(RxDatagram(4993)).IsValid);
+            Assert.True(meter.ValidatePacket(RxDatagram(4996)).IsValid);
+        }
+
+        var fft = new FlexFFTPortPolicy(FlexFFTConfig.Default);
+        Assert.True(fft.ValidatePacket(RxDatagram(FlexFFTConfig.DefaultFFTPort)).IsValid);
+        Assert.Equal(ReasonCodes.FlexFFT.UnsupportedPort, fft.ValidatePacket(RxDatagram(5000)).ReasonCode);
+    }
 }
