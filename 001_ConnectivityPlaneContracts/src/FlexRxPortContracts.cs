@@ -594,6 +594,7 @@ public sealed class JitterBuffer<T> where T : class
     private readonly RxDropPolicy _dropPolicy;
     private long _packetsDropped;
     private bool _bufferPrimed;
+    private readonly TaskCompletionSource _primed = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public JitterBuffer(int primeCount, int maxPackets, RxDropPolicy dropPolicy)
     {
@@ -630,6 +631,10 @@ public sealed class JitterBuffer<T> where T : class
 
         if (_channel.Writer.TryWrite(tagged))
         {
+            if (_channel.Reader.Count >= _primeCount)
+            {
+                _primed.TrySetResult();
+            }
             return true;
         }
 
@@ -658,16 +663,10 @@ public sealed class JitterBuffer<T> where T : class
         {
             if (!_bufferPrimed)
             {
-                // Priming happens once: the reader holds back until at least _primeCount packets
-                // are queued. If the writer completes before that, WaitToReadAsync returns false
-                // and null is returned without releasing the queued packets.
-                while (_channel.Reader.Count < _primeCount)
-                {
-                    if (!await _channel.Reader.WaitToReadAsync(cancellationToken))
-                    {
-                        return null;
-                    }
-                }
+                // Priming happens once: the reader holds back until a write brings at least
+                // _primeCount packets into the queue. If the writer completes before that, the
+                // packets already queued are released and null follows once they are read.
+                await _primed.Task.WaitAsync(cancellationToken);
                 // The flag is never cleared, so after the first prime, packets are released one at
                 // a time even if the queue drains to empty.
                 _bufferPrimed = true;
@@ -695,5 +694,6 @@ public sealed class JitterBuffer<T> where T : class
     public void Complete()
     {
         _channel.Writer.Complete();
+        _primed.TrySetResult();
     }
 }

@@ -84,4 +84,16 @@ public class ContractsTests
         Assert.True(fft.ValidatePacket(RxDatagram(FlexFFTConfig.DefaultFFTPort)).IsValid);
         Assert.Equal(ReasonCodes.FlexFFT.UnsupportedPort, fft.ValidatePacket(RxDatagram(5000)).ReasonCode);
     }
+
+    [Fact]
+    public async Task JitterBufferReleasesWhatIsLeftWhenWritingEnds()
+    {
+        var buffer = new JitterBuffer<string>(primeCount: 3, maxPackets: 10, RxDropPolicy.DropOldest);
+        buffer.TryEnqueue("a", 0);
+        buffer.Complete();
+
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        Assert.Equal("a", await Task.Run(() => buffer.DequeueAsync(cts.Token).AsTask()));
+        Assert.Null(await buffer.DequeueAsync(cts.Token));
+    }
 }
