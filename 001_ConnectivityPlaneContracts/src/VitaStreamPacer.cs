@@ -224,15 +224,18 @@ public sealed class VitaStreamPacer<T> : IAsyncDisposable
                     if (!buffer.TryDequeue(out var packet))
                         break;
 
-                    // A false result from TryWrite when the output is full is ignored. The packet
-                    // is still counted as emitted and stored as LastEmittedPacket.
-                    _outputChannel.Writer.TryWrite((packet!, streamId));
-                    buffer.RecordEmitted();
+                    // A packet that the full output refuses is counted as dropped, not as
+                    // emitted. It is still stored as LastEmittedPacket.
+                    if (_outputChannel.Writer.TryWrite((packet!, streamId)))
+                        buffer.RecordEmitted();
+                    else
+                        Interlocked.Increment(ref _totalDropped);
                     emitted++;
                 }
 
                 // No packet available this tick — emit a copy of the last packet
-                // to conceal the underrun.
+                // to conceal the underrun, once per underrun, so a stream that has
+                // stopped is not repeated.
                 if (emitted == 0)
                 {
                     if (_concealOnUnderrun)
@@ -241,6 +244,7 @@ public sealed class VitaStreamPacer<T> : IAsyncDisposable
                         if (lastEmitted is not null)
                         {
                             _outputChannel.Writer.TryWrite((lastEmitted, streamId));
+                            buffer.ForgetLastEmitted();
                         }
                     }
                     buffer.RecordStarvedTick();
@@ -388,6 +392,7 @@ public sealed class VitaStreamPacer<T> : IAsyncDisposable
         }
 
         public void RecordEmitted() => Interlocked.Increment(ref _emittedThisSecond);
+        public void ForgetLastEmitted() => _lastEmittedPacket = null;
         public void RecordStarvedTick()
         {
             Interlocked.Increment(ref _starvedTicksThisSecond);

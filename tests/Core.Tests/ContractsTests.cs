@@ -96,4 +96,17 @@ public class ContractsTests
         Assert.Equal("a", await Task.Run(() => buffer.DequeueAsync(cts.Token).AsTask()));
         Assert.Null(await buffer.DequeueAsync(cts.Token));
     }
+
+    [Fact]
+    public async Task PacerConcealsAnUnderrunOnceNotForever()
+    {
+        await using var pacer = new VitaStreamPacer<string>(prefillMs: 10, packetIntervalMs: 10, maxBufferMs: 100, _ => 1);
+        pacer.TryEnqueue("last");
+
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        Assert.Equal("last", await pacer.DequeueAsync(cts.Token));
+        Assert.Equal("last", await pacer.DequeueAsync(cts.Token));
+        using var quiet = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        Assert.Null(await pacer.DequeueAsync(quiet.Token));
+    }
 }
