@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 
 namespace ConnectivityPlane.Contracts;
 
@@ -110,8 +111,8 @@ public sealed record IceCredentials
     public static IceCredentials Generate()
         => new()
         {
-            UsernameFragment = Convert.ToBase64String(Guid.CreateVersion7().ToByteArray())[..8],
-            Password = Convert.ToBase64String(Guid.CreateVersion7().ToByteArray())
+            UsernameFragment = Convert.ToBase64String(RandomNumberGenerator.GetBytes(6)),
+            Password = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16))
         };
 }
 

@@ -109,4 +109,12 @@ public class ContractsTests
         using var quiet = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
         Assert.Null(await pacer.DequeueAsync(quiet.Token));
     }
+
+    [Fact]
+    public void IceCredentialsDifferWhenMadeTogether()
+    {
+        var credentials = Enumerable.Range(0, 50).Select(_ => IceCredentials.Generate()).ToList();
+        Assert.Equal(50, credentials.Select(c => c.UsernameFragment).Distinct().Count());
+        Assert.All(credentials, c => Assert.Equal(8, c.UsernameFragment.Length));
+    }
 }
