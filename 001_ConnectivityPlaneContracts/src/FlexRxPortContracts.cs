@@ -416,6 +416,7 @@ public sealed class RxStreamStats
     private long _lastPacketTimestampMs;
     private double _jitterEmaMs;
     private readonly int _expectedInterPacketMs;
+    private readonly Lock _jitterLock = new();
 
     // Check rolling window every 5 seconds
     private long _windowStartMs;
@@ -437,37 +438,41 @@ public sealed class RxStreamStats
 
     public void RecordReceived(int payloadSize, long timestampMs)
     {
+        // The window is checked before this packet is counted, so a packet that starts a new
+        // window counts in it. Because the window start begins at 0, the first packet with a
+        // timestamp of 5000 or more resets at once.
+        MaybeResetWindow(timestampMs);
+
         Interlocked.Increment(ref _packetsReceived);
         Interlocked.Add(ref _bytesReceived, payloadSize);
         Interlocked.Increment(ref _windowPacketsReceived);
 
-        // Update jitter (EMA of inter-packet timing deviation)
-        var lastTimeStamp = Interlocked.Read(ref _lastPacketTimestampMs);
-        // A stored timestamp of 0 means there is no previous packet. The first packet only sets
-        // the baseline, and jitter stays at 0 until a second packet arrives.
-        if (lastTimeStamp > 0)
+        // Update jitter (EMA of inter-packet timing deviation). The lock keeps the previous
+        // timestamp, the jitter and the new timestamp consistent between concurrent callers.
+        lock (_jitterLock)
         {
-            var interval = timestampMs - lastTimeStamp;
-            var expected = _expectedInterPacketMs;
-            var deviation = Math.Abs(interval - expected);
+            var lastTimeStamp = Interlocked.Read(ref _lastPacketTimestampMs);
+            // A stored timestamp of 0 means there is no previous packet. The first packet only
+            // sets the baseline, and jitter stays at 0 until a second packet arrives.
+            if (lastTimeStamp > 0)
+            {
+                var interval = timestampMs - lastTimeStamp;
+                var expected = _expectedInterPacketMs;
+                var deviation = Math.Abs(interval - expected);
 
-            // Exponential moving average
-            var currentJitter = Volatile.Read(ref _jitterEmaMs);
-            // Example with alpha 0.125: current jitter 10 ms and an interval of 46 ms against the
-            // expected 20 ms gives a deviation of 26, so the new jitter is 10 + 0.125 × 16 = 12
-            // ms.
-            var newJitter = currentJitter + JitterEmaAlpha * (deviation - currentJitter);
-            Volatile.Write(ref _jitterEmaMs, newJitter);
+                // Exponential moving average
+                var currentJitter = Volatile.Read(ref _jitterEmaMs);
+                // Example with alpha 0.125: current jitter 10 ms and an interval of 46 ms against
+                // the expected 20 ms gives a deviation of 26, so the new jitter is
+                // 10 + 0.125 × 16 = 12 ms.
+                var newJitter = currentJitter + JitterEmaAlpha * (deviation - currentJitter);
+                Volatile.Write(ref _jitterEmaMs, newJitter);
+            }
+            Interlocked.Exchange(ref _lastPacketTimestampMs, timestampMs);
         }
-        Interlocked.Exchange(ref _lastPacketTimestampMs, timestampMs);
         // LastActivity uses the wall clock, while the jitter and window logic use the
         // caller-supplied timestampMs.
         LastActivity = DateTimeOffset.UtcNow;
-
-        // The window is checked after this packet is counted. A reset therefore zeroes this
-        // packet's own increment too. Because the window start begins at 0, the first packet with
-        // a timestamp of 5000 or more resets at once.
-        MaybeResetWindow(timestampMs);
     }
 
     public void RecordDropped(int reasonCode)

@@ -705,6 +705,12 @@ public static class ReasonCodes
         FlexFFT.SessionNotReady => "Session not ready for FFT",
         FlexFFT.StreamNotActive => "FFT stream not active",
 
+        FlexMeter.PortFiltered => "Meter port filtered",
+        FlexMeter.RateLimited => "Meter telemetry rate limit exceeded",
+        FlexMeter.PacketDropped => "Meter telemetry packet dropped",
+        FlexMeter.SessionNotReady => "Session not ready for meter telemetry",
+        FlexMeter.StreamNotActive => "Meter telemetry stream not active",
+
         FlexTx.NotAuthorized => "Transmit not authorized",
         FlexTx.AuthorizationExpired => "TX authorization has expired",
         FlexTx.PowerExceeded => "Requested power exceeds authorized limit",
