@@ -23,7 +23,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
     // ===== STREAM PACER =====
     // Instead of forwarding packets directly, we buffer and pace them so the
     // client receives them as a smooth real-time stream.
-    private readonly VitaStreamPacer<UdpDatagramEnvelope> _streamPacer;
+    private VitaStreamPacer<UdpDatagramEnvelope> _streamPacer;
     
     // Configuration
     private const int PrefillMs = 500;         // Prefill before starting playback
@@ -35,7 +35,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
     private const int MaxBufferMs = 3000;       // Max buffered ms per stream
     
     private ClientAudioRxBridgeState _state = ClientAudioRxBridgeState.Stopped;
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private readonly Dictionary<int, UdpClient> _localSockets = [];
     private readonly List<Task> _receiveTasks = [];
     private readonly RxStreamStats _stats = new(10);
@@ -221,6 +221,15 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
         // Use a placeholder port key of 0 for the send socket.
         try
         {
+            // StopAsync cancelled the token and disposed the pacer, so a restart needs new ones.
+            if (_cts.IsCancellationRequested && !_disposed)
+            {
+                _cts.Dispose();
+                _cts = new CancellationTokenSource();
+                _streamPacer = new VitaStreamPacer<UdpDatagramEnvelope>(PrefillMs, PacketIntervalMs, MaxBufferMs,
+                    ExtractVitaStreamId, OnPacerStats, 0, concealOnUnderrun: true);
+            }
+
             var udp = new UdpClient();
             // Key 0 holds the unbound send socket. PacerLoopAsync falls back to it when no socket
             // matches a packet's destination port.

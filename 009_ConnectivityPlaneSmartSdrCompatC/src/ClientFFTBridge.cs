@@ -22,7 +22,7 @@ public sealed class ClientFFTBridge : IAsyncDisposable
     private readonly FlexFFTPortPolicy _policy;
     private readonly IRxMediaBillingHook _billingHook;
     private readonly ILogger<ClientFFTBridge>? _logger;
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private readonly List<Task> _receiveTasks = new();
     private readonly RxStreamStats _stats = new(expectedInterPacketMs: 20);
     private UdpClient? _sendSocket;
@@ -188,6 +188,13 @@ public sealed class ClientFFTBridge : IAsyncDisposable
 
         try
         {
+            // StopAsync cancelled the token, so a restart needs a new one.
+            if (_cts.IsCancellationRequested && !_disposed)
+            {
+                _cts.Dispose();
+                _cts = new CancellationTokenSource();
+            }
+
             _sendSocket = new UdpClient();
             // The loop starts here, before the state becomes Running and before the start time and
             // FPS baseline are set. A frame that arrives at once can therefore be counted against

@@ -20,7 +20,7 @@ public sealed class ClientMeterBridge : IAsyncDisposable
     private readonly FlexMeterPortPolicy _policy;
     private readonly IRxMediaBillingHook _billingHook;
     private readonly ILogger<ClientMeterBridge>? _logger;
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private readonly List<Task> _receiveTasks = new();
     private readonly RxStreamStats _stats = new(expectedInterPacketMs: 20);
     private UdpClient? _sendSocket;
@@ -156,6 +156,13 @@ public sealed class ClientMeterBridge : IAsyncDisposable
 
         try
         {
+            // StopAsync cancelled the token, so a restart needs a new one.
+            if (_cts.IsCancellationRequested && !_disposed)
+            {
+                _cts.Dispose();
+                _cts = new CancellationTokenSource();
+            }
+
             _sendSocket = new UdpClient();
             _receiveTasks.Add(ReceiveTunnelAsync(_cts.Token));
 

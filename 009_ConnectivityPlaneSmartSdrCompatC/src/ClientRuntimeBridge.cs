@@ -20,7 +20,7 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
     private const int ReasonUnsupportedPort = 6410;
     private const int ReasonNoActiveSession = 6414;
 
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     /// <summary>
     /// Keyed by destination port; key 0 holds the one unbound sending socket created by Start.
     /// </summary>
@@ -100,6 +100,13 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
 
         try
         {
+            // StopAsync cancelled the token, so a restart needs a new one.
+            if (_cts.IsCancellationRequested && !_disposed)
+            {
+                _cts.Dispose();
+                _cts = new CancellationTokenSource();
+            }
+
             // Create dummy socket for sending (ephemeral port, not bound to a specific FlexLib port)
             var dummySocket = new UdpClient();
             // The socket is unbound, so the operating system picks a port on the first send and

@@ -16,7 +16,7 @@ namespace ConnectivityPlane.SmartSdrCompat.Client;
 /// </summary>
 public sealed class ClientWaterfallBridge : IAsyncDisposable
 {
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private readonly Dictionary<int, UdpClient> _localSockets = new();
     private readonly List<Task> _receiveTasks = [];
     private readonly IWaterfallChannel _channel;
@@ -155,6 +155,13 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
 
         try
         {
+            // StopAsync cancelled the token, so a restart needs a new one.
+            if (_cts.IsCancellationRequested && !_disposed)
+            {
+                _cts.Dispose();
+                _cts = new CancellationTokenSource();
+            }
+
             // Create a single ephemeral socket for sending (avoid binding to ports that FlexLib owns)
             var sock = new UdpClient();
             // All frames are sent from this single unbound socket, so the local ports the display

@@ -138,4 +138,73 @@ public class ClientBridgeTests
         var received = await local.ReceiveAsync().WaitAsync(Timeout);
         Assert.Equal("ours", Encoding.ASCII.GetString(received.Buffer));
     }
+
+    /// <summary>One of the client's tunnel-to-local UDP bridges, driven the same way whatever its kind.</summary>
+    private sealed record UdpBridge(IAsyncDisposable Bridge, Action Start, Func<Task> StopAsync, Func<string> State,
+        Action<IPAddress> AddForwardAddress, ChannelWriter<UdpDatagramEnvelope> Inject, Guid SessionId);
+
+    private static UdpBridge CreateBridge(string kind, int port, IRxMediaBillingHook? hook = null)
+    {
+        var sessionId = Guid.NewGuid();
+        switch (kind)
+        {
+            case "audio":
+                var audioChannel = new InMemoryAudioRxChannel();
+                var audio = new ClientAudioRxBridge(sessionId, sessionId, audioChannel, FlexAudioRxConfig.ClientPermissive, hook) { RuntimeChannelActive = true };
+                return new(audio, audio.Start, audio.StopAsync, () => audio.State.ToString(), audio.AddForwardAddress, audioChannel.InjectReceived, sessionId);
+            case "waterfall":
+                var waterfallChannel = new InMemoryWaterfallChannel();
+                var waterfall = new ClientWaterfallBridge(sessionId, sessionId, waterfallChannel, FlexWaterfallConfig.ClientPermissive, hook) { RuntimeChannelActive = true };
+                return new(waterfall, waterfall.Start, waterfall.StopAsync, () => waterfall.State.ToString(), waterfall.AddForwardAddress, waterfallChannel.InjectReceived, sessionId);
+            case "fft":
+                var fftChannel = new InMemoryFFTChannel();
+                var fft = new ClientFFTBridge(sessionId, sessionId, fftChannel, FlexFFTConfig.ClientPermissive, hook) { RuntimeChannelActive = true };
+                return new(fft, fft.Start, fft.StopAsync, () => fft.State.ToString(), fft.AddForwardAddress, fftChannel.InjectReceived, sessionId);
+            case "meter":
+                var meterChannel = new InMemoryMeterChannel();
+                var meter = new ClientMeterBridge(sessionId, sessionId, meterChannel, FlexMeterConfig.ClientPermissive, hook) { RuntimeChannelActive = true };
+                return new(meter, meter.Start, meter.StopAsync, () => meter.State.ToString(), meter.AddForwardAddress, meterChannel.InjectReceived, sessionId);
+            default:
+                var runtimeChannel = new InMemoryRuntimeChannel();
+                var runtime = new ClientRuntimeBridge(sessionId, runtimeChannel, new FlexRuntimeConfig { AllowedPorts = [port] });
+                return new(runtime, runtime.Start, runtime.StopAsync, () => runtime.State.ToString(), _ => { }, runtimeChannel.InjectReceived, sessionId);
+        }
+    }
+
+    /// <summary>Sends enough VITA-sized datagrams to fill the audio pacer's prefill.</summary>
+    private static async Task InjectAsync(UdpBridge bridge, int port)
+    {
+        for (var i = 0; i < 60; i++)
+        {
+            await bridge.Inject.WriteAsync(new UdpDatagramEnvelope
+            {
+                SessionId = bridge.SessionId,
+                Direction = UdpDirection.GatewayToClient,
+                DestinationAddress = IPAddress.Loopback,
+                DestinationPort = (ushort)port,
+                Payload = new byte[32]
+            });
+        }
+    }
+
+    [Theory]
+    [InlineData("audio")]
+    [InlineData("waterfall")]
+    [InlineData("fft")]
+    [InlineData("meter")]
+    [InlineData("runtime")]
+    public async Task BridgeForwardsAgainAfterStopAndStart(string kind)
+    {
+        using var local = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = ((IPEndPoint)local.Client.LocalEndPoint!).Port;
+        var bridge = CreateBridge(kind, port);
+        await using var _ = bridge.Bridge;
+
+        bridge.Start();
+        await bridge.StopAsync();
+        bridge.Start();
+        await InjectAsync(bridge, port);
+
+        await local.ReceiveAsync().WaitAsync(Timeout);
+    }
 }
