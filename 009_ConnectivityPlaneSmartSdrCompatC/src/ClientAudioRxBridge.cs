@@ -517,8 +517,15 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
 
         _logger?.LogInformation("Stopping client audio RX bridge");
 
-        // Emit stream ended event
-        await EmitBillingEventAsync(RxMediaEventType.Stopped);
+        // Emit stream ended event; a failing billing hook must not keep the loops and sockets alive.
+        try
+        {
+            await EmitBillingEventAsync(RxMediaEventType.Stopped);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Audio RX billing event {EventType} failed", RxMediaEventType.Stopped);
+        }
 
         // Cancelling before disposing the pacer lets both loops see the token and exit through
         // OperationCanceledException or a null dequeue.

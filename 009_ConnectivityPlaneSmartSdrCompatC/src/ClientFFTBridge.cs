@@ -460,8 +460,15 @@ public sealed class ClientFFTBridge : IAsyncDisposable
         _state = ClientFFTBridgeState.Stopping;
         _logger?.LogInformation("Stopping client FFT bridge");
 
-        // Emit stream stopped event
-        await EmitBillingEventAsync(RxMediaEventType.Stopped);
+        // Emit stream stopped event; a failing billing hook must not keep the loop and socket alive.
+        try
+        {
+            await EmitBillingEventAsync(RxMediaEventType.Stopped);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "FFT billing event {EventType} failed", RxMediaEventType.Stopped);
+        }
 
         await _cts.CancelAsync();
 

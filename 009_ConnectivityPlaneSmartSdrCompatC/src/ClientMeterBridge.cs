@@ -354,8 +354,15 @@ public sealed class ClientMeterBridge : IAsyncDisposable
         _state = ClientMeterBridgeState.Stopping;
         _logger?.LogInformation("Stopping client meter bridge");
 
-        // Emit stream stopped event
-        await EmitBillingEventAsync(RxMediaEventType.Stopped);
+        // Emit stream stopped event; a failing billing hook must not keep the loop and socket alive.
+        try
+        {
+            await EmitBillingEventAsync(RxMediaEventType.Stopped);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Meter billing event {EventType} failed", RxMediaEventType.Stopped);
+        }
 
         await _cts.CancelAsync();
 

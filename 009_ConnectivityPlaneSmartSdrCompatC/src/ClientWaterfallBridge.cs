@@ -446,7 +446,9 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
 
         // The stop event is emitted before cancellation, so its stats snapshot is taken while
         // frames may still be arriving.
-        await EmitBillingEventAsync(RxMediaEventType.Stopped);
+        // A failing billing hook must not keep the receive loop and socket alive.
+        try { await EmitBillingEventAsync(RxMediaEventType.Stopped); }
+        catch (Exception ex) { _logger?.LogWarning(ex, "Waterfall billing event {EventType} failed", RxMediaEventType.Stopped); }
 
         // Cancellation must come before the sockets are disposed. The receive loop is awaited
         // first so it never sends on a disposed socket.

@@ -139,6 +139,13 @@ public class ClientBridgeTests
         Assert.Equal("ours", Encoding.ASCII.GetString(received.Buffer));
     }
 
+    /// <summary>Billing hook whose every call fails.</summary>
+    private sealed class FailingBillingHook : IRxMediaBillingHook
+    {
+        public ValueTask OnRxMediaEventAsync(RxMediaEvent evt, CancellationToken ct = default) =>
+            throw new InvalidOperationException("billing unavailable");
+    }
+
     /// <summary>One of the client's tunnel-to-local UDP bridges, driven the same way whatever its kind.</summary>
     private sealed record UdpBridge(IAsyncDisposable Bridge, Action Start, Func<Task> StopAsync, Func<string> State,
         Action<IPAddress> AddForwardAddress, ChannelWriter<UdpDatagramEnvelope> Inject, Guid SessionId);
@@ -206,5 +213,21 @@ public class ClientBridgeTests
         await InjectAsync(bridge, port);
 
         await local.ReceiveAsync().WaitAsync(Timeout);
+    }
+
+    [Theory]
+    [InlineData("audio")]
+    [InlineData("waterfall")]
+    [InlineData("fft")]
+    [InlineData("meter")]
+    public async Task RxBridgeStopsWhenBillingHookFails(string kind)
+    {
+        var bridge = CreateBridge(kind, 4993, new FailingBillingHook());
+        await using var _ = bridge.Bridge;
+        bridge.Start();
+
+        await bridge.StopAsync();
+
+        Assert.Equal("Stopped", bridge.State());
     }
 }
