@@ -111,7 +111,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
     public bool RuntimeChannelActive { get; set; }
     
     /// <summary>Cache of per-destination endpoints to avoid per-packet allocation.</summary>
-    private readonly Dictionary<IPAddress, IPEndPoint> _endpointCache = [];
+    private readonly ConcurrentDictionary<IPAddress, IPEndPoint> _endpointCache = new();
 
     public ClientAudioRxBridge(
         Guid sessionId,

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Net;
 using System.Net.Sockets;
@@ -34,7 +35,7 @@ public sealed class ClientFFTBridge : IAsyncDisposable
     private ImmutableHashSet<IPAddress> _forwardAddresses = ImmutableHashSet<IPAddress>.Empty;
 
     // Cache IPEndPoint objects to avoid per-packet allocation
-    private readonly Dictionary<IPAddress, IPEndPoint> _endpointCache = new();
+    private readonly ConcurrentDictionary<IPAddress, IPEndPoint> _endpointCache = new();
 
     /// <summary>
     /// Gets the current bridge state.
@@ -124,8 +125,8 @@ public sealed class ClientFFTBridge : IAsyncDisposable
         // This plain assignment replaces the set outright, so a concurrent Add or Remove that
         // swaps in after it can bring old addresses back.
         _forwardAddresses = ImmutableHashSet<IPAddress>.Empty.Add(address);
-        // The cache is a plain Dictionary that the receive loop also writes, so this Clear can run
-        // at the same time as a lookup on another thread.
+        // The cache is a ConcurrentDictionary, so this Clear may run while the receive loop looks up
+        // or adds an endpoint on another thread.
         _endpointCache.Clear();
         _logger?.LogInformation("FFT set single forward address: {Address}", address);
     }

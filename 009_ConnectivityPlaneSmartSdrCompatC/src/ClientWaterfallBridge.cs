@@ -1,5 +1,6 @@
 using ConnectivityPlane.Contracts;
 using Microsoft.Extensions.Logging;
+using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Net;
 using System.Net.Sockets;
@@ -81,7 +82,7 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
     private ImmutableHashSet<IPAddress> _forwardAddresses = ImmutableHashSet<IPAddress>.Empty;
 
     // Endpoint cache to reduce GC allocations — lookup by address per datagram
-    private readonly Dictionary<IPAddress, IPEndPoint> _endpointCache = new();
+    private readonly ConcurrentDictionary<IPAddress, IPEndPoint> _endpointCache = new();
 
     public ClientWaterfallBridge(
         Guid sessionId,
