@@ -164,7 +164,10 @@ public sealed class ClientMeterBridge : IAsyncDisposable
                 _cts = new CancellationTokenSource();
             }
 
-            _sendSocket = new UdpClient();
+            // Dual-mode where the system has IPv6, so ::1 and IPv4 destinations share the socket.
+            _sendSocket = Socket.OSSupportsIPv6
+                ? new UdpClient(AddressFamily.InterNetworkV6) { Client = { DualMode = true } }
+                : new UdpClient();
             _receiveTasks.Add(ReceiveTunnelAsync(_cts.Token));
 
             _state = ClientMeterBridgeState.Running;

@@ -163,8 +163,11 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
                 _cts = new CancellationTokenSource();
             }
 
-            // Create a single ephemeral socket for sending (avoid binding to ports that FlexLib owns)
-            var sock = new UdpClient();
+            // Create a single ephemeral socket for sending (avoid binding to ports that FlexLib owns),
+            // dual-mode where the system has IPv6 so ::1 and IPv4 destinations share it
+            var sock = Socket.OSSupportsIPv6
+                ? new UdpClient(AddressFamily.InterNetworkV6) { Client = { DualMode = true } }
+                : new UdpClient();
             // All frames are sent from this single unbound socket, so the local ports the display
             // clients own stay free.
             _localSockets[0] = sock; // port 0 = single ephemeral socket

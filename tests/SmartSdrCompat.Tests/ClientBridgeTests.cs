@@ -220,6 +220,27 @@ public class ClientBridgeTests
     [InlineData("waterfall")]
     [InlineData("fft")]
     [InlineData("meter")]
+    public async Task RxBridgeForwardsToIPv4AndIPv6Loopback(string kind)
+    {
+        using var v6 = new UdpClient(new IPEndPoint(IPAddress.IPv6Loopback, 0));
+        var port = ((IPEndPoint)v6.Client.LocalEndPoint!).Port;
+        using var v4 = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+        var bridge = CreateBridge(kind, port);
+        await using var _ = bridge.Bridge;
+        bridge.AddForwardAddress(IPAddress.Loopback);
+        bridge.AddForwardAddress(IPAddress.IPv6Loopback);
+
+        bridge.Start();
+        await InjectAsync(bridge, port);
+
+        await Task.WhenAll(v4.ReceiveAsync(), v6.ReceiveAsync()).WaitAsync(Timeout);
+    }
+
+    [Theory]
+    [InlineData("audio")]
+    [InlineData("waterfall")]
+    [InlineData("fft")]
+    [InlineData("meter")]
     public async Task RxBridgeStopsWhenBillingHookFails(string kind)
     {
         var bridge = CreateBridge(kind, 4993, new FailingBillingHook());
