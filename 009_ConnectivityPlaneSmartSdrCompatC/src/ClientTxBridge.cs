@@ -312,6 +312,10 @@ public sealed class ClientTxBridge : IAsyncDisposable
             {
                 break;
             }
+            catch (Exception)
+            {
+                // A failed receive or local send loses this datagram only; forwarding goes on.
+            }
         }
     }
 
