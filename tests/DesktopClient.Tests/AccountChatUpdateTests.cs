@@ -1,10 +1,12 @@
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
+using System.Windows.Input;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
+using DesktopClient.Api;
 using DesktopClient.Updates;
 using DesktopClient.Updates.Install;
 using DesktopClient.ViewModels;
@@ -68,6 +70,35 @@ public sealed class AccountChatUpdateTests
         await client.Main.StationBrowser.OpenAccountCommand.Execute();
         await ClientRun.Until(() => client.Main.CurrentView is UserProfileViewModel);
         await profile.LogoutCommand.Execute();
+        await ClientRun.Until(() => client.Main.CurrentView is LoginViewModel);
+    }
+
+    /// <summary>
+    /// A restarted control plane knows no earlier sign-in, so the renewal of a token that lives
+    /// less than the client's 30 s margin is refused and the client is signed out.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Account_page_shows_the_sign_in_lost_to_a_restarted_control_plane_and_still_logs_out()
+    {
+        var options = new ControlPlaneOptions { Urls = AnyLocalPort, AccessTokenSeconds = 20 };
+        var controlPlane = await ControlPlaneServer.StartAsync(options);
+        await using var client = ClientRun.Start(controlPlane.BaseUrl);
+        await client.SignInAsync(controlPlane, "operator@example.test", "operator");
+        var profile = client.Main.UserProfile;
+        await client.Main.StationBrowser.OpenAccountCommand.Execute();
+        await ClientRun.Until(() => client.Main.CurrentView is UserProfileViewModel && !profile.IsLoadingProfile);
+        await client.Main.Chat.CloseChatCommand.Execute();
+        await controlPlane.DisposeAsync();
+        await using var restarted = await ControlPlaneServer.StartAsync(options with { Urls = controlPlane.BaseUrl });
+
+        profile.SelectedTabIndex = 1;
+        await ClientRun.Until(() => profile.ErrorMessage == "Token refresh failed. Please login again.");
+        Assert.False(client.Service<ControlPlaneApiClient>().IsAuthenticated);
+        ((ICommand)profile.BackToStationsCommand).Execute(null);
+        await ClientRun.Until(() => profile.ErrorMessage == "Not authenticated. Call LoginAsync first.");
+        Assert.IsType<UserProfileViewModel>(client.Main.CurrentView);
+
+        ((ICommand)profile.LogoutCommand).Execute(null);
         await ClientRun.Until(() => client.Main.CurrentView is LoginViewModel);
     }
 

@@ -159,7 +159,9 @@ public class UserProfileViewModel : ViewModelBase
         SaveBillingCommand.ThrownExceptions.ObserveOn(RxApp.MainThreadScheduler).Subscribe(ex => ErrorMessage = ex.Message);
 
         BackToStationsCommand = ReactiveCommand.Create(() => _client.NavigateToStations());
+        BackToStationsCommand.ThrownExceptions.ObserveOn(RxApp.MainThreadScheduler).Subscribe(ex => ErrorMessage = ex.Message);
         LogoutCommand = ReactiveCommand.CreateFromTask(async () => await _client.LogoutAsync());
+        LogoutCommand.ThrownExceptions.ObserveOn(RxApp.MainThreadScheduler).Subscribe(ex => ErrorMessage = ex.Message);
 
         // License commands
         var canLoadLicense = this.WhenAnyValue(x => x.IsLoadingLicense)
@@ -177,17 +179,18 @@ public class UserProfileViewModel : ViewModelBase
         VerifyCallsignCommand = ReactiveCommand.CreateFromTask(ct => VerifyCallsignAsync(ct), canVerifyCallsign);
         VerifyCallsignCommand.ThrownExceptions.ObserveOn(RxApp.MainThreadScheduler).Subscribe(ex => ErrorMessage = ex.Message);
 
-        // Auto-load transactions when tab changes to transactions
+        // Auto-load transactions when tab changes to transactions. A failure reaches ErrorMessage
+        // through ThrownExceptions; the empty error handler keeps Rx from rethrowing it.
         this.WhenAnyValue(x => x.SelectedTabIndex)
             .Where(index => index == 1 && Transactions.Count == 0)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(_ => LoadTransactionsCommand.Execute().Subscribe());
+            .Subscribe(_ => LoadTransactionsCommand.Execute().Subscribe(_ => { }, _ => { }));
 
         // Auto-load license when tab changes to license
         this.WhenAnyValue(x => x.SelectedTabIndex)
             .Where(index => index == 2 && !LicenseStatus.HasLicense && LicenseStatus.VerificationStatus == null)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(_ => LoadLicenseCommand.Execute().Subscribe());
+            .Subscribe(_ => LoadLicenseCommand.Execute().Subscribe(_ => { }, _ => { }));
     }
 
     // ==================== DATA LOADING ====================
