@@ -276,7 +276,7 @@ public class SessionDashboardViewModel : ViewModelBase, IDisposable
         IsDisconnecting = true;
         try
         {
-            await _client.DisconnectAsync(cancellationToken).ConfigureAwait(false);
+            await _client.DisconnectAsync(cancellationToken);
         }
         finally
         {
