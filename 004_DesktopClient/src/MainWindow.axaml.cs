@@ -16,7 +16,7 @@ public partial class MainWindow : Window
             try
             {
                 var uri = new Uri("avares://DesktopClient/Assets/logo.png");
-                var stream = Avalonia.Platform.AssetLoader.Open(uri);
+                using var stream = Avalonia.Platform.AssetLoader.Open(uri);
                 Icon = new WindowIcon(stream);
             }
             catch { }
