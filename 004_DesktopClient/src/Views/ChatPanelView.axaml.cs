@@ -22,6 +22,9 @@ public partial class ChatPanelView : UserControl
 
     private void OnViewLoaded(object? sender, RoutedEventArgs e)
     {
+        // Loaded comes again each time the view is attached, and the handlers below stay wired.
+        Loaded -= OnViewLoaded;
+
         // Wire Enter key → send message
         if (ChatInput != null)
             ChatInput.KeyDown += OnChatInputKeyDown;
