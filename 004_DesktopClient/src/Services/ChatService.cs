@@ -120,21 +120,22 @@ public sealed class ChatService : IAsyncDisposable
 
     public async Task DisconnectAsync()
     {
-        if (_connection is null) return;
+        // Taken and cleared at once, so a second disconnect running meanwhile finds nothing to
+        // stop, and the next ConnectAsync builds a fresh connection.
+        var connection = Interlocked.Exchange(ref _connection, null);
+        if (connection is null) return;
 
         try
         {
             // Stopping also fires Closed, so subscribers may see false twice.
-            await _connection.StopAsync();
+            await connection.StopAsync();
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Error disconnecting chat");
         }
 
-        await _connection.DisposeAsync();
-        // Cleared so the next ConnectAsync builds a fresh connection.
-        _connection = null;
+        await connection.DisposeAsync();
         ConnectionStateChanged?.Invoke(false);
     }
 
