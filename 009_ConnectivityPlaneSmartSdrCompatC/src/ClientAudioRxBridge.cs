@@ -230,10 +230,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
                     ExtractVitaStreamId, OnPacerStats, 0, concealOnUnderrun: true);
             }
 
-            // Dual-mode where the system has IPv6, so ::1 and IPv4 destinations share the socket.
-            var udp = Socket.OSSupportsIPv6
-                ? new UdpClient(AddressFamily.InterNetworkV6) { Client = { DualMode = true } }
-                : new UdpClient();
+            var udp = RxSendSocket.Create();
             // Key 0 holds the unbound send socket. PacerLoopAsync falls back to it when no socket
             // matches a packet's destination port.
             _localSockets[0] = udp;

@@ -196,10 +196,7 @@ public sealed class ClientFFTBridge : IAsyncDisposable
                 _cts = new CancellationTokenSource();
             }
 
-            // Dual-mode where the system has IPv6, so ::1 and IPv4 destinations share the socket.
-            _sendSocket = Socket.OSSupportsIPv6
-                ? new UdpClient(AddressFamily.InterNetworkV6) { Client = { DualMode = true } }
-                : new UdpClient();
+            _sendSocket = RxSendSocket.Create();
             // The loop starts here, before the state becomes Running and before the start time and
             // FPS baseline are set. A frame that arrives at once can therefore be counted against
             // a zero baseline.

@@ -164,10 +164,7 @@ public sealed class ClientMeterBridge : IAsyncDisposable
                 _cts = new CancellationTokenSource();
             }
 
-            // Dual-mode where the system has IPv6, so ::1 and IPv4 destinations share the socket.
-            _sendSocket = Socket.OSSupportsIPv6
-                ? new UdpClient(AddressFamily.InterNetworkV6) { Client = { DualMode = true } }
-                : new UdpClient();
+            _sendSocket = RxSendSocket.Create();
             _receiveTasks.Add(ReceiveTunnelAsync(_cts.Token));
 
             _state = ClientMeterBridgeState.Running;

@@ -163,11 +163,8 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
                 _cts = new CancellationTokenSource();
             }
 
-            // Create a single ephemeral socket for sending (avoid binding to ports that FlexLib owns),
-            // dual-mode where the system has IPv6 so ::1 and IPv4 destinations share it
-            var sock = Socket.OSSupportsIPv6
-                ? new UdpClient(AddressFamily.InterNetworkV6) { Client = { DualMode = true } }
-                : new UdpClient();
+            // Create a single ephemeral socket for sending (avoid binding to ports that FlexLib owns)
+            var sock = RxSendSocket.Create();
             // All frames are sent from this single unbound socket, so the local ports the display
             // clients own stay free.
             _localSockets[0] = sock; // port 0 = single ephemeral socket
@@ -451,8 +448,14 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
         // The stop event is emitted before cancellation, so its stats snapshot is taken while
         // frames may still be arriving.
         // A failing billing hook must not keep the receive loop and socket alive.
-        try { await EmitBillingEventAsync(RxMediaEventType.Stopped); }
-        catch (Exception ex) { _logger?.LogWarning(ex, "Waterfall billing event {EventType} failed", RxMediaEventType.Stopped); }
+        try
+        {
+            await EmitBillingEventAsync(RxMediaEventType.Stopped);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "Waterfall billing event {EventType} failed", RxMediaEventType.Stopped);
+        }
 
         // Cancellation must come before the sockets are disposed. The receive loop is awaited
         // first so it never sends on a disposed socket.
