@@ -66,13 +66,13 @@ public sealed class InMemoryRendezvousService : IRendezvousService
         // can be replayed.
         if (age > _config.MaxRegistrationAge || age < TimeSpan.Zero)
         {
-            return Task.FromResult(GatewayRegistrationResult.Failed(1004));
+            return Task.FromResult(GatewayRegistrationResult.Failed(ReasonCodes.Registration.RegistrationExpired));
         }
 
         // Verify signature
         if (!GatewaySignatureVerifier.VerifyRegistrationSignature(request))
         {
-            return Task.FromResult(GatewayRegistrationResult.Failed(1001));
+            return Task.FromResult(GatewayRegistrationResult.Failed(ReasonCodes.Registration.InvalidSignature));
         }
 
         lock (_lock)
@@ -149,18 +149,18 @@ public sealed class InMemoryRendezvousService : IRendezvousService
             // Find gateway for station
             if (!_gatewaysByStation.TryGetValue(request.StationId, out var gateway))
             {
-                return Task.FromResult(ConnectTicketResult.Failed(2008));
+                return Task.FromResult(ConnectTicketResult.Failed(ReasonCodes.Ticket.GatewayNotRegistered));
             }
 
             // Stale gateways can still be issued tickets. Only Offline and Revoked are refused.
             if (gateway.Status is GatewayStatus.Offline or GatewayStatus.Revoked)
             {
-                return Task.FromResult(ConnectTicketResult.Failed(2002));
+                return Task.FromResult(ConnectTicketResult.Failed(ReasonCodes.Ticket.StationOffline));
             }
 
             if (!gateway.HasCapacity)
             {
-                return Task.FromResult(ConnectTicketResult.Failed(2003));
+                return Task.FromResult(ConnectTicketResult.Failed(ReasonCodes.Ticket.NoCapacity));
             }
 
             // Create ticket
