@@ -86,7 +86,7 @@ public sealed class InMemoryRendezvousService : IRendezvousService
                     existing.RefreshRegistration(_config.GatewayTokenLifetime);
                     return Task.FromResult(GatewayRegistrationResult.Succeeded(
                         gatewayId: existing.Id,
-                        refreshToken: existing.RefreshToken!,
+                        refreshToken: existing.RefreshToken,
                         expiresAt: existing.TokenExpiresAt,
                         stunServers: _config.StunServers));
                 }
@@ -112,7 +112,7 @@ public sealed class InMemoryRendezvousService : IRendezvousService
 
             return Task.FromResult(GatewayRegistrationResult.Succeeded(
                 gatewayId: registration.Id,
-                refreshToken: registration.RefreshToken!,
+                refreshToken: registration.RefreshToken,
                 expiresAt: registration.TokenExpiresAt,
                 stunServers: _config.StunServers));
         }
