@@ -17,7 +17,7 @@ public sealed record Session
 {
     public required SessionId Id { get; init; }
     public required UserId UserId { get; init; }
-    /// <summary>Phase 2: the station this session is anchored to.</summary>
+    /// <summary>The station this session is anchored to.</summary>
     public Guid StationId { get; init; }
     public required RadioSerial RadioSerial { get; init; }
 
@@ -45,7 +45,7 @@ public sealed record Session
     /// this field is the lookup key.</summary>
     public TxLeaseId? ActiveTxLeaseId { get; init; }
 
-    // ---- v2 metering fields (DC-Q6: rate snapshotted at session creation) ----
+    // ---- metering fields (rate snapshotted at session creation) ----
 
     /// <summary>Accumulated receive seconds for this session.</summary>
     public int RxSeconds { get; init; }
@@ -62,7 +62,7 @@ public sealed record Session
     /// <summary>ISO 4217 currency code for the snapshotted rates (default "USD").</summary>
     public string CurrencyAtStart { get; init; } = "USD";
 
-    // ---- v3 QRO fields ----
+    // ---- QRO fields ----
 
     public bool IsQroMode { get; init; }
 
@@ -124,8 +124,8 @@ public sealed record Session
     /// session should route audio through). Null for mono sessions
     /// (PowerSDR uses its default channel selection) and for sessions
     /// started before migration 0021. Distinct from <see cref="SlotNumber"/>,
-    /// which is the radio's position in the station config; in v2 these
-    /// land the same but follow-up phases may decouple them.
+    /// which is the radio's position in the station config; currently these
+    /// land the same.
     /// </summary>
     public int? DaxChannel { get; init; }
 }
