@@ -98,7 +98,6 @@ public sealed class FlexDiscoveryStats
 
 /// <summary>
 /// Port policy validator for FlexRadio discovery traffic.
-/// Designed to enforce Contract 6: FlexRadio Discovery Policy.
 /// This is intentionally narrow — only 4992 and 4993 are allowed.
 /// VITA-49 traffic on 4991 and all other ports remain explicitly blocked.
 /// </summary>

@@ -5,7 +5,7 @@ namespace ConnectivityPlane.Contracts;
 
 /// <summary>
 /// FlexRadio UDP 4991 runtime policy configuration.
-/// This establishes the real runtime policy for FlexRadio UDP 4991 after the concept spike,
+/// This establishes the runtime policy for FlexRadio UDP 4991,
 /// while keeping the implementation narrow, testable, and explicit.
 /// </summary>
 public sealed class FlexRuntimeConfig
@@ -85,7 +85,6 @@ public sealed class FlexRuntimeConfig
 
 /// <summary>
 /// Port policy validator for FlexRadio runtime traffic.
-/// Implements Contract 4: FlexRadio Runtime Contract for UDP 4991.
 /// </summary>
 public sealed class FlexRuntimePortPolicy
 {

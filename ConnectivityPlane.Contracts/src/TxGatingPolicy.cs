@@ -2,7 +2,6 @@ namespace ConnectivityPlane.Contracts;
 
 /// <summary>
 /// Configuration for FlexRadio TX streaming.
-/// Per PROTOCOL_FLEX.md §17.2.
 /// </summary>
 public sealed class FlexTxConfig
 {
@@ -12,7 +11,7 @@ public sealed class FlexTxConfig
 
     /// <summary>Enable dynamic port discovery via VITA-49 ClassId validation.
     /// When true, proxy discovers DAXTX port range instead of using fixed DaxTxPortStart.
-    /// Per PROTOCOL_FLEX.md §17.2, FlexRadio assigns ports dynamically.</summary>
+    /// FlexRadio assigns ports dynamically.</summary>
     public bool UseDynamicPorts { get; init; } = true;
 
     /// <summary>Start of port range to monitor for DAX TX (DAXTX).
@@ -38,7 +37,7 @@ public sealed class FlexTxConfig
     /// <summary>Require RX channels to be active before allowing TX.</summary>
     public bool RequireRxActive { get; init; } = true;
 
-    /// <summary>Default configuration from PROTOCOL_FLEX.md §17.2.
+    /// <summary>Default configuration.
     /// Uses FlexRadio dynamic port discovery (DAXTX port range).</summary>
     public static FlexTxConfig Default { get; } = new();
 
@@ -51,7 +50,6 @@ public sealed class FlexTxConfig
 
 /// <summary>
 /// TX gating policy enforcement.
-/// Per PROTOCOL_FLEX.md §17.3.
 /// </summary>
 public sealed class TxGatingPolicy
 {

@@ -3,14 +3,14 @@ using System;
 namespace ConnectivityPlane.Contracts;
 
 /// <summary>
-/// Reusable record for tracking UDP port binding per session (ADR-010).
+/// Reusable record for tracking UDP port binding per session.
 /// Critical fields for RPC negotiation: SessionId (required by coordinator),
 /// ClientRequestedPort (from gateway command), ServerAllocatedPort (server-assigned).
 /// </summary>
 public sealed record UdpPortAllocation
 {
     /// <summary>
-    /// Session identifier for RPC-based correlation (critical per ADR-010).
+    /// Session identifier for RPC-based correlation.
     /// </summary>
     public required Guid SessionId { get; init; }
 

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace ConnectivityPlane.Contracts;
 
 /// <summary>
-/// UDP control port command payload following ADR-010 gateway control port pattern.
+/// UDP control port command payload following the gateway control port pattern.
 /// Represents a client request to allocate/reserve a UDP port on the gateway.
 /// </summary>
 public sealed record UdpPortCommand
@@ -26,7 +26,7 @@ public sealed record UdpPortCommand
     public required int OriginalLength { get; init; }
 
     /// <summary>
-    /// Parses raw byte data for "client udpport {PORT}" pattern from ADR-010 §2.1.
+    /// Parses raw byte data for the "client udpport {PORT}" pattern.
     /// </summary>
     public static bool TryParse(ReadOnlySpan<byte> data, out UdpPortCommand? command)
     {

@@ -4,7 +4,6 @@ namespace ConnectivityPlane.Contracts;
 
 /// <summary>
 /// Immutable value object for port range constraints.
-/// Replaces hardcoded UdpControlPortMin/Max values.
 /// </summary>
 public readonly record struct UdpPortRange
 {
