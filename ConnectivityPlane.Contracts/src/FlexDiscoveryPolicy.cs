@@ -134,14 +134,14 @@ public sealed class FlexDiscoveryPortPolicy
         if (!_allowedPorts.Contains(destinationPort))
         {
             // The port is checked first, so packets to a disallowed port never use a rate token.
-            return 6400;
+            return ReasonCodes.FlexDiscovery.UnsupportedPort;
         }
 
         // Check size
         if (payloadSize > _maxPayloadSize)
         {
             // The limit is inclusive: 1472 bytes passes, 1473 is rejected.
-            return 6402;
+            return ReasonCodes.FlexDiscovery.PayloadTooLarge;
         }
 
         // Check rate
@@ -149,7 +149,7 @@ public sealed class FlexDiscoveryPortPolicy
         {
             // The rate check runs last, so a token is used only by a packet that would otherwise
             // return 0.
-            return 6401;
+            return ReasonCodes.FlexDiscovery.RateLimited;
         }
 
         return 0;

@@ -62,19 +62,19 @@ public sealed class FlexMeterPortPolicy
         // Size check
         if (envelope.Payload.Length > _config.MaxDatagramSize)
         {
-            return RxValidationResult.Invalid(6482, $"Payload {envelope.Payload.Length} exceeds max {_config.MaxDatagramSize}");
+            return RxValidationResult.Invalid(ReasonCodes.FlexMeter.PacketDropped, $"Payload {envelope.Payload.Length} exceeds max {_config.MaxDatagramSize}");
         }
 
         // Port allow-list
         if (_config.AllowedPorts is not null && !_config.AllowedPorts.Contains(envelope.DestinationPort))
         {
-            return RxValidationResult.Invalid(6480, $"Port {envelope.DestinationPort} not in allowed set");
+            return RxValidationResult.Invalid(ReasonCodes.FlexMeter.PortFiltered, $"Port {envelope.DestinationPort} not in allowed set");
         }
 
         // Rate limit, one bucket per destination port
         if (!_rateLimiters.GetOrAdd(envelope.DestinationPort, _ => new TokenBucketRateLimiter(_config.RateLimitPps)).TryAcquire())
         {
-            return RxValidationResult.Invalid(6481, "Rate limit exceeded");
+            return RxValidationResult.Invalid(ReasonCodes.FlexMeter.RateLimited, "Rate limit exceeded");
         }
 
         return RxValidationResult.Valid();

@@ -115,7 +115,7 @@ public sealed class FlexRuntimePortPolicy
         if (!_config.IsPortAllowed(envelope.DestinationPort))
         {
             return RuntimeValidationResult.Invalid(
-                6410,
+                ReasonCodes.FlexRuntime.UnsupportedPort,
                 $"Port {envelope.DestinationPort} not allowed");
         }
 
@@ -123,7 +123,7 @@ public sealed class FlexRuntimePortPolicy
         if (envelope.Payload.Length > _config.MaxDatagramSize)
         {
             return RuntimeValidationResult.Invalid(
-                6411,
+                ReasonCodes.FlexRuntime.PayloadTooLarge,
                 $"Payload {envelope.Payload.Length} exceeds max {_config.MaxDatagramSize}");
         }
 
@@ -137,7 +137,7 @@ public sealed class FlexRuntimePortPolicy
         if (!limiter.TryAcquire())
         {
             return RuntimeValidationResult.Invalid(
-                6412,
+                ReasonCodes.FlexRuntime.RateLimited,
                 $"Rate limit exceeded for {envelope.Direction}");
         }
 
@@ -151,7 +151,7 @@ public sealed class FlexRuntimePortPolicy
                 // This sets IsTxBlocked and code 6413, which RecordDropped counts under
                 // PacketsDroppedTxBlocked.
                 return RuntimeValidationResult.TxBlocked(
-                    6413,
+                    ReasonCodes.FlexRuntime.TxNotAuthorized,
                     "TX-related packet blocked by policy");
             }
         }
@@ -380,19 +380,19 @@ public sealed class FlexRuntimeStats
     {
         switch (reasonCode)
         {
-            case 6410:
+            case ReasonCodes.FlexRuntime.UnsupportedPort:
                 Interlocked.Increment(ref _packetsDroppedUnsupportedPort);
                 break;
-            case 6411:
+            case ReasonCodes.FlexRuntime.PayloadTooLarge:
                 Interlocked.Increment(ref _packetsDroppedPayloadTooLarge);
                 break;
-            case 6412:
+            case ReasonCodes.FlexRuntime.RateLimited:
                 Interlocked.Increment(ref _packetsDroppedRateLimited);
                 break;
-            case 6413:
+            case ReasonCodes.FlexRuntime.TxNotAuthorized:
                 Interlocked.Increment(ref _packetsDroppedTxBlocked);
                 break;
-            case 6414:
+            case ReasonCodes.FlexRuntime.SessionNotReady:
                 Interlocked.Increment(ref _packetsDroppedSessionNotReady);
                 break;
         }

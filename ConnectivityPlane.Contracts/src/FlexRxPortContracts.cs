@@ -212,7 +212,7 @@ public sealed class FlexAudioRxPortPolicy
         if (_config.AllowedPorts != null && !_config.AllowedPorts.Contains(envelope.DestinationPort))
         {
             // A null AllowedPorts, as in ClientPermissive, turns the port check off entirely.
-            return RxValidationResult.Invalid(6420, $"Port {envelope.DestinationPort} not allowed");
+            return RxValidationResult.Invalid(ReasonCodes.FlexAudioRx.UnsupportedPort, $"Port {envelope.DestinationPort} not allowed");
         }
 
         // Size check
@@ -224,7 +224,7 @@ public sealed class FlexAudioRxPortPolicy
         // The rate check runs last, so packets refused for port or size never consume a token.
         if (!_rateLimiter.TryAcquire())
         {
-            return RxValidationResult.Invalid(6421, "Rate limit exceeded");
+            return RxValidationResult.Invalid(ReasonCodes.FlexAudioRx.RateLimited, "Rate limit exceeded");
         }
 
         return RxValidationResult.Valid();
@@ -257,13 +257,13 @@ public sealed class FlexWaterfallPortPolicy
     {
         if (_config.AllowedPorts != null && !_config.AllowedPorts.Contains(envelope.DestinationPort))
         {
-            return RxValidationResult.Invalid(6430, $"Port {envelope.DestinationPort} not allowed");
+            return RxValidationResult.Invalid(ReasonCodes.FlexWaterfall.UnsupportedPort, $"Port {envelope.DestinationPort} not allowed");
         }
 
         // Size check
         if (envelope.Payload.Length > _config.MaxDatagramSize)
         {
-            return RxValidationResult.Invalid(6432, $"Payload {envelope.Payload.Length} exceeds max {_config.MaxDatagramSize}");
+            return RxValidationResult.Invalid(ReasonCodes.FlexWaterfall.FrameDropped, $"Payload {envelope.Payload.Length} exceeds max {_config.MaxDatagramSize}");
         }
 
         var now = Environment.TickCount64;
@@ -283,13 +283,13 @@ public sealed class FlexWaterfallPortPolicy
         var kbps = (bytesThisSecond * 8) / 1000;
         if (kbps > _config.MaxBandwidthKbps)
         {
-            return RxValidationResult.Invalid(6431, $"Bandwidth {kbps} Kbps exceeds max {_config.MaxBandwidthKbps} Kbps");
+            return RxValidationResult.Invalid(ReasonCodes.FlexWaterfall.BandwidthExceeded, $"Bandwidth {kbps} Kbps exceeds max {_config.MaxBandwidthKbps} Kbps");
         }
 
         // Frame rate check
         if (!_rateLimiter.TryAcquire())
         {
-            return RxValidationResult.Invalid(6432, "Frame rate limit exceeded");
+            return RxValidationResult.Invalid(ReasonCodes.FlexWaterfall.FrameDropped, "Frame rate limit exceeded");
         }
 
         return RxValidationResult.Valid();
@@ -352,13 +352,13 @@ public sealed class FlexFFTPortPolicy
     {
         if (_config.AllowedPorts != null && !_config.AllowedPorts.Contains(envelope.DestinationPort))
         {
-            return RxValidationResult.Invalid(6470, $"Port {envelope.DestinationPort} not allowed");
+            return RxValidationResult.Invalid(ReasonCodes.FlexFFT.UnsupportedPort, $"Port {envelope.DestinationPort} not allowed");
         }
 
         // Size check
         if (envelope.Payload.Length > _config.MaxDatagramSize)
         {
-            return RxValidationResult.Invalid(6472, $"Payload {envelope.Payload.Length} exceeds max {_config.MaxDatagramSize}");
+            return RxValidationResult.Invalid(ReasonCodes.FlexFFT.FrameDropped, $"Payload {envelope.Payload.Length} exceeds max {_config.MaxDatagramSize}");
         }
 
         // Bandwidth check
@@ -374,13 +374,13 @@ public sealed class FlexFFTPortPolicy
         var kbps = (bytesThisSecond * 8) / 1000;
         if (kbps > _config.MaxBandwidthKbps)
         {
-            return RxValidationResult.Invalid(6471, $"Bandwidth {kbps} Kbps exceeds max {_config.MaxBandwidthKbps} Kbps");
+            return RxValidationResult.Invalid(ReasonCodes.FlexFFT.BandwidthExceeded, $"Bandwidth {kbps} Kbps exceeds max {_config.MaxBandwidthKbps} Kbps");
         }
 
         // Frame rate check
         if (!_rateLimiter.TryAcquire())
         {
-            return RxValidationResult.Invalid(6472, "Frame rate limit exceeded");
+            return RxValidationResult.Invalid(ReasonCodes.FlexFFT.FrameDropped, "Frame rate limit exceeded");
         }
 
         return RxValidationResult.Valid();

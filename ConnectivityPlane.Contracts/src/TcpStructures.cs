@@ -119,13 +119,13 @@ public sealed class TcpGatingPolicy
         {
             // The global switch is checked first, so a disabled service reports 6465 even when the
             // session has no policy at all.
-            return TcpValidationResult.Invalid(6465, "TCP passthrough is disabled");
+            return TcpValidationResult.Invalid(ReasonCodes.FlexTcp.Disabled, "TCP passthrough is disabled");
         }
 
         // Check policy exists
         if (policy is null)
         {
-            return TcpValidationResult.Invalid(6460, "No TCP policy for session");
+            return TcpValidationResult.Invalid(ReasonCodes.FlexTcp.NotAllowed, "No TCP policy for session");
         }
 
         // Check policy is valid
@@ -133,7 +133,7 @@ public sealed class TcpGatingPolicy
         {
             // Policy validity is checked before any per-request limit, so an invalid policy always
             // wins over port or quota reasons.
-            return TcpValidationResult.Invalid(6466, "TCP policy not valid");
+            return TcpValidationResult.Invalid(ReasonCodes.FlexTcp.PolicyRejected, "TCP policy not valid");
         }
 
         // Check port allowed
@@ -142,7 +142,7 @@ public sealed class TcpGatingPolicy
         // An empty policy list therefore rejects every port.
         if (!allowedPorts.Contains(port))
         {
-            return TcpValidationResult.Invalid(6461, $"Port {port} not in allowed list");
+            return TcpValidationResult.Invalid(ReasonCodes.FlexTcp.PortNotAllowed, $"Port {port} not in allowed list");
         }
 
         // Check lease
@@ -150,7 +150,7 @@ public sealed class TcpGatingPolicy
         {
             // Lease is checked only when the config demands it; with RequireLeaseActive false, an
             // inactive lease passes.
-            return TcpValidationResult.Invalid(6313, "Lease not active");
+            return TcpValidationResult.Invalid(ReasonCodes.Control.LeaseExpired, "Lease not active");
         }
 
         // Check concurrent limit
@@ -160,7 +160,7 @@ public sealed class TcpGatingPolicy
         // everything.
         if (_stats.ActiveConnections >= maxConnections)
         {
-            return TcpValidationResult.Invalid(6462, $"Maximum connections ({maxConnections}) exceeded");
+            return TcpValidationResult.Invalid(ReasonCodes.FlexTcp.ConnectionLimitExceeded, $"Maximum connections ({maxConnections}) exceeded");
         }
 
         // Check byte limit
@@ -170,7 +170,7 @@ public sealed class TcpGatingPolicy
         // connections and does not stop traffic on open ones.
         if (_stats.TotalBytesSent + _stats.TotalBytesReceived >= maxBytes)
         {
-            return TcpValidationResult.Invalid(6463, "Session byte limit exceeded");
+            return TcpValidationResult.Invalid(ReasonCodes.FlexTcp.ByteLimitExceeded, "Session byte limit exceeded");
         }
 
         return TcpValidationResult.Valid();
