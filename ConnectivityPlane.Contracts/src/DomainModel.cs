@@ -139,8 +139,8 @@ public sealed record ConnectTicketResult
         CandidateExchange candidates) => new()
     {
         Success = true,
-        ReasonCode = 2000,
-        Message = ReasonCodes.GetUserMessage(2000),
+        ReasonCode = ReasonCodes.Ticket.Issued,
+        Message = ReasonCodes.GetUserMessage(ReasonCodes.Ticket.Issued),
         Ticket = ticket,
         GatewayCandidates = candidates
     };

@@ -81,17 +81,17 @@ public sealed class SessionPartialFailureState
         // degraded, yields 6454 even when RX, waterfall or RadioLAN are also unhealthy. Reordering
         // these checks changes which code a multi-fault session reports.
         if (TxAudioState == CapabilityState.Failed || TxAudioState == CapabilityState.Degraded)
-            return 6454;
+            return ReasonCodes.SessionHardening.PartialFailureTxDegraded;
 
         // Only the Degraded state of RX audio or waterfall maps to 6456. A Failed RX or waterfall
         // state falls through to the later checks, and when RadioLAN is fine it reports 0.
         if (RxAudioState == CapabilityState.Degraded || WaterfallState == CapabilityState.Degraded)
-            return 6456;
+            return ReasonCodes.SessionHardening.PartialFailureMediaDegraded;
 
         // This is reached only when TX is operational and neither RX nor waterfall is degraded.
         // Only a Failed RadioLAN maps to 6457; a degraded RadioLAN falls through to 0.
         if (RadioLanState == CapabilityState.Failed)
-            return 6457;
+            return ReasonCodes.SessionHardening.PartialFailureRadioUnreachable;
 
         // Zero means no mapped code, not that every subsystem is operational. Control state is
         // never consulted here, so HasPartialFailure or IsCompletelyFailed can be true while this

@@ -78,7 +78,7 @@ public sealed class SessionReattachResult
         new()
         {
             Succeeded = true,
-            ReasonCode = 6451,
+            ReasonCode = ReasonCodes.SessionHardening.ReattachSucceeded,
             UserMessage = "Session resumed successfully",
             ResumeSequence = resumeSequence,
             ChannelsToReopen = channelsToReopen,
