@@ -247,7 +247,7 @@ public static class TxDatagramDetector
         }
 
         // Case-insensitive check of the same commands
-        if (IsVitaCommandWithTx(payload))
+        if (ContainsTxCommandIgnoreCase(payload))
             return true;
 
         return false;
@@ -295,7 +295,7 @@ public static class TxDatagramDetector
     /// <summary>
     /// Check if the payload, read as lower-cased ASCII text, contains a TX command.
     /// </summary>
-    private static bool IsVitaCommandWithTx(ReadOnlySpan<byte> payload)
+    private static bool ContainsTxCommandIgnoreCase(ReadOnlySpan<byte> payload)
     {
         if (payload.Length < 3)
             return false;
