@@ -145,8 +145,7 @@ public sealed class FlexRuntimePortPolicy
         if (!_config.TxEnabled)
         {
             // The TX scan runs only while TX is disabled and applies to both directions.
-            var isTxRelated = TxDatagramDetector.IsTxRelated(envelope.Payload);
-            if (isTxRelated)
+            if (TxDatagramDetector.IsTxRelated(envelope.Payload))
             {
                 // This sets IsTxBlocked and code 6413, which RecordDropped counts under
                 // PacketsDroppedTxBlocked.

@@ -457,8 +457,7 @@ public sealed class RxStreamStats
             if (lastTimeStamp > 0)
             {
                 var interval = timestampMs - lastTimeStamp;
-                var expected = _expectedInterPacketMs;
-                var deviation = Math.Abs(interval - expected);
+                var deviation = Math.Abs(interval - _expectedInterPacketMs);
 
                 // Exponential moving average
                 var currentJitter = Volatile.Read(ref _jitterEmaMs);
