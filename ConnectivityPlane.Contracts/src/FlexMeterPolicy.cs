@@ -14,7 +14,7 @@ public sealed class FlexMeterConfig
     public const int DefaultMeterPort = 4993;
 
     /// <summary>Allowed destination ports. Null = any port is accepted.</summary>
-    public HashSet<int> AllowedPorts { get; init; } = [4993, 4996];
+    public HashSet<int> AllowedPorts { get; init; } = [DefaultMeterPort, 4996];
 
     /// <summary>Maximum datagram size (IP MTU minus headers).</summary>
     public int MaxDatagramSize { get; init; } = 1472;
@@ -28,7 +28,7 @@ public sealed class FlexMeterConfig
     /// <summary>Default configuration for FlexMeter.</summary>
     public static FlexMeterConfig Default { get; } = new()
     {
-        AllowedPorts = [4993, 4996],
+        AllowedPorts = [DefaultMeterPort, 4996],
         MaxDatagramSize = 1472,
         RateLimitPps = 100
     };
