@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 namespace StationAgent.Core.Gateway;
 
 /// <summary>
-/// Hosts the gateway bridges of one authorized tunnel session (P1 C6 / S4).
+/// Hosts the gateway bridges of one authorized tunnel session.
 /// </summary>
 /// <remarks>
 /// Each of these bridges is also driven by the point-to-point TCP gateway
@@ -93,7 +93,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         // default is refused.
         if (_ticket?.Permissions.TxAllowed != true)
         {
-            // Grant-time gate (P1.5 C1): the interceptor is what turns a
+            // Grant-time gate: the interceptor is what turns a
             // missing TX allowance into a refused `xmit`.
             _interceptor.BlockTxForSession(sessionId);
         }
@@ -101,7 +101,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         // to its default band set for the TX bridge.
         if (_ticket?.Permissions.AllowedBands is { Length: > 0 } allowedBands)
         {
-            // Connect-time band ceiling (P1.5 C4): the operator's consent
+            // Connect-time band ceiling: the operator's consent
             // reaching the wire.
             _interceptor.SetAllowedBands(sessionId, allowedBands);
         }
@@ -230,7 +230,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         var adapter = new GatewayTcpChannelAdapter(
             channel, SessionId, _loggerFactory.CreateLogger<GatewayTcpChannelAdapter>());
 
-        // The command plane stays at the passthrough policy (P1.5 C2) rather
+        // The command plane stays at the passthrough policy rather
         // than open. The ticket's TX allowance is enforced where TX actually
         // happens — GatewayTxBridge and the interceptor — not here.
         var bridge = new GatewayTcpBridge(
@@ -256,7 +256,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
 
     private async Task HandleTxAsync(ITunnelChannel channel)
     {
-        // TX is consent (charter §10): an RX-only ticket means no TX channel is
+        // TX is consent: an RX-only ticket means no TX channel is
         // ever accepted.
         if (_ticket?.Permissions.TxAllowed != true)
         {
@@ -397,7 +397,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
             RxAllowed = true
         };
 
-        // Named RX (charter §10.2): a session that asked for a single DAX
+        // Named RX: a session that asked for a single DAX
         // channel has the bridge drop the audio streams nobody asked for.
         if (_ticket?.DaxChannel is not null)
         {
@@ -533,7 +533,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
     }
 
     /// <summary>
-    /// Force-stops TX ahead of a ticket revocation (C6 revocation rung).
+    /// Force-stops TX ahead of a ticket revocation.
     /// </summary>
     /// <remarks>
     /// The interceptor block is what refuses the next <c>xmit</c>, and the
