@@ -51,7 +51,7 @@ public sealed record AgentEngineOptions
     public string? UpnpSearchEndpoint { get; init; }
 
     /// <summary>UDP port the radio is told to stream VITA-49 to; the radio's own 4991 by default.</summary>
-    public int VitaPort { get; init; } = 4991;
+    public int VitaPort { get; init; } = FlexRuntimeConfig.DefaultVitaPort;
 
     /// <summary>Nothing to proxy towards without a serial *and* an address.</summary>
     public bool GatewayEnabled =>

@@ -1,5 +1,6 @@
 namespace StationAgent.Core.Gateway;
 
+using ConnectivityPlane.Contracts;
 using ConnectivityPlane.Tunnel.Crypto;
 
 /// <summary>Configuration for the local LAN gateway host.</summary>
@@ -21,5 +22,5 @@ public sealed record AgentGatewayOptions
     public string RadioModel { get; init; } = "FLEX";
 
     /// <summary>UDP port the radio is told to stream VITA-49 to, on all interfaces.</summary>
-    public int VitaPort { get; init; } = 4991;
+    public int VitaPort { get; init; } = FlexRuntimeConfig.DefaultVitaPort;
 }

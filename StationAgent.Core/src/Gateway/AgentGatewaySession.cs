@@ -269,7 +269,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
         var config = new FlexTxConfig
         {
             UseDynamicPorts = false,
-            AllowedPorts = new HashSet<int> { 4991 }
+            AllowedPorts = new HashSet<int> { FlexRuntimeConfig.DefaultVitaPort }
         };
         var bridge = new GatewayTxBridge(
             SessionId,
@@ -489,7 +489,7 @@ internal sealed class AgentGatewaySession : IAsyncDisposable
     {
         var address = ResolveRadioAddress();
         // The radio's own VITA port, the only port FlexTxConfig allows.
-        return address is not null ? new IPEndPoint(address, 4991) : null;
+        return address is not null ? new IPEndPoint(address, FlexRuntimeConfig.DefaultVitaPort) : null;
     }
 
     private DiscoveredRadioInfo? FindRadio()

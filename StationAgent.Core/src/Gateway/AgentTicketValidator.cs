@@ -43,12 +43,12 @@ public sealed class AgentTicketValidator
         {
             _logger.LogWarning(ex, "Rejected tunnel: ticket did not deserialize");
             // Malformed input and a bad signature share 6002; only expiry gets its own code 6001.
-            return TicketValidationResult.Invalid(6002);
+            return TicketValidationResult.Invalid(ReasonCodes.Handshake.TicketInvalidSignature);
         }
 
         if (ticket is null)
         {
-            return TicketValidationResult.Invalid(6002);
+            return TicketValidationResult.Invalid(ReasonCodes.Handshake.TicketInvalidSignature);
         }
         // Expiry is checked before the signature, so an expired ticket is reported as expired even
         // if its signature is also invalid.
@@ -56,12 +56,12 @@ public sealed class AgentTicketValidator
         {
             _logger.LogWarning(
                 "Rejected tunnel: ticket {TicketId} expired at {ExpiresAt}", ticket.TicketId, ticket.ExpiresAt);
-            return TicketValidationResult.Invalid(6001);
+            return TicketValidationResult.Invalid(ReasonCodes.Handshake.TicketExpired);
         }
         if (!CryptoService.VerifyTicket(ticket, _cloudPublicKeyBase64))
         {
             _logger.LogWarning("Rejected tunnel: ticket {TicketId} signature invalid", ticket.TicketId);
-            return TicketValidationResult.Invalid(6002);
+            return TicketValidationResult.Invalid(ReasonCodes.Handshake.TicketInvalidSignature);
         }
 
         // Keyed by the lease when it has one, so the session that later claims

@@ -26,7 +26,7 @@ public sealed class LanRadioProvider : IDiscoveredRadioProvider
             IpAddress = radioIpAddress,
             AdvertisedIpAddress = "127.0.0.1",
             // The well-known discovery port.
-            Port = 4992,
+            Port = LanRadioDiscovery.DiscoveryPort,
             Status = "Available",
             MaxClients = 2,
             IsWanRadio = false,
