@@ -215,15 +215,15 @@ public sealed class AgentPortMapper : IAsyncDisposable
         // mapped.
         if (address.AddressFamily != AddressFamily.InterNetwork)
             return false; // only IPv4 addresses are checked
-        var b = address.GetAddressBytes();
-        return b[0] switch
+        var octets = address.GetAddressBytes();
+        return octets[0] switch
         {
             10 => true,
             127 => true,
-            172 => b[1] is >= 16 and <= 31,
-            192 => b[1] == 168,
-            169 => b[1] == 254,
-            100 => b[1] is >= 64 and <= 127,
+            172 => octets[1] is >= 16 and <= 31,
+            192 => octets[1] == 168,
+            169 => octets[1] == 254,
+            100 => octets[1] is >= 64 and <= 127,
             _ => false,
         };
     }

@@ -285,11 +285,11 @@ public sealed class StationAgentEngine : IAsyncDisposable
                 // PreviousRetryCount starts at 0 and grows by one per failure; a null delay from
                 // the policy means 30 seconds instead of giving up, so cold start retries until
                 // cancelled.
-                var d = retry.NextRetryDelay(new RetryContext { PreviousRetryCount = attempt }) ?? TimeSpan.FromSeconds(30);
+                var delay = retry.NextRetryDelay(new RetryContext { PreviousRetryCount = attempt }) ?? TimeSpan.FromSeconds(30);
                 attempt++;
                 _logger.LogWarning("Connect attempt {Attempt} failed ({Error}); retrying in {Delay}s",
-                    attempt, ex.Message, d.TotalSeconds);
-                try { await Task.Delay(d, ct); }
+                    attempt, ex.Message, delay.TotalSeconds);
+                try { await Task.Delay(delay, ct); }
                 catch (OperationCanceledException) { break; }
             }
         }
