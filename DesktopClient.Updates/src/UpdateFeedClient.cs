@@ -8,7 +8,7 @@ namespace DesktopClient.Updates;
 /// <remarks>
 /// The feed is unauthenticated on purpose: any build of the client must be able to find an upgrade, and a
 /// shared secret here would have to ship in the client - and every copy of it is one more secret to rotate.
-/// Trust rests entirely on the ed25519 signature over the manifest instead.
+/// Trust rests entirely on the signature over the manifest instead.
 ///
 /// Everything below the network edges - reading and signature checking a manifest, deciding whether it is
 /// newer than the running build, building the download URL - is pure, so the tests drive it from signed

@@ -2,7 +2,7 @@ namespace DesktopClient.Updates.Install;
 
 /// <summary>What the update should do to put the new build in place.</summary>
 /// <remarks>
-/// Pure decision data the platform-thin <c>IUpdateInstaller</c> executes. <c>HandOver</c> is the
+/// Pure decision data the platform-thin <see cref="UpdateInstaller"/> executes. <c>HandOver</c> is the
 /// one outcome every platform needs: when the running program's location is not one this process
 /// can safely rewrite, the update is left to the user and the reason is shown.
 /// </remarks>

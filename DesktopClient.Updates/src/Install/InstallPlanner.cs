@@ -2,7 +2,7 @@ namespace DesktopClient.Updates.Install;
 
 /// <summary>
 /// What this process's location in the filesystem says about the installed build — everything an
-/// <c>IUpdateInstaller</c> gathers before choosing how to put a new build in place.
+/// <see cref="UpdateInstaller"/> gathers before choosing how to put a new build in place.
 /// </summary>
 /// <param name="Platform">The target this binary was built for.</param>
 /// <param name="ProcessPath">The executing file, or null when the platform cannot say.</param>

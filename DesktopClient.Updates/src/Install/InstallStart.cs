@@ -7,14 +7,8 @@ namespace DesktopClient.Updates.Install;
 /// <summary>
 /// How far the installation got, the one thing the UI may say ("installs when you quit" vs "will
 /// install next start" vs "go finish it here"), so an outcome is never guessed at by its caller.
-/// The HandedOver/QuitNow split is what the doc's "two update-applying guards" decision is built on:
-/// a run that termination cannot be blocked on (a handed-over Windows installer) must finish while
-/// the tray process is still idle, so QuitNow runs from that process, right away (the idle check's
-/// answer is irrelevant - the user asked to quit - so even the scheduler's declarative plan hook
-/// applies rather than being vetoed bypassed, still one check), by ending it gracefully. A run that
-/// does block termination - Velopack's macOS and Linux scripts, which wait for the application
-/// instance to exit - must wait until termination is confirmed (the client's InstallAllowed), so it
-/// is QuitNow'd there.
+/// QuitNow means the installer or script is already underway and waits for this process to exit;
+/// HandedOver leaves the install to the user while the client stays open.
 /// </summary>
 public abstract record InstallStart
 {

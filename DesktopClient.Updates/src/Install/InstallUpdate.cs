@@ -48,14 +48,14 @@ public sealed class SystemProcessLauncher : IProcessLauncher
 
 /// <summary>
 /// Starts the downloaded installer and delivers what the plan decides on: for the scripted runs
-/// (Velopack's macOS and Linux bundling support scripts, and the Linux AppImage replace) that is
+/// (the embedded macOS bundle swap and Linux AppImage replace scripts) that is
 /// starting the detached script, for a Windows installer the hand-over that was settled - the
 /// verified installer started once (silent, unelevated, a visible window) - and for an install on the
-/// way out, told that it gets a defined, never indefinite, wait (WaitWithoutTimeout is how .NET means
-/// forever, and a declined elevation prompt must not hang the client open).
+/// way out, told that it gets a defined, never indefinite, wait (a declined elevation prompt must
+/// not hang the client open).
 ///
 /// The extra command-line argument every scripted run gets is the client's own process ID, which
-/// Velopack's scripts then wait for to exit - the file already verified, nothing else about what is
+/// the scripts then wait for to exit - the file already verified, nothing else about what is
 /// installed is claimed - so a script that ignores its arguments (someone's own) only loses the
 /// waiting, nothing else.
 /// </summary>
@@ -63,8 +63,7 @@ public sealed class UpdateInstaller
 {
     /// <summary>
     /// The exit test a Windows installer run gets for its elevation delay: long enough for a user to
-    /// sit at the UAC prompt (an earlier model had no bound here at all, which simply overstayed a
-    /// declined prompt), short of treating a slow machine's start as a failure.
+    /// sit at the UAC prompt, short of treating a slow machine's start as a failure.
     /// </summary>
     public static readonly TimeSpan ElevationTimeout = TimeSpan.FromMinutes(10);
 
@@ -88,8 +87,7 @@ public sealed class UpdateInstaller
         => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"SyveVo-Update-{processId}");
 
     /// <param name="elevationTimeout">
-    /// The Windows-installer run's exit test, replaceable so a test need not wait ten minutes. The
-    /// signal is the preinstall shim, not a Burn version: Velopack's wizard rows carry none.
+    /// The Windows-installer run's exit test, replaceable so a test need not wait ten minutes.
     /// </param>
     public UpdateInstaller(
         IProcessLauncher launcher,
