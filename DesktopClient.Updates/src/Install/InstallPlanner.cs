@@ -28,14 +28,13 @@ public static class InstallPlanner
     {
         // A null or unrecognized platform hands over, so no target without its own planner ever
         // reaches an in-place plan.
-        InstallPlan plan = context.Platform switch
+        return context.Platform switch
         {
             "windows-x64" => PlanWindows(context),
             "macos-arm64" => PlanMac(context),
             "linux-x64" => PlanLinux(context),
             _ => new InstallPlan.HandOver($"no installer for platform '{context.Platform}'"),
         };
-        return plan;
     }
 
     private static InstallPlan PlanWindows(InstallContext context)
