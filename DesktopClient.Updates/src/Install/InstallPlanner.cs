@@ -30,9 +30,9 @@ public static class InstallPlanner
         // reaches an in-place plan.
         return context.Platform switch
         {
-            "windows-x64" => PlanWindows(context),
-            "macos-arm64" => PlanMac(context),
-            "linux-x64" => PlanLinux(context),
+            UpdatePlatform.WindowsX64 => PlanWindows(context),
+            UpdatePlatform.MacOsArm64 => PlanMac(context),
+            UpdatePlatform.LinuxX64 => PlanLinux(context),
             _ => new InstallPlan.HandOver($"no installer for platform '{context.Platform}'"),
         };
     }
