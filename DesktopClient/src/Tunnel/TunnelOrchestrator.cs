@@ -1,3 +1,4 @@
+using ConnectivityPlane.Contracts;
 using ConnectivityPlane.Tunnel;
 using ConnectivityPlane.Tunnel.Crypto;
 using System.Collections.Immutable;
@@ -102,7 +103,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
             {
                 _logger?.LogError("Invalid gateway endpoint: {Endpoint}", gatewayEndpoint);
                 SetState(TunnelOrchestratorState.Failed);
-                return TunnelConnectionResult.Failed(6101);
+                return TunnelConnectionResult.Failed(ReasonCodes.Transport.AllCandidatesFailed);
             }
 
             // Create transport
@@ -309,7 +310,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
             {
                 await CleanupAsync();
                 SetState(TunnelOrchestratorState.Failed);
-                return lastResult ?? TunnelConnectionResult.Failed(6101);
+                return lastResult ?? TunnelConnectionResult.Failed(ReasonCodes.Transport.AllCandidatesFailed);
             }
 
             // Non-null here, because _session is only ever set from lastResult.
@@ -556,7 +557,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
                 {
                     // A new buffer is rented on every pass, because an accepted buffer leaves with
                     // its packet and is not returned here.
-                    buffer = PooledBuffer.Rent(16384); // Max packet size
+                    buffer = PooledBuffer.Rent(PooledBuffer.ReceiveBufferSize); // Max packet size
                     var transportResult = await _transport.ReceiveAsync(buffer.Value.Memory, cancellationToken).ConfigureAwait(false);
                     totalReceived++;
 
@@ -587,7 +588,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
                     var receivedPacket = new ConnectivityPlane.Tunnel.Framing.TunnelReceivedPacket(
                         header,
                         buffer.Value,
-                        transportResult.BytesReceived - 24);
+                        transportResult.BytesReceived - TunnelPacketHeader.HeaderSize);
 
                     // Process - session will handle dispatch via event
                     if (await _session.ProcessIncomingPacketAsync(receivedPacket).ConfigureAwait(false))
