@@ -577,7 +577,7 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
                     TunnelPacketHeader header = default;
                     // A datagram without a readable tunnel header is dropped; its buffer is
                     // released by the finally block.
-                    if (!TunnelPacketHeader.TryReadFrom((System.ReadOnlySpan<byte>)span, out header))
+                    if (!TunnelPacketHeader.TryReadFrom(span, out header))
                     {
                         _logger?.LogWarning("Received malformed packet #{Count}, {Bytes} bytes", totalReceived, transportResult.BytesReceived);
                         // Not a valid tunnel packet - drop
