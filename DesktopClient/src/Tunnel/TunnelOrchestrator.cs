@@ -214,13 +214,13 @@ public sealed class TunnelOrchestrator : IAsyncDisposable
             {
                 // Only candidates that carry their own gateway key are offered for hole-punching.
                 // punchedTransport stays null when nat is null or none carry a key.
-                var hasSimultaneousOpen = candidates.Where(c => !string.IsNullOrEmpty(c.GatewayPublicKeyBase64)).ToList();
-                if (hasSimultaneousOpen.Count > 0)
+                var keyedCandidates = candidates.Where(c => !string.IsNullOrEmpty(c.GatewayPublicKeyBase64)).ToList();
+                if (keyedCandidates.Count > 0)
                 {
                     var coordinator = new NatTraversalCoordinator(
                         _loggerFactory?.CreateLogger<NatTraversalCoordinator>());
                     punchedTransport = await coordinator.PrepareAsync(
-                        hasSimultaneousOpen,
+                        keyedCandidates,
                         nat,
                         cancellationToken).ConfigureAwait(false);
                 }
