@@ -163,8 +163,8 @@ public sealed class UpnpManager : IAsyncDisposable
 
         // The interval is the lease minus the margin: a 60-minute lifetime with a 5-minute margin
         // renews every 55 minutes. It is positive only when the lifetime exceeds the margin.
-        var margin = TimeSpan.FromMinutes(_options.MappingLifetimeMinutes - _options.RenewalMarginMinutes);
-        _renewalTask = RenewalLoopAsync(margin, _cts.Token);
+        var interval = TimeSpan.FromMinutes(_options.MappingLifetimeMinutes - _options.RenewalMarginMinutes);
+        _renewalTask = RenewalLoopAsync(interval, _cts.Token);
     }
 
     private async Task RenewalLoopAsync(TimeSpan interval, CancellationToken ct)
