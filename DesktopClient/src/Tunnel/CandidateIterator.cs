@@ -23,7 +23,7 @@ public sealed class CandidateIterator
     }
 
     /// <summary>
-    /// Optional UdpTransport already bound during AUTH_CHALLENGE processing (UDP hole punch phase).
+    /// Optional UdpTransport already bound and hole-punched by NatTraversalCoordinator.
     /// When set, TryUdpCandidateAsync reuses the punched transport instead of opening a new socket.
     /// </summary>
     public ConnectivityPlane.Tunnel.Transport.UdpTransport? PunchedTransport { get; set; }
@@ -239,7 +239,7 @@ public sealed class CandidateIterator
 
             var endpoint = new IPEndPoint(ipAddress, candidate.Port);
 
-            // Reuse the transport that hole-punched the NAT during AUTH_CHALLENGE when available.
+            // Reuse the transport that hole-punched the NAT before the handshake when available.
             var udpTransport = PunchedTransport;
             // The punched transport is returned as-is, so every UDP success hands back this same
             // instance. Without it, a fresh IPv4 socket is bound on any local address.
