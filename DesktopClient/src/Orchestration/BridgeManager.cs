@@ -489,7 +489,7 @@ public sealed class BridgeManager : IAsyncDisposable
     /// Start SmartSdrCompat TX bridge on client side.
     /// Uploads client TX audio to gateway and ensures it's only sent to the radio owner.
     /// 
-    /// Architecture (v0.26):
+    /// Architecture:
     /// - Listens on UDP 4991 for TX audio from SmartSDR clients
     /// - ControlTxEnabled = false by default (disabled until authorization is granted)
     /// - Only owner holding valid TxAuthorization can enable transmit via ControlTxEnabled

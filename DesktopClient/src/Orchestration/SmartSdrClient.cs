@@ -220,7 +220,7 @@ public sealed class SmartSdrClient : IAsyncDisposable
         SessionStartResult? sessionResult = null;
         try
         {
-            // Step 1: Start session and get tunnel info
+            // Start session and get tunnel info
             sessionResult = await _apiClient.StartSessionAsync(stationId, requestTx, sessionMode, cancellationToken).ConfigureAwait(false);
 
             // Nothing local has been opened yet, so returning to Authenticated needs no cleanup.
@@ -231,7 +231,7 @@ public sealed class SmartSdrClient : IAsyncDisposable
                 return false;
             }
 
-            // Steps 2-10: Connect tunnel, open channels, start bridges
+            // Connect tunnel, open channels, start bridges
             await ConnectTunnelAndOpenChannelsAsync(sessionResult, sessionResult.IceCandidates, cancellationToken).ConfigureAwait(false);
 
             // A successful result is taken to carry SessionId and Permissions. HasSatellite is
@@ -284,7 +284,7 @@ public sealed class SmartSdrClient : IAsyncDisposable
     /// </summary>
     private async Task ConnectTunnelAndOpenChannelsAsync(SessionStartResult sessionResult, ImmutableArray<IceCandidateDto>? candidates, CancellationToken cancellationToken)
     {
-        // Step 2: Connect the tunnel
+        // Connect the tunnel
         // Use ICE candidates if available, otherwise connect to the gateway endpoint
         ConnectivityPlane.Tunnel.TunnelConnectionResult tunnelResult;
         // A null or empty candidate list falls back to the single gateway endpoint.
@@ -316,7 +316,7 @@ public sealed class SmartSdrClient : IAsyncDisposable
             throw new InvalidOperationException("Tunnel connection failed");
         }
 
-        // Step 3: Open discovery channel and get local network IP
+        // Open discovery channel and get local network IP
         RaiseStatus("Starting discovery bridge...");
         // The address settings below must be on the bridge manager before StartDiscovery and the
         // later bridges start.
@@ -341,43 +341,43 @@ public sealed class SmartSdrClient : IAsyncDisposable
 
         _bridgeManager.StartDiscovery(sessionResult.SessionId!.Value, discoveryChannel);
 
-        // Step 4: Open runtime channel
+        // Open runtime channel
         RaiseStatus("Starting runtime bridge...");
         var runtimeChannel = await _tunnelOrchestrator.OpenRuntimeChannelAsync(cancellationToken)
             .ConfigureAwait(false);
         _bridgeManager.StartRuntime(sessionResult.SessionId!.Value, runtimeChannel);
 
-        // Step 5: Open audio RX channel
+        // Open audio RX channel
         RaiseStatus("Starting audio RX bridge...");
         var audioChannel = await _tunnelOrchestrator.OpenAudioRxChannelAsync(cancellationToken)
             .ConfigureAwait(false);
         _bridgeManager.StartAudioRx(sessionResult.SessionId!.Value, sessionResult.SessionId!.Value, audioChannel);
 
-        // Step 6: Open waterfall channel
+        // Open waterfall channel
         RaiseStatus("Starting waterfall bridge...");
         var waterfallChannel = await _tunnelOrchestrator.OpenWaterfallChannelAsync(cancellationToken)
             .ConfigureAwait(false);
         _bridgeManager.StartWaterfall(sessionResult.SessionId!.Value, sessionResult.SessionId!.Value, waterfallChannel);
 
-        // Step 7: Open FFT channel
+        // Open FFT channel
         RaiseStatus("Starting FFT bridge...");
         var fftChannel = await _tunnelOrchestrator.OpenFFTChannelAsync(cancellationToken)
             .ConfigureAwait(false);
         _bridgeManager.StartFFT(sessionResult.SessionId!.Value, sessionResult.SessionId!.Value, fftChannel);
 
-        // Step 7b: Open meter channel
+        // Open meter channel
         RaiseStatus("Starting meter bridge...");
         var meterChannel = await _tunnelOrchestrator.OpenMeterChannelAsync(cancellationToken)
             .ConfigureAwait(false);
         _bridgeManager.StartMeter(sessionResult.SessionId!.Value, sessionResult.SessionId!.Value, meterChannel);
 
-        // Step 8: Open TX channel
+        // Open TX channel
         RaiseStatus("Starting TX bridge...");
         var txChannel = await _tunnelOrchestrator.OpenTxChannelAsync(cancellationToken)
             .ConfigureAwait(false);
         _bridgeManager.StartTx(sessionResult.SessionId!.Value, sessionResult.SessionId!.Value, txChannel);
 
-        // Step 9: Open TCP :4992 channel
+        // Open TCP :4992 channel
         _bridgeManager.TcpListenPort = 4992;
         _logger?.LogInformation("TCP bridge will use port {Port}", _bridgeManager.TcpListenPort);
         RaiseStatus("Starting TCP bridge...");
@@ -385,7 +385,7 @@ public sealed class SmartSdrClient : IAsyncDisposable
             .ConfigureAwait(false);
         _bridgeManager.StartTcp(sessionResult.SessionId!.Value, tcpChannel);
 
-        // Step 10: Grant TX authorization if permitted
+        // Grant TX authorization if permitted
         if (sessionResult.Permissions?.TxAllowed == true)
         {
             var tx = new TxAuthorization
