@@ -210,7 +210,7 @@ public sealed class BridgeManager : IAsyncDisposable
 
         // In LocalSmartSdrMode, set TxStreamAddress so TX stream status advertises loopback.
         // In non-local mode, leave TxStreamAddress null so the bridge rewrites to the
-        // discovered radio IP (set later by DesktopClientApp.OnRadioDiscovered).
+        // local network address set above.
         if (IsLocalSmartSdrMode)
         {
             // Only set in local mode. Left null otherwise, so the bridge applies its own rewriting
@@ -520,7 +520,7 @@ public sealed class BridgeManager : IAsyncDisposable
             facilityConfig,
             null);
 
-        // Default: TX is disabled until AuthorizeTxAsync is called and ControlTxEnabled is set to true
+        // Default: TX is disabled until GrantTxAuthorizationAsync is called and ControlTxEnabled is set to true
         _txBridge.ControlTxEnabled = false;
         _txBridge.RuntimeChannelActive = true;
 
