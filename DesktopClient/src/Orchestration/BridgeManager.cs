@@ -365,12 +365,12 @@ public sealed class BridgeManager : IAsyncDisposable
 
         _audioRxChannel = channel;
         
-        var facilityConfig = FlexAudioRxConfig.ClientPermissive;
+        var config = FlexAudioRxConfig.ClientPermissive;
         _audioRxBridge = new ClientAudioRxBridge(
             sessionId,
             leaseId,
             channel,
-            facilityConfig,
+            config,
             null,
             _loggerFactory?.CreateLogger<ClientAudioRxBridge>());
 
@@ -400,12 +400,12 @@ public sealed class BridgeManager : IAsyncDisposable
 
         _waterfallChannel = channel;
         
-        var facilityConfig = FlexWaterfallConfig.ClientPermissive;
+        var config = FlexWaterfallConfig.ClientPermissive;
         _waterfallBridge = new ClientWaterfallBridge(
             sessionId,
             leaseId,
             channel,
-            facilityConfig,
+            config,
             null,
             _loggerFactory?.CreateLogger<ClientWaterfallBridge>());
 
@@ -433,12 +433,12 @@ public sealed class BridgeManager : IAsyncDisposable
 
         _fftChannel = channel;
         
-        var facilityConfig = FlexFFTConfig.ClientPermissive;
+        var config = FlexFFTConfig.ClientPermissive;
         _fftBridge = new ClientFFTBridge(
             sessionId,
             leaseId,
             channel,
-            facilityConfig,
+            config,
             null,
             _loggerFactory?.CreateLogger<ClientFFTBridge>());
 
@@ -466,12 +466,12 @@ public sealed class BridgeManager : IAsyncDisposable
 
         _meterChannel = channel;
         
-        var facilityConfig = FlexMeterConfig.ClientPermissive;
+        var config = FlexMeterConfig.ClientPermissive;
         _meterBridge = new ClientMeterBridge(
             sessionId,
             leaseId,
             channel,
-            facilityConfig,
+            config,
             null,
             _loggerFactory?.CreateLogger<ClientMeterBridge>());
 
@@ -506,7 +506,7 @@ public sealed class BridgeManager : IAsyncDisposable
         _txChannel = channel;
         
         // Configure TX bridge - this is the radio owner's client
-        var facilityConfig = new FlexTxConfig
+        var config = new FlexTxConfig
         {
             UseDynamicPorts = false,
             AllowedPorts = new HashSet<int> { 4991 },
@@ -517,7 +517,7 @@ public sealed class BridgeManager : IAsyncDisposable
             sessionId,
             leaseId,
             channel,
-            facilityConfig,
+            config,
             null);
 
         // Default: TX is disabled until GrantTxAuthorizationAsync is called and ControlTxEnabled is set to true
@@ -525,7 +525,7 @@ public sealed class BridgeManager : IAsyncDisposable
         _txBridge.RuntimeChannelActive = true;
 
         // Start TX audio listener on port 4991 (standard SmartSDR TX port)
-        _txListener = new ClientTxAudioListener(sessionId, _txBridge, facilityConfig, _loggerFactory?.CreateLogger<ClientTxAudioListener>());
+        _txListener = new ClientTxAudioListener(sessionId, _txBridge, config, _loggerFactory?.CreateLogger<ClientTxAudioListener>());
 
         // In LocalSmartSdrMode, bind listener to loopback (127.0.0.1) to avoid port
         // conflict with SmartSDR (which already owns 0.0.0.0:4991 for TX audio).
