@@ -215,7 +215,7 @@ public sealed class SmartSdrClient : IAsyncDisposable
             throw new InvalidOperationException("Already connected. Disconnect first.");
 
         SetState(SmartSdrClientState.Connecting);
-        RaiseStatus($"Starting session for " + stationName + "...");
+        RaiseStatus("Starting session for " + stationName + "...");
 
         SessionStartResult? sessionResult = null;
         try
@@ -290,8 +290,7 @@ public sealed class SmartSdrClient : IAsyncDisposable
         // A null or empty candidate list falls back to the single gateway endpoint.
         if (candidates is { Length: > 0 })
         {
-            var count = candidates.Value.Length;
-            RaiseStatus($"Connecting via {count} ICE candidates...");
+            RaiseStatus($"Connecting via {candidates.Value.Length} ICE candidates...");
             tunnelResult = await _tunnelOrchestrator.ConnectWithCandidatesAsync(
                 candidates.Value,
                 sessionResult.GatewayPublicKey,
