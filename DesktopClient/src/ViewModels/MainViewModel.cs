@@ -162,7 +162,7 @@ public class MainViewModel : ViewModelBase, IDisposable
             // Any state not listed keeps the current view instead of switching.
             CurrentView = state switch
             {
-                SmartSdrClientState.Disconnected => (ViewModelBase)Login,
+                SmartSdrClientState.Disconnected => Login,
                 SmartSdrClientState.Authenticating => Login,
                 SmartSdrClientState.Authenticated => StationBrowser,
                 SmartSdrClientState.Connecting => StationBrowser,
