@@ -17,14 +17,14 @@ public sealed class ClientDiscoveryBridge : IAsyncDisposable
     /// Port that FlexLib binds to receive announcements, and the destination used when wrapping
     /// local discovery requests.
     /// </summary>
-    private const int DiscoveryPort = 4992;
+    private const int DiscoveryPort = FlexDiscoveryConfig.DefaultDiscoveryPort;
     /// <summary>
     /// Reason codes returned by the port policy's ValidatePacket; LogValidationFailure maps each
     /// one to its own stats counter.
     /// </summary>
-    private const int ReasonUnsupportedPort = 6400;
-    private const int ReasonRateLimited = 6401;
-    private const int ReasonPacketTooLarge = 6402;
+    private const int ReasonUnsupportedPort = ReasonCodes.FlexDiscovery.UnsupportedPort;
+    private const int ReasonRateLimited = ReasonCodes.FlexDiscovery.RateLimited;
+    private const int ReasonPacketTooLarge = ReasonCodes.FlexDiscovery.PayloadTooLarge;
 
     private readonly CancellationTokenSource _cts = new();
     private readonly IDiscoveryChannel _channel;

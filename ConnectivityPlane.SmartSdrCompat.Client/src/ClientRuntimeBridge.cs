@@ -17,8 +17,8 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
     /// Drop reason codes recorded in stats; ReasonNoActiveSession covers both "session not ready"
     /// and "lease not active".
     /// </summary>
-    private const int ReasonUnsupportedPort = 6410;
-    private const int ReasonNoActiveSession = 6414;
+    private const int ReasonUnsupportedPort = ReasonCodes.FlexRuntime.UnsupportedPort;
+    private const int ReasonNoActiveSession = ReasonCodes.FlexRuntime.SessionNotReady;
 
     private CancellationTokenSource _cts = new();
     /// <summary>
