@@ -414,7 +414,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
                         // The cache is keyed only by address. A packet for another port rebuilds
                         // and overwrites the entry, so alternating ports allocate again on each
                         // switch.
-                        cachedEp = new IPEndPoint(destAddr, (int)envelope.DestinationPort);
+                        cachedEp = new IPEndPoint(destAddr, envelope.DestinationPort);
                         _endpointCache[destAddr] = cachedEp;
                     }
                     
@@ -426,7 +426,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
                 {
                     // An empty forward set sends to the datagram's own destination, so audio still
                     // flows before any address is registered.
-                    var fallback = new IPEndPoint(envelope.DestinationAddress, (int)envelope.DestinationPort);
+                    var fallback = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
                     udp.Send(envelope.Payload, envelope.Payload.Length, fallback);
                 }
                 

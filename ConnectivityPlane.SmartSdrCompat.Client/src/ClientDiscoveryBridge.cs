@@ -193,7 +193,7 @@ public sealed class ClientDiscoveryBridge : IAsyncDisposable
                 _stats.LastActivity = DateTimeOffset.UtcNow;
 
                 // Validate port
-                if (!_policy.IsPortAllowed((int)envelope.DestinationPort))
+                if (!_policy.IsPortAllowed(envelope.DestinationPort))
                 {
                     _stats.PacketsPortFiltered++;
                     _logger?.LogWarning("Received announcement for unsupported port {Port}",
@@ -208,8 +208,8 @@ public sealed class ClientDiscoveryBridge : IAsyncDisposable
                 {
                     // Subnet broadcast uses the announced destination address, otherwise the global broadcast address
                     var endpoint = _config.UseSubnetBroadcast
-                        ? new IPEndPoint(envelope.DestinationAddress, (int)envelope.DestinationPort)
-                        : new IPEndPoint(IPAddress.Broadcast, (int)envelope.DestinationPort);
+                        ? new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort)
+                        : new IPEndPoint(IPAddress.Broadcast, envelope.DestinationPort);
                     // Sent from the ephemeral socket; FlexLib sees the packet arrive on its bound
                     // port from a random source port.
                     await _localSocket.SendAsync(envelope.Payload, endpoint, cancellationToken)

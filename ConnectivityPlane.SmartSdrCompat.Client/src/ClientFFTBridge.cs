@@ -290,7 +290,7 @@ public sealed class ClientFFTBridge : IAsyncDisposable
                     // alternating ports allocate a new endpoint each time.
                     if (!_endpointCache.TryGetValue(addr, out var endpoint) || endpoint.Port != envelope.DestinationPort)
                     {
-                        endpoint = new IPEndPoint(addr, (int)envelope.DestinationPort);
+                        endpoint = new IPEndPoint(addr, envelope.DestinationPort);
                         _endpointCache[addr] = endpoint;
                     }
                     // Send is synchronous. A socket error is caught by the loop's general catch,
@@ -301,7 +301,7 @@ public sealed class ClientFFTBridge : IAsyncDisposable
                 // If no forward addresses configured, default to packet's IP
                 if (addrs.IsEmpty)
                 {
-                    var defaultEndpoint = new IPEndPoint(envelope.DestinationAddress, (int)envelope.DestinationPort);
+                    var defaultEndpoint = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
                     _sendSocket.Send(envelope.Payload, envelope.Payload.Length, defaultEndpoint);
                 }
 

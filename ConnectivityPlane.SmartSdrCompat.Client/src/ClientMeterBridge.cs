@@ -242,7 +242,7 @@ public sealed class ClientMeterBridge : IAsyncDisposable
                     // allocates a new endpoint.
                     if (!_endpointCache.TryGetValue(addr, out var endpoint) || endpoint.Port != envelope.DestinationPort)
                     {
-                        endpoint = new IPEndPoint(addr, (int)envelope.DestinationPort);
+                        endpoint = new IPEndPoint(addr, envelope.DestinationPort);
                         _endpointCache[addr] = endpoint;
                     }
                     // A socket error is caught by the loop's general catch, which skips the
@@ -252,7 +252,7 @@ public sealed class ClientMeterBridge : IAsyncDisposable
                 // If no forward addresses configured, default to packet's IP
                 if (addrs.IsEmpty)
                 {
-                    var defaultEndpoint = new IPEndPoint(envelope.DestinationAddress, (int)envelope.DestinationPort);
+                    var defaultEndpoint = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
                     _sendSocket.Send(envelope.Payload, envelope.Payload.Length, defaultEndpoint);
                 }
 

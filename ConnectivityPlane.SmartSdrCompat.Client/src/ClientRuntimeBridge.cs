@@ -242,7 +242,7 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
                 }
 
                 // Route to correct local socket based on destination port
-                if (!_localSockets.TryGetValue((int)envelope.DestinationPort, out var localSocket))
+                if (!_localSockets.TryGetValue(envelope.DestinationPort, out var localSocket))
                 {
                     // Use any available socket
                     localSocket = _localSockets.Values.FirstOrDefault();
@@ -256,7 +256,7 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
                 }
 
                 // Forward to local FlexLib
-                var destination = new IPEndPoint(envelope.DestinationAddress, (int)envelope.DestinationPort);
+                var destination = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
                 // Payload goes to the address and port named in the envelope; with only key 0
                 // present, the sending socket is always used.
                 await localSocket.SendAsync(envelope.Payload, destination, cancellationToken).ConfigureAwait(false);

@@ -290,7 +290,7 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
                     // Forward to the configured address on the destination port (with endpoint caching)
                     if (!_endpointCache.TryGetValue(forwardTo, out var ep) || ep.Port != envelope.DestinationPort)
                     {
-                        ep = new IPEndPoint(forwardTo, (int)envelope.DestinationPort);
+                        ep = new IPEndPoint(forwardTo, envelope.DestinationPort);
                         _endpointCache[forwardTo] = ep;
                     }
                     // Sends are synchronous. A send exception goes to the catch below, skipping
@@ -301,7 +301,7 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
                 // If no forward addresses, forward to original destination as fallback
                 if (forwardSnapshot.IsEmpty)
                 {
-                    var originalEp = new IPEndPoint(envelope.DestinationAddress, (int)envelope.DestinationPort);
+                    var originalEp = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
                     sock.Send(envelope.Payload, envelope.Payload.Length, originalEp);
                 }
 
