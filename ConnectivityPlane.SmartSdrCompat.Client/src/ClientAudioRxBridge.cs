@@ -230,10 +230,10 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
                     ExtractVitaStreamId, OnPacerStats, 0, concealOnUnderrun: true);
             }
 
-            var udp = RxSendSocket.Create();
+            var sendSocket = RxSendSocket.Create();
             // Key 0 holds the unbound send socket. PacerLoopAsync falls back to it when no socket
             // matches a packet's destination port.
-            _localSockets[0] = udp;
+            _localSockets[0] = sendSocket;
             
             _logger?.LogInformation(
                 "Audio RX bridge using ephemeral port for sending (not binding to {Ports} to avoid FlexLib conflict)",
@@ -386,11 +386,11 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
                     break;
 
                 // Determine local source socket for forwarding, keyed by destination port
-                if (!_localSockets.TryGetValue(envelope.DestinationPort, out var udp))
+                if (!_localSockets.TryGetValue(envelope.DestinationPort, out var localSocket))
                 {
                     // Port not locally bound - use first available
-                    udp = cachedSocket ?? _localSockets.Values.FirstOrDefault();
-                    if (udp is null)
+                    localSocket = cachedSocket ?? _localSockets.Values.FirstOrDefault();
+                    if (localSocket is null)
                     {
                         _logger?.LogWarning("No local sockets available for audio RX");
                         continue;
@@ -398,7 +398,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
                 }
 
                 // Cache the socket reference — avoids a dictionary lookup + LINQ scan per packet.
-                cachedSocket = udp;
+                cachedSocket = localSocket;
                 
                 // Forward to all registered destinations.
                 // Immutable snapshot: no lock required, no per-packet allocation.
@@ -418,7 +418,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
                         _endpointCache[destAddr] = cachedEp;
                     }
                     
-                    udp.Send(envelope.Payload, envelope.Payload.Length, cachedEp);
+                    localSocket.Send(envelope.Payload, envelope.Payload.Length, cachedEp);
                 }
                 
                 // If forward list is empty (not yet configured), fall back to original datagram destination
@@ -427,7 +427,7 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
                     // An empty forward set sends to the datagram's own destination, so audio still
                     // flows before any address is registered.
                     var fallback = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
-                    udp.Send(envelope.Payload, envelope.Payload.Length, fallback);
+                    localSocket.Send(envelope.Payload, envelope.Payload.Length, fallback);
                 }
                 
                 var count = Interlocked.Increment(ref _packetsForwarded);
@@ -550,9 +550,9 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
 
         // Sockets are released only after both loops have finished. Clearing the collections lets
         // a later Start begin from empty state.
-        foreach (var udp in _localSockets.Values)
+        foreach (var socket in _localSockets.Values)
         {
-            udp.Dispose();
+            socket.Dispose();
         }
         _localSockets.Clear();
         _receiveTasks.Clear();

@@ -107,11 +107,11 @@ public sealed class ClientRuntimeBridge : IAsyncDisposable
                 _cts = new CancellationTokenSource();
             }
 
-            // Create dummy socket for sending (ephemeral port, not bound to a specific FlexLib port)
-            var dummySocket = new UdpClient();
+            // Create the socket for sending (ephemeral port, not bound to a specific FlexLib port)
+            var sendSocket = new UdpClient();
             // The socket is unbound, so the operating system picks a port on the first send and
             // the FlexLib ports stay free for FlexLib.
-            _localSockets[0] = dummySocket; // Special key for sending socket
+            _localSockets[0] = sendSocket; // Special key for sending socket
 
             _logger?.LogInformation("Runtime bridge using ephemeral port for sending (not binding to {Ports} to avoid conflict with FlexLib)", 
                 string.Join(", ", _config.AllowedPorts));

@@ -164,10 +164,10 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
             }
 
             // Create a single ephemeral socket for sending (avoid binding to ports that FlexLib owns)
-            var sock = RxSendSocket.Create();
+            var sendSocket = RxSendSocket.Create();
             // All frames are sent from this single unbound socket, so the local ports the display
             // clients own stay free.
-            _localSockets[0] = sock; // port 0 = single ephemeral socket
+            _localSockets[0] = sendSocket; // port 0 = single ephemeral socket
             _logger?.LogInformation("Waterfall bridge using ephemeral port for sending (not binding to {Ports} to avoid FlexLib conflict)",
                 _config.AllowedPorts != null ? string.Join(", ", _config.AllowedPorts) : "any");
 
@@ -274,13 +274,13 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
 
                 // SMART ROUTING: Send to ALL active forward addresses (supports multiple clients)
                 // Cache the first available socket to avoid repeated FirstOrDefault per iteration
-                var sock = cachedSocket ?? _localSockets.Values.FirstOrDefault();
-                if (sock is null)
+                var localSocket = cachedSocket ?? _localSockets.Values.FirstOrDefault();
+                if (localSocket is null)
                 {
                     _logger?.LogWarning("No local sockets available for waterfall");
                     continue;
                 }
-                cachedSocket = sock;
+                cachedSocket = localSocket;
 
                 // Send to all forward destinations
                 // Use a local snapshot of addresses for thread-safe iteration
@@ -295,14 +295,14 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
                     }
                     // Sends are synchronous. A send exception goes to the catch below, skipping
                     // the remaining targets, TickEgress and the quality check for this frame.
-                    sock.Send(envelope.Payload, envelope.Payload.Length, ep);
+                    localSocket.Send(envelope.Payload, envelope.Payload.Length, ep);
                 }
 
                 // If no forward addresses, forward to original destination as fallback
                 if (forwardSnapshot.IsEmpty)
                 {
                     var originalEp = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
-                    sock.Send(envelope.Payload, envelope.Payload.Length, originalEp);
+                    localSocket.Send(envelope.Payload, envelope.Payload.Length, originalEp);
                 }
 
                 TickEgress();
@@ -467,8 +467,8 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
             catch (OperationCanceledException) { }
         }
 
-        foreach (var client in _localSockets.Values)
-            client.Dispose();
+        foreach (var socket in _localSockets.Values)
+            socket.Dispose();
 
         _localSockets.Clear();
         _receiveTasks.Clear();
