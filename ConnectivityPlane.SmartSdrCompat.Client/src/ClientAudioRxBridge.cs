@@ -405,20 +405,20 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
                 var destinations = _forwardAddresses;
                 // The reference was read once above, so a concurrent Add, Remove or Set takes
                 // effect from the next packet, not partway through this loop.
-                foreach (var destAddr in destinations)
+                foreach (var address in destinations)
                 {
                     // Look up cached endpoint or create it.
-                    if (!_endpointCache.TryGetValue(destAddr, out var cachedEp) ||
-                        cachedEp.Port != envelope.DestinationPort)
+                    if (!_endpointCache.TryGetValue(address, out var endpoint) ||
+                        endpoint.Port != envelope.DestinationPort)
                     {
                         // The cache is keyed only by address. A packet for another port rebuilds
                         // and overwrites the entry, so alternating ports allocate again on each
                         // switch.
-                        cachedEp = new IPEndPoint(destAddr, envelope.DestinationPort);
-                        _endpointCache[destAddr] = cachedEp;
+                        endpoint = new IPEndPoint(address, envelope.DestinationPort);
+                        _endpointCache[address] = endpoint;
                     }
                     
-                    localSocket.Send(envelope.Payload, envelope.Payload.Length, cachedEp);
+                    localSocket.Send(envelope.Payload, envelope.Payload.Length, endpoint);
                 }
                 
                 // If forward list is empty (not yet configured), fall back to original datagram destination

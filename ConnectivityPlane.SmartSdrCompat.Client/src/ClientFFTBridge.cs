@@ -282,16 +282,16 @@ public sealed class ClientFFTBridge : IAsyncDisposable
                     continue;
                 }
 
-                var addrs = _forwardAddresses; // snapshot for this frame
+                var destinations = _forwardAddresses; // snapshot for this frame
                 // Send to all configured destinations
-                foreach (var addr in addrs)
+                foreach (var address in destinations)
                 {
                     // Each address has one cached endpoint. A new destination port replaces it, so
                     // alternating ports allocate a new endpoint each time.
-                    if (!_endpointCache.TryGetValue(addr, out var endpoint) || endpoint.Port != envelope.DestinationPort)
+                    if (!_endpointCache.TryGetValue(address, out var endpoint) || endpoint.Port != envelope.DestinationPort)
                     {
-                        endpoint = new IPEndPoint(addr, envelope.DestinationPort);
-                        _endpointCache[addr] = endpoint;
+                        endpoint = new IPEndPoint(address, envelope.DestinationPort);
+                        _endpointCache[address] = endpoint;
                     }
                     // Send is synchronous. A socket error is caught by the loop's general catch,
                     // which skips the remaining addresses and the egress tick for this frame.
@@ -299,10 +299,10 @@ public sealed class ClientFFTBridge : IAsyncDisposable
                 }
 
                 // If no forward addresses configured, default to packet's IP
-                if (addrs.IsEmpty)
+                if (destinations.IsEmpty)
                 {
-                    var defaultEndpoint = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
-                    _sendSocket.Send(envelope.Payload, envelope.Payload.Length, defaultEndpoint);
+                    var fallback = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
+                    _sendSocket.Send(envelope.Payload, envelope.Payload.Length, fallback);
                 }
 
                 // Count actual post-drop egress.
@@ -316,7 +316,7 @@ public sealed class ClientFFTBridge : IAsyncDisposable
                 {
                     _logger?.LogInformation(
                         "FFT: ingress={Ingress:F0}fps egress={Egress:F0}fps target={Target} dropped={Dropped} targets={Targets}",
-                        IngressFps, EgressFps, _config.TargetFps, Interlocked.Read(ref _framesDropped), addrs.Count);
+                        IngressFps, EgressFps, _config.TargetFps, Interlocked.Read(ref _framesDropped), destinations.Count);
                 }
 
                 // Check quality and emit events if needed

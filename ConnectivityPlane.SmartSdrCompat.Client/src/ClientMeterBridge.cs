@@ -234,26 +234,26 @@ public sealed class ClientMeterBridge : IAsyncDisposable
                     continue;
                 }
 
-                var addrs = _forwardAddresses; // snapshot for this packet
+                var destinations = _forwardAddresses; // snapshot for this packet
                 // Send to all configured destinations
-                foreach (var addr in addrs)
+                foreach (var address in destinations)
                 {
                     // Each address has one cached endpoint. A new destination port replaces it and
                     // allocates a new endpoint.
-                    if (!_endpointCache.TryGetValue(addr, out var endpoint) || endpoint.Port != envelope.DestinationPort)
+                    if (!_endpointCache.TryGetValue(address, out var endpoint) || endpoint.Port != envelope.DestinationPort)
                     {
-                        endpoint = new IPEndPoint(addr, envelope.DestinationPort);
-                        _endpointCache[addr] = endpoint;
+                        endpoint = new IPEndPoint(address, envelope.DestinationPort);
+                        _endpointCache[address] = endpoint;
                     }
                     // A socket error is caught by the loop's general catch, which skips the
                     // remaining addresses for this packet.
                     _sendSocket.Send(envelope.Payload, envelope.Payload.Length, endpoint);
                 }
                 // If no forward addresses configured, default to packet's IP
-                if (addrs.IsEmpty)
+                if (destinations.IsEmpty)
                 {
-                    var defaultEndpoint = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
-                    _sendSocket.Send(envelope.Payload, envelope.Payload.Length, defaultEndpoint);
+                    var fallback = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
+                    _sendSocket.Send(envelope.Payload, envelope.Payload.Length, fallback);
                 }
 
                 // Log every 10000 packets at debug level

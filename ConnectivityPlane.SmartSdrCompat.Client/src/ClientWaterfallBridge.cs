@@ -284,25 +284,25 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
 
                 // Send to all forward destinations
                 // Use a local snapshot of addresses for thread-safe iteration
-                var forwardSnapshot = _forwardAddresses;
-                foreach (var forwardTo in forwardSnapshot)
+                var destinations = _forwardAddresses;
+                foreach (var address in destinations)
                 {
                     // Forward to the configured address on the destination port (with endpoint caching)
-                    if (!_endpointCache.TryGetValue(forwardTo, out var ep) || ep.Port != envelope.DestinationPort)
+                    if (!_endpointCache.TryGetValue(address, out var endpoint) || endpoint.Port != envelope.DestinationPort)
                     {
-                        ep = new IPEndPoint(forwardTo, envelope.DestinationPort);
-                        _endpointCache[forwardTo] = ep;
+                        endpoint = new IPEndPoint(address, envelope.DestinationPort);
+                        _endpointCache[address] = endpoint;
                     }
                     // Sends are synchronous. A send exception goes to the catch below, skipping
                     // the remaining targets, TickEgress and the quality check for this frame.
-                    localSocket.Send(envelope.Payload, envelope.Payload.Length, ep);
+                    localSocket.Send(envelope.Payload, envelope.Payload.Length, endpoint);
                 }
 
                 // If no forward addresses, forward to original destination as fallback
-                if (forwardSnapshot.IsEmpty)
+                if (destinations.IsEmpty)
                 {
-                    var originalEp = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
-                    localSocket.Send(envelope.Payload, envelope.Payload.Length, originalEp);
+                    var fallback = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
+                    localSocket.Send(envelope.Payload, envelope.Payload.Length, fallback);
                 }
 
                 TickEgress();
@@ -312,7 +312,7 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
                 {
                     _logger?.LogInformation(
                         "Waterfall RX #{Count}: forwarded to {Targets} target(s), ingress={Ingress:F0}fps egress={Egress:F0}fps",
-                        packetsForwarded, forwardSnapshot.Count, IngressFps, EgressFps);
+                        packetsForwarded, destinations.Count, IngressFps, EgressFps);
                 }
 
                 // Check quality periodically
