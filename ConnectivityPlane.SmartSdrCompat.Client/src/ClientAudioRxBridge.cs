@@ -162,11 +162,11 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
     /// </summary>
     private void OnPacerStats(VitaPacerStats stats)
     {
-        foreach (var ss in stats.StreamStats)
+        foreach (var stream in stats.StreamStats)
         {
             // Retrieve this tick's arrival stats for the stream
             AudioArrivalStats? arrivalStats = null;
-            if (_arrivalDiagnostics.TryGetValue(ss.StreamId, out var diagnostics))
+            if (_arrivalDiagnostics.TryGetValue(stream.StreamId, out var diagnostics))
             {
                 // The stats are read and reset together, so each pacer report covers only arrivals
                 // since the previous report.
@@ -179,8 +179,8 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
             {
                 _logger?.LogInformation(
                     "Audio RX 0x{StreamId:X}: depth={Min}/{Avg:F1}/{Max}, emitted={Emitted}/s, starved={Starved}/s | arrival: {Pkts}pkt seqGaps={SeqGaps} gap=avg{AvgGap:F0}/p95={P95Gap}/max{MaxGap}ms burst={BurstSize} bytes={MinBytes}/{AvgBytes:F0}/{MaxBytes}",
-                    ss.StreamId, ss.MinDepth, ss.AvgDepth, ss.MaxDepth,
-                    ss.EmittedPerSec, ss.StarvedTicksPerSec,
+                    stream.StreamId, stream.MinDepth, stream.AvgDepth, stream.MaxDepth,
+                    stream.EmittedPerSec, stream.StarvedTicksPerSec,
                     arrivalStats.PacketsThisSecond, arrivalStats.SeqGapsDetected,
                     arrivalStats.AvgGapMs, arrivalStats.P95GapMs, arrivalStats.MaxGapMs,
                     arrivalStats.MaxBurstSize,
@@ -190,8 +190,8 @@ public sealed class ClientAudioRxBridge : IAsyncDisposable
             {
                 _logger?.LogInformation(
                     "Audio RX 0x{StreamId:X}: depth={Min}/{Avg:F1}/{Max}, emitted={Emitted}/s, starved={Starved}/s, playback={Playback}",
-                    ss.StreamId, ss.MinDepth, ss.AvgDepth, ss.MaxDepth,
-                    ss.EmittedPerSec, ss.StarvedTicksPerSec, ss.PlaybackStarted ? "ACTIVE" : "PRIMING");
+                    stream.StreamId, stream.MinDepth, stream.AvgDepth, stream.MaxDepth,
+                    stream.EmittedPerSec, stream.StarvedTicksPerSec, stream.PlaybackStarted ? "ACTIVE" : "PRIMING");
             }
         }
     }

@@ -129,14 +129,14 @@ public sealed class ClientDiscoveryBridge : IAsyncDisposable
                 var result = await _localSocket.ReceiveAsync(cancellationToken).ConfigureAwait(false);
                 
                 // Validate packet
-                var validation = _policy.ValidatePacket(
+                var reasonCode = _policy.ValidatePacket(
                     DiscoveryPort,
                     result.Buffer.Length);
 
                 // Any nonzero result rejects the packet; zero means it passed every check.
-                if (validation != 0)
+                if (reasonCode != 0)
                 {
-                    LogValidationFailure(validation, result.RemoteEndPoint);
+                    LogValidationFailure(reasonCode, result.RemoteEndPoint);
                     // A rejected packet is dropped and the loop keeps reading, so one bad datagram
                     // never stops the bridge.
                     continue;

@@ -399,7 +399,7 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
 
     private async Task EmitBillingEventAsync(RxMediaEventType eventType)
     {
-        var evt = new RxMediaEvent
+        var rxEvent = new RxMediaEvent
         {
             SessionId = SessionId,
             LeaseId = LeaseId,
@@ -418,7 +418,7 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
             }
         };
 
-        await _billingHook.OnRxMediaEventAsync(evt);
+        await _billingHook.OnRxMediaEventAsync(rxEvent);
     }
 
     public RxStreamQualitySnapshot GetQualitySnapshot()
