@@ -272,7 +272,7 @@ public sealed class ClientWaterfallBridge : IAsyncDisposable
 
                 Interlocked.Increment(ref _framesReceived);
 
-                // SMART ROUTING: Send to ALL active forward addresses (supports multiple clients)
+                // Send to all active forward addresses (supports multiple clients)
                 // Cache the first available socket to avoid repeated FirstOrDefault per iteration
                 var localSocket = cachedSocket ?? _localSockets.Values.FirstOrDefault();
                 if (localSocket is null)

@@ -5,7 +5,7 @@ namespace ConnectivityPlane.SmartSdrCompat.Client;
 
 /// <summary>
 /// Client-side abstraction for a UDP relay channel.
-/// Provides the structured send/receive interface against the design document
+/// Provides the structured send/receive interface
 /// (discovery, radio control, subscribed push, audio RX, uplink TX, runtime forwarding).
 ///
 /// Discovery is pulled from the remote Discovery Foundation and exposed through
