@@ -1,3 +1,5 @@
+using ConnectivityPlane.Contracts;
+
 namespace ConnectivityPlane.SmartSdrCompat.Gateway;
 
 /// <summary>
@@ -15,7 +17,7 @@ public sealed record DiscoveredRadioInfo
     public string? AdvertisedIpAddress { get; init; }
 
     /// <summary>Discovery port the announcement goes to, and the TCP API port it advertises.</summary>
-    public int Port { get; init; } = 4992;
+    public int Port { get; init; } = FlexDiscoveryConfig.DefaultDiscoveryPort;
 
     public string Status { get; init; } = "Available";
     public int MaxClients { get; init; } = 2;
