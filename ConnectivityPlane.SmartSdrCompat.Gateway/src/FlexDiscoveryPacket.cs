@@ -33,7 +33,7 @@ public static partial class FlexDiscoveryPacket
         int packetCount)
     {
         // Build the payload with the radio info as space-separated key=value pairs
-        var tlvData =
+        var payloadText =
             $"discovery_protocol_version=3.1.0.2 " +
             $"model={model} " +
             $"serial={serialNumber} " +
@@ -58,7 +58,7 @@ public static partial class FlexDiscoveryPacket
 
         // Pairs are split on spaces, and only the nickname has its spaces replaced. ASCII encoding
         // turns non-ASCII characters into '?'.
-        var payloadBytes = System.Text.Encoding.ASCII.GetBytes(tlvData);
+        var payloadBytes = Encoding.ASCII.GetBytes(payloadText);
 
         // Pad to 32-bit boundary
         var paddedPayload = new byte[((payloadBytes.Length + 3) / 4) * 4];
