@@ -255,7 +255,7 @@ public sealed class TunnelGatewayListener : IAsyncDisposable
         if (!ClientHelloPayload.TryParse(packet.Payload.Span, out var clientHello) || clientHello == null)
         {
             // A payload that cannot be parsed is rejected under the original packet's session ID.
-            await SendRejectAsync(packet.Header.SessionId, remoteEndPoint, 6009).ConfigureAwait(false);
+            await SendRejectAsync(packet.Header.SessionId, remoteEndPoint, ReasonCodes.Handshake.MalformedMessage).ConfigureAwait(false);
 
             // Return to Listening — failed handshakes are non-fatal, let the listener accept new ClientHellos
             _state = TunnelGatewayState.Listening;
@@ -287,7 +287,7 @@ public sealed class TunnelGatewayListener : IAsyncDisposable
         if (!responderResult.Success)
         {
             _logger?.LogWarning("Noise handshake failed: {Error}", responderResult.Error);
-            await SendRejectAsync(packet.Header.SessionId, remoteEndPoint, 6007).ConfigureAwait(false);
+            await SendRejectAsync(packet.Header.SessionId, remoteEndPoint, ReasonCodes.Handshake.NoiseHandshakeFailed).ConfigureAwait(false);
 
             // Return to Listening — failed handshakes are non-fatal, let the listener accept new ClientHellos
             _state = TunnelGatewayState.Listening;
@@ -301,7 +301,7 @@ public sealed class TunnelGatewayListener : IAsyncDisposable
         if (!completeResult.Success || completeResult.SendCipher == null || completeResult.ReceiveCipher == null)
         {
             _logger?.LogWarning("Noise handshake completion failed: {Error}", completeResult.Error);
-            await SendRejectAsync(packet.Header.SessionId, remoteEndPoint, 6007).ConfigureAwait(false);
+            await SendRejectAsync(packet.Header.SessionId, remoteEndPoint, ReasonCodes.Handshake.NoiseHandshakeFailed).ConfigureAwait(false);
 
             _state = TunnelGatewayState.Listening;
             return;

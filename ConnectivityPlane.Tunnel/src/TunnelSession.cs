@@ -2,6 +2,7 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
+using ConnectivityPlane.Contracts;
 using ConnectivityPlane.Tunnel.Buffers;
 using ConnectivityPlane.Tunnel.Crypto;
 using ConnectivityPlane.Tunnel.Framing;
@@ -497,7 +498,7 @@ public sealed class TunnelSession : IAsyncDisposable
         }
 
         // This fallback applies only when decryption succeeds but the payload does not parse.
-        int reason = 6200; // Default fallback reason
+        int reason = ReasonCodes.Close.NormalClose; // Default fallback reason
 
         var memory = decryptedBuffer.Memory;
         var span = memory.Span;
@@ -558,7 +559,7 @@ public sealed class TunnelSession : IAsyncDisposable
             await _transport.DisposeAsync().ConfigureAwait(false);
         }
 
-        FireClosedOnce(6204);
+        FireClosedOnce(ReasonCodes.Close.ClientDisconnected);
         // IsActive checks _disposed first, so it never reads this disposed source.
         _cts.Dispose();
     }

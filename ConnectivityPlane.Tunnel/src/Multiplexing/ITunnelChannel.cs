@@ -1,3 +1,5 @@
+using ConnectivityPlane.Contracts;
+
 namespace ConnectivityPlane.Tunnel.Multiplexing;
 
 /// <summary>
@@ -38,7 +40,7 @@ public interface ITunnelChannel : IAsyncDisposable
     /// <summary>
     /// Closes the channel.
     /// </summary>
-    ValueTask CloseAsync(int reasonCode = 6200, CancellationToken cancellationToken = default);
+    ValueTask CloseAsync(int reasonCode = ReasonCodes.Close.NormalClose, CancellationToken cancellationToken = default);
     
     /// <summary>
     /// Fired when the channel is closed (locally or remotely).

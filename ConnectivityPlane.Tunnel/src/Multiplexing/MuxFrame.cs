@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using ConnectivityPlane.Contracts;
 
 namespace ConnectivityPlane.Tunnel.Multiplexing;
 
@@ -83,7 +84,7 @@ public sealed class MuxFrame
     /// Reads the reason code of a CLOSE or RESET frame; 6200 when the payload holds none.
     /// </summary>
     public int ParseReasonCode()
-        => Payload.Length >= 4 ? BinaryPrimitives.ReadInt32BigEndian(Payload.Span) : 6200;
+        => Payload.Length >= 4 ? BinaryPrimitives.ReadInt32BigEndian(Payload.Span) : ReasonCodes.Close.NormalClose;
 
     /// <summary>
     /// Reads the payload of an OPEN frame.

@@ -1,4 +1,5 @@
 using System.Threading.Channels;
+using ConnectivityPlane.Contracts;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -110,7 +111,7 @@ internal sealed class TunnelChannel : ITunnelChannel
                     {
                         _logger?.LogError("DeliverAsync: channel {ChannelId} backpressure timeout", Id);
                         // Timeout - close channel with error
-                        await CloseInternalAsync(6331).ConfigureAwait(false);
+                        await CloseInternalAsync(ReasonCodes.Backpressure.TimeoutExceeded).ConfigureAwait(false);
                     }
                     catch (ChannelClosedException)
                     {
@@ -209,7 +210,7 @@ internal sealed class TunnelChannel : ITunnelChannel
     }
 
     /// <inheritdoc />
-    public async ValueTask CloseAsync(int reasonCode = 6200, CancellationToken cancellationToken = default)
+    public async ValueTask CloseAsync(int reasonCode = ReasonCodes.Close.NormalClose, CancellationToken cancellationToken = default)
     {
         // A repeated call returns at once and does not wait for the first close to finish.
         if (_state == ChannelState.Closed || _state == ChannelState.Closing)

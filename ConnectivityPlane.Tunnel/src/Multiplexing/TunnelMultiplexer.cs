@@ -2,6 +2,7 @@ using System.Buffers;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
+using ConnectivityPlane.Contracts;
 using ConnectivityPlane.Tunnel.Buffers;
 using Microsoft.Extensions.Logging;
 
@@ -113,7 +114,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
         catch (Exception ex)
         {
             _logger?.LogError(ex, "Multiplexer receive loop error after {Count} frames", framesReceived);
-            SetCloseReason(6300);
+            SetCloseReason(ReasonCodes.Mux.ProtocolError);
         }
         finally
         {
@@ -125,7 +126,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
             // Closed still receives the raw value, e.g. 0 on a graceful end.
             var reason = Volatile.Read(ref _closeReasonCode);
             _logger?.LogInformation("Multiplexer receive loop ended, total frames: {Count}", framesReceived);
-            await CloseAllChannelsAsync(reason == 0 ? 6200 : reason).ConfigureAwait(false);
+            await CloseAllChannelsAsync(reason == 0 ? ReasonCodes.Close.NormalClose : reason).ConfigureAwait(false);
             FireClosedOnce(reason);
         }
     }
@@ -181,7 +182,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
                             _logger?.LogError(
                                 "Tunnel dead: {MissedCount} consecutive keepalive failures, closing session {SessionId}",
                                 missedCount, Session.SessionId);
-                            SetCloseReason(4010);
+                            SetCloseReason(ReasonCodes.Tunnel.Timeout);
                             // Cancelling stops the receive loop, whose finally closes every
                             // channel and raises Closed with 4010.
                             await _cts.CancelAsync().ConfigureAwait(false);
@@ -205,7 +206,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
                         _logger?.LogError(
                             "Tunnel dead: keepalive errors, closing session {SessionId}",
                             Session.SessionId);
-                        SetCloseReason(4010);
+                        SetCloseReason(ReasonCodes.Tunnel.Timeout);
                         await _cts.CancelAsync().ConfigureAwait(false);
                         return;
                     }
@@ -239,7 +240,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
         if (frame.Header.Version != 1)
         {
             _logger?.LogWarning("Unsupported mux version: {Version}", frame.Header.Version);
-            await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, 6300), default).ConfigureAwait(false);
+            await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, ReasonCodes.Mux.ProtocolError), default).ConfigureAwait(false);
             return;
         }
 
@@ -287,7 +288,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
                 {
                     _logger?.LogWarning("Data frame for unknown channel: {ChannelId}, active channels: [{Channels}]",
                         frame.Header.ChannelId, string.Join(", ", _channels.Keys.Select(k => k.ToString())));
-                    await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, 6302), default).ConfigureAwait(false);
+                    await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, ReasonCodes.Mux.ChannelNotFound), default).ConfigureAwait(false);
                 }
                 break;
 
@@ -301,7 +302,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
                 {
                     _logger?.LogWarning("Frame type {Type} for unknown channel: {ChannelId}",
                         frame.Header.FrameType, frame.Header.ChannelId);
-                    await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, 6302), default).ConfigureAwait(false);
+                    await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, ReasonCodes.Mux.ChannelNotFound), default).ConfigureAwait(false);
                 }
                 break;
         }
@@ -315,7 +316,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
         // At the limit the peer gets Reset 6306 instead of a new channel.
         if (_channels.Count >= _options.MaxChannels)
         {
-            await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, 6306), default).ConfigureAwait(false);
+            await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, ReasonCodes.Mux.TooManyChannels), default).ConfigureAwait(false);
             return;
         }
 
@@ -338,7 +339,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
             }
             else
             {
-                await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, 6301), default).ConfigureAwait(false);
+                await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, ReasonCodes.Mux.ChannelRejected), default).ConfigureAwait(false);
             }
             return;
         }
@@ -666,7 +667,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
 
         // After the receive loop has closed everything, the collections are already empty. This
         // call mostly matters for a multiplexer that was never started.
-        await CloseAllChannelsAsync(6200).ConfigureAwait(false);
+        await CloseAllChannelsAsync(ReasonCodes.Close.NormalClose).ConfigureAwait(false);
         _cts.Dispose();
     }
 }
