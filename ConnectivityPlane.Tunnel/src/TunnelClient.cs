@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using ConnectivityPlane.Contracts;
+using ConnectivityPlane.Tunnel.Buffers;
 using ConnectivityPlane.Tunnel.Crypto;
 using ConnectivityPlane.Tunnel.Framing;
 using ConnectivityPlane.Tunnel.Messages;
@@ -43,7 +44,7 @@ public sealed class TunnelClient : IAsyncDisposable
         CancellationToken cancellationToken = default)
     {
         var reasonCode = ReasonCodes.Transport.AllCandidatesFailed;
-        var buffer = new byte[16384];
+        var buffer = new byte[PooledBuffer.ReceiveBufferSize];
 
         foreach (var endpoint in endpoints)
         {

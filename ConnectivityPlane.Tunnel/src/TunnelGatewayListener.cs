@@ -96,7 +96,7 @@ public sealed class TunnelGatewayListener : IAsyncDisposable
         {
             // A fresh buffer is rented on every pass because ProcessPacketAsync may hand it on to
             // a session that keeps it after this iteration.
-            var buffer = PooledBuffer.Rent(16384);
+            var buffer = PooledBuffer.Rent(PooledBuffer.ReceiveBufferSize);
 
             var bufferConsumed = false;
             try
@@ -214,7 +214,7 @@ public sealed class TunnelGatewayListener : IAsyncDisposable
         }
 
         // For other messages, look up session and forward
-        var receivedPacket = new TunnelReceivedPacket(header, buffer, length - 24);
+        var receivedPacket = new TunnelReceivedPacket(header, buffer, length - TunnelPacketHeader.HeaderSize);
         var handled = false;
 
         try

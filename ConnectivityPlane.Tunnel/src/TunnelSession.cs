@@ -21,7 +21,7 @@ public sealed class TunnelSession : IAsyncDisposable
     /// Ciphertext starts at this offset in every outgoing packet; header.WriteTo fills the bytes
     /// before it.
     /// </summary>
-    private const int HeaderSize = 24;
+    private const int HeaderSize = TunnelPacketHeader.HeaderSize;
 
     private readonly ITunnelTransport _transport;
     private readonly EndPoint _remoteEndPoint;

@@ -23,7 +23,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
     /// <summary>
     /// Incremented before use, so the first locally allocated ID is 257.
     /// </summary>
-    private int _nextChannelId = 256; // Start after reserved range / 从保留范围之后开始
+    private int _nextChannelId = ChannelId.MaxReserved; // Start after reserved range / 从保留范围之后开始
     private bool _isRunning;
     private int _closeReasonCode; // Why the multiplexer closed / 多路复用器关闭的原因
     private int _closedFired; // 0 = not yet, 1 = event already fired / 0=尚未触发, 1=已触发
@@ -237,7 +237,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
 
         // Version fences: refuse frames of any other mux version.
         // 版本栅栏：拒绝其他版本的多路复用帧
-        if (frame.Header.Version != 1)
+        if (frame.Header.Version != MuxFrameHeader.CurrentVersion)
         {
             _logger?.LogWarning("Unsupported mux version: {Version}", frame.Header.Version);
             await SendFrameAsync(MuxFrame.CreateReset(frame.Header.ChannelId, 0, ReasonCodes.Mux.ProtocolError), default).ConfigureAwait(false);
@@ -567,7 +567,7 @@ public sealed class TunnelMultiplexer : ITunnelMultiplexer, IAsyncDisposable
             {
                 // The reset back to 256 happens only if no other thread has moved the counter
                 // since. Either way the loop retries with a fresh increment.
-                Interlocked.CompareExchange(ref _nextChannelId, 256, raw);
+                Interlocked.CompareExchange(ref _nextChannelId, ChannelId.MaxReserved, raw);
                 continue;
             }
             var id = new ChannelId((ushort)raw);
