@@ -14,7 +14,7 @@ public sealed class RealNoiseHandshake : INoiseHandshake, IDisposable
     private static readonly AeadAlgorithm AeadAlgo = AeadAlgorithm.ChaCha20Poly1305;
     private static readonly HashAlgorithm HashAlgo = HashAlgorithm.Sha256;
 
-    private static readonly byte[] fileKeyInfo = Encoding.UTF8.GetBytes("Noise_Handshake");
+    private static readonly byte[] handshakeKeyInfo = Encoding.UTF8.GetBytes("Noise_Handshake");
     private static readonly byte[] initKeyInfo = Encoding.UTF8.GetBytes("Noise_Initiator");
     private static readonly byte[] respKeyInfo = Encoding.UTF8.GetBytes("Noise_Responder");
 
@@ -61,17 +61,15 @@ public sealed class RealNoiseHandshake : INoiseHandshake, IDisposable
             var remoteStatic = PublicKey.Import(DhAlgo, _remotePublicKey, KeyBlobFormat.RawPublicKey);
             var staticSharedBytes = DhAlgo.Agree(_localEphemeralKey, remoteStatic)
                 ?? throw new InvalidOperationException("Key agreement failed");
-            _staticDerivedKey = KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(staticSharedBytes, null, fileKeyInfo, 32);
+            _staticDerivedKey = KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(staticSharedBytes, null, handshakeKeyInfo, 32);
 
             if (payload != null && payload.Length > 0)
             {
-                var fileKey = _staticDerivedKey;
-
                 var nonce = new byte[12]; // zero nonce; the key is used only once
-                var fileKeyImported = Key.Import(AeadAlgo, fileKey, KeyBlobFormat.RawSymmetricKey);
+                var payloadKey = Key.Import(AeadAlgo, _staticDerivedKey, KeyBlobFormat.RawSymmetricKey);
                 try
                 {
-                    var encrypted = AeadAlgo.Encrypt(fileKeyImported, nonce, default, payload);
+                    var encrypted = AeadAlgo.Encrypt(payloadKey, nonce, default, payload);
                     var lenBytes = BitConverter.GetBytes((ushort)encrypted.Length);
                     if (BitConverter.IsLittleEndian) Array.Reverse(lenBytes);
                     msg.AddRange(lenBytes);
@@ -79,7 +77,7 @@ public sealed class RealNoiseHandshake : INoiseHandshake, IDisposable
                 }
                 finally
                 {
-                    fileKeyImported.Dispose();
+                    payloadKey.Dispose();
                 }
             }
             else
@@ -127,23 +125,23 @@ public sealed class RealNoiseHandshake : INoiseHandshake, IDisposable
             // Static DH: DH(static, remote_ephemeral)
             var staticSharedBytes = DhAlgo.Agree(_staticKey, _remoteEphemeralKey)
                 ?? throw new InvalidOperationException("Key agreement failed");
-            var fileKey = KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(staticSharedBytes, null, fileKeyInfo, 32);
+            var staticDerivedKey = KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(staticSharedBytes, null, handshakeKeyInfo, 32);
 
             byte[]? decrypted = null;
             if (len > 0)
             {
                 var encrypted = firstMessage.Slice(34, len).ToArray();
                 var nonce = new byte[12];
-                var fileKeyImported = Key.Import(AeadAlgo, fileKey, KeyBlobFormat.RawSymmetricKey);
+                var payloadKey = Key.Import(AeadAlgo, staticDerivedKey, KeyBlobFormat.RawSymmetricKey);
                 try
                 {
-                    decrypted = AeadAlgo.Decrypt(fileKeyImported, nonce, default, encrypted);
+                    decrypted = AeadAlgo.Decrypt(payloadKey, nonce, default, encrypted);
                     if (decrypted == null)
                         return NoiseHandshakeResult.Failed("Decryption failed");
                 }
                 finally
                 {
-                    fileKeyImported.Dispose();
+                    payloadKey.Dispose();
                 }
             }
 
@@ -153,7 +151,7 @@ public sealed class RealNoiseHandshake : INoiseHandshake, IDisposable
             // Second DH: DH(e, re), mixed with the static DH - the handshake-derived shared secret
             var ephemeralSharedBytes = DhAlgo.Agree(_localEphemeralKey, _remoteEphemeralKey)
                 ?? throw new InvalidOperationException("EE agreement failed");
-            _sharedSecret = KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(ephemeralSharedBytes, fileKey, fileKeyInfo, 32);
+            _sharedSecret = KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(ephemeralSharedBytes, staticDerivedKey, handshakeKeyInfo, 32);
 
             _state = NoiseHandshakeState.InProgress;
 
@@ -239,7 +237,7 @@ public sealed class RealNoiseHandshake : INoiseHandshake, IDisposable
             // Ephemeral-ephemeral DH, mixed with the static DH, derives the ultimate shared secret
             var ephemeralSharedBytes = DhAlgo.Agree(_localEphemeralKey!, _remoteEphemeralKey!)
                 ?? throw new InvalidOperationException("EE agreement failed");
-            _sharedSecret = KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(ephemeralSharedBytes, _staticDerivedKey!, fileKeyInfo, 32);
+            _sharedSecret = KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(ephemeralSharedBytes, _staticDerivedKey!, handshakeKeyInfo, 32);
 
             byte[]? decrypted = null;
             if (len > 0)

@@ -56,9 +56,9 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         {
             var encryptionKey = DeriveSharedSecret(_localEphemeralPrivate, _remotePublicKey, _remotePublicKey);
             var encrypted = XorEncrypt(payload, encryptionKey);
-            var lenLe = BitConverter.GetBytes((ushort)encrypted.Length);
-            if (BitConverter.IsLittleEndian) Array.Reverse(lenLe);
-            payloadList.AddRange(lenLe);
+            var lenBytes = BitConverter.GetBytes((ushort)encrypted.Length);
+            if (BitConverter.IsLittleEndian) Array.Reverse(lenBytes);
+            payloadList.AddRange(lenBytes);
             payloadList.AddRange(encrypted);
         }
         else
@@ -143,9 +143,9 @@ public sealed class StubNoiseHandshake : INoiseHandshake
             // Derive encryption key from ephemeral keys, as ProcessMessage derives its decryption key
             var encryptionKey = DeriveKey(_sharedSecret ?? DeriveKey(_localEphemeralPrivate!, _remoteEphemeralPublic!), [2]);
             var encrypted = XorEncrypt(payload, encryptionKey);
-            var lenLe = BitConverter.GetBytes((ushort)encrypted.Length);
-            if (BitConverter.IsLittleEndian) Array.Reverse(lenLe);
-            payloadList.AddRange(lenLe);
+            var lenBytes = BitConverter.GetBytes((ushort)encrypted.Length);
+            if (BitConverter.IsLittleEndian) Array.Reverse(lenBytes);
+            payloadList.AddRange(lenBytes);
             payloadList.AddRange(encrypted);
         }
         else
