@@ -265,11 +265,11 @@ public sealed class TunnelSession : IAsyncDisposable
 
         // Any pong stored after this ping's timestamp ends the wait; it is not matched to this
         // ping's sequence.
-        var initialLastPong = _lastPingSentMs;
+        var pingSentMs = _lastPingSentMs;
 
         while (!linkedCts.Token.IsCancellationRequested)
         {
-            if (_lastPongReceivedMs > initialLastPong)
+            if (_lastPongReceivedMs > pingSentMs)
             {
                 return RoundTripTime;
             }
