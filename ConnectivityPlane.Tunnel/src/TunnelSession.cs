@@ -65,8 +65,7 @@ public sealed class TunnelSession : IAsyncDisposable
 
     /// <summary>
     /// Internal constructor for TunnelSession.
-    /// Use <see cref="TunnelClient"/>, <see cref="TunnelListener"/>, or
-    /// <see cref="Relay.RelaySession"/> to create instances.
+    /// Use <see cref="TunnelClient"/> or <see cref="TunnelGatewayListener"/> to create instances.
     /// </summary>
     internal TunnelSession(
         Guid sessionId,
@@ -336,7 +335,7 @@ public sealed class TunnelSession : IAsyncDisposable
     }
 
     /// <summary>
-    /// Processes an incoming packet routed from TunnelTransport. On a true result the session owns
+    /// Processes an incoming packet routed from the transport. On a true result the session owns
     /// the packet; on false, or when handling throws, the caller still owns it.
     /// </summary>
     public async ValueTask<bool> ProcessIncomingPacketAsync(TunnelReceivedPacket packet)

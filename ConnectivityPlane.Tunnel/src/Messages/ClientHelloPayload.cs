@@ -8,7 +8,7 @@ namespace ConnectivityPlane.Tunnel.Messages;
 public sealed record ClientHelloPayload
 {
     /// <summary>
-    /// SoulToken bytes for authentication.
+    /// Connect ticket bytes for authentication.
     /// </summary>
     public required byte[] Ticket { get; init; }
 
