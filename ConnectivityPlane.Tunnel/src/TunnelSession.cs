@@ -499,10 +499,7 @@ public sealed class TunnelSession : IAsyncDisposable
         // This fallback applies only when decryption succeeds but the payload does not parse.
         int reason = ReasonCodes.Close.NormalClose; // Default fallback reason
 
-        var memory = decryptedBuffer.Memory;
-        var span = memory.Span;
-
-        if (ClosePayload.TryParse(span[..payloadLength], out var closePayload) && closePayload != null)
+        if (ClosePayload.TryParse(decryptedBuffer.Memory.Span[..payloadLength], out var closePayload) && closePayload != null)
         {
             reason = closePayload.ReasonCode;
         }

@@ -238,8 +238,7 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         var combined = new byte[key1.Length + key2.Length];
         Buffer.BlockCopy(key1, 0, combined, 0, key1.Length);
         Buffer.BlockCopy(key2, 0, combined, key1.Length, key2.Length);
-        var hash = sha.ComputeHash(combined);
-        return hash;
+        return sha.ComputeHash(combined);
     }
 
     private static byte[] DeriveSharedSecret(byte[] localPrivate, byte[] remotePublic, byte[] additionalKey)
@@ -270,13 +269,11 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         // Derive the final key using HKDF
         using var sharedClone = sharedSecret;
         
-        var derived = KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(
+        return KeyDerivationAlgorithm.HkdfSha256.DeriveBytes(
             sharedClone,
             additionalKey,
             ReadOnlySpan<byte>.Empty,
             32);
-        
-        return derived;
     }
 
     private static byte[] XorEncrypt(byte[] data, byte[] key)
