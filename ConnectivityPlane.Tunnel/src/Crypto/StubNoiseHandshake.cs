@@ -46,10 +46,10 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         RandomNumberGenerator.Fill(_localEphemeralPrivate);
         _localEphemeralPublic = DerivePublicKey(_localEphemeralPrivate);
 
-        var payloadList = new List<byte>();
+        var msg = new List<byte>();
         
         // Add ephemeral public key
-        payloadList.AddRange(_localEphemeralPublic);
+        msg.AddRange(_localEphemeralPublic);
         
         // Add encrypted payload if any (XOR with a key from DH(e, rs))
         if (payload is { Length: > 0 })
@@ -58,12 +58,12 @@ public sealed class StubNoiseHandshake : INoiseHandshake
             var encrypted = XorEncrypt(payload, encryptionKey);
             var lenBytes = BitConverter.GetBytes((ushort)encrypted.Length);
             if (BitConverter.IsLittleEndian) Array.Reverse(lenBytes);
-            payloadList.AddRange(lenBytes);
-            payloadList.AddRange(encrypted);
+            msg.AddRange(lenBytes);
+            msg.AddRange(encrypted);
         }
         else
         {
-            payloadList.AddRange(new byte[2]); // No payload
+            msg.AddRange(new byte[2]); // No payload
         }
 
         _state = NoiseHandshakeState.InProgress;
@@ -71,7 +71,7 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         return new NoiseHandshakeResult
         {
             Success = true,
-            MessageToSend = payloadList.ToArray()
+            MessageToSend = msg.ToArray()
         };
     }
 
@@ -132,10 +132,10 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         if (!_isInitiator && _staticKeyPair == null)
             return NoiseHandshakeResult.Failed("Static key pair not set");
 
-        var payloadList = new List<byte>();
+        var msg = new List<byte>();
         
         // Add our ephemeral public key
-        payloadList.AddRange(_localEphemeralPublic!);
+        msg.AddRange(_localEphemeralPublic!);
         
         // Add encrypted payload if any
         if (payload is { Length: > 0 })
@@ -145,12 +145,12 @@ public sealed class StubNoiseHandshake : INoiseHandshake
             var encrypted = XorEncrypt(payload, encryptionKey);
             var lenBytes = BitConverter.GetBytes((ushort)encrypted.Length);
             if (BitConverter.IsLittleEndian) Array.Reverse(lenBytes);
-            payloadList.AddRange(lenBytes);
-            payloadList.AddRange(encrypted);
+            msg.AddRange(lenBytes);
+            msg.AddRange(encrypted);
         }
         else
         {
-            payloadList.AddRange(new byte[2]); // No payload
+            msg.AddRange(new byte[2]); // No payload
         }
 
         _state = NoiseHandshakeState.Complete;
@@ -162,7 +162,7 @@ public sealed class StubNoiseHandshake : INoiseHandshake
         return new NoiseHandshakeResult
         {
             Success = true,
-            MessageToSend = payloadList.ToArray(),
+            MessageToSend = msg.ToArray(),
             SendCipher = new StubCipherState(sharedSecret),
             ReceiveCipher = new StubCipherState(receiveKey)
         };
