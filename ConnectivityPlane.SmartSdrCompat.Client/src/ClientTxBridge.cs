@@ -301,7 +301,7 @@ public sealed class ClientTxBridge : IAsyncDisposable
                 // Inject into local UDP socket for flexlib to consume
                 if (_localSocket is not null && envelope.DestinationAddress is not null)
                 {
-                    var endpoint = new IPEndPoint(envelope.DestinationAddress, (int)envelope.DestinationPort);
+                    var endpoint = new IPEndPoint(envelope.DestinationAddress, envelope.DestinationPort);
                     await _localSocket.SendAsync(
                         envelope.Payload,
                         endpoint,
