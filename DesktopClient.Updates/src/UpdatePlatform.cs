@@ -27,7 +27,7 @@ public static class UpdatePlatform
         For(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? OSPlatform.Windows
           : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? OSPlatform.OSX
           : RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? OSPlatform.Linux
-          : (OSPlatform?)null,
+          : null,
             RuntimeInformation.OSArchitecture);
 
     /// <summary>
