@@ -219,7 +219,7 @@ public sealed class VitaStreamPacer<T> : IAsyncDisposable
                 if (depth > target * 5) burst = 4;
 
                 int emitted = 0;
-                for (int e = 0; e < burst; e++)
+                for (int i = 0; i < burst; i++)
                 {
                     if (!buffer.TryDequeue(out var packet))
                         break;
