@@ -22,9 +22,9 @@ internal static class LocalReachability
             return false;
         if (address.AddressFamily != AddressFamily.InterNetwork)
             return true;
-        var b = address.GetAddressBytes();
+        var octets = address.GetAddressBytes();
         // 0.0.0.0/8, 169.254.0.0/16 and everything from 224.0.0.0 (multicast, reserved, broadcast).
-        return b[0] != 0 && !(b[0] == 169 && b[1] == 254) && b[0] < 224;
+        return octets[0] != 0 && !(octets[0] == 169 && octets[1] == 254) && octets[0] < 224;
     }
 
     /// <summary>
@@ -49,10 +49,10 @@ internal static class LocalReachability
     {
         if (address.AddressFamily == AddressFamily.InterNetworkV6)
             return address.IsIPv6SiteLocal || address.IsIPv6UniqueLocal;
-        var b = address.GetAddressBytes();
+        var octets = address.GetAddressBytes();
         // 10/8, 172.16/12, 192.168/16 and the carrier-grade 100.64/10.
-        return b[0] == 10 || (b[0] == 172 && (b[1] & 0xF0) == 16) || (b[0] == 192 && b[1] == 168)
-            || (b[0] == 100 && (b[1] & 0xC0) == 64);
+        return octets[0] == 10 || (octets[0] == 172 && (octets[1] & 0xF0) == 16) || (octets[0] == 192 && octets[1] == 168)
+            || (octets[0] == 100 && (octets[1] & 0xC0) == 64);
     }
 
     private static bool SameSubnet(IPAddress local, IPAddress remote, int prefixLength)
