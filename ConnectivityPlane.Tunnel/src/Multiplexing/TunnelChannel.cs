@@ -127,12 +127,18 @@ internal sealed class TunnelChannel : ITunnelChannel
                 _closeReasonCode = frame.ParseReasonCode();
                 _state = ChannelState.Closing;
 
-                // Send CLOSE-ACK
-                await _multiplexer.SendFrameAsync(
-                    MuxFrame.CreateCloseAck(Id, GetNextSendSequence()),
-                    cancellationToken).ConfigureAwait(false);
-
-                await CloseInternalAsync(_closeReasonCode).ConfigureAwait(false);
+                // The channel closes even when the CLOSE-ACK cannot be sent because the tunnel
+                // has just ended; CloseAsync would otherwise leave it Closing for good.
+                try
+                {
+                    await _multiplexer.SendFrameAsync(
+                        MuxFrame.CreateCloseAck(Id, GetNextSendSequence()),
+                        cancellationToken).ConfigureAwait(false);
+                }
+                finally
+                {
+                    await CloseInternalAsync(_closeReasonCode).ConfigureAwait(false);
+                }
                 break;
 
             case MuxFrameType.CloseAck:
